@@ -1,0 +1,22 @@
+using System;
+using Avalonia;
+using Avalonia.Data.Converters;
+using Avalonia.Media;
+using QuaroDor._01_Classes;
+
+namespace QuaroDor._01_Classes
+{
+    #region Conditional Trading Button
+    public class AtmBrushConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (value is bool atm && atm)
+                return Application.Current?.Resources["Vatika"] as IBrush;
+            return Brushes.Transparent;
+        }
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        => throw new NotSupportedException();
+    }
+    #endregion
+}

@@ -1,0 +1,61 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Threading;
+using QuaroDor._02_Views;
+using System;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+namespace QuaroDor._02_Views
+{
+    public partial class W050300Radar : UserControl
+    {
+        private async Task HandleImagePointerPressedAsync(object sender, PointerPressedEventArgs e)
+        {
+            if (_host == null)
+                return;
+
+            if (sender is not Image img)
+                return;
+
+            switch (img.Name)
+            {
+                case "Image01":
+                    await _host.ShowOnly(_host.DashboardView);
+                    break;
+
+                case "Image02":
+                    await _host.ShowOnly(_host.PerformanceView);
+                    break;
+
+                case "Image04":
+                    await _host.ShowOnly(_host.IndianView);
+                    break;
+
+                case "Image05":
+                    await _host.ShowOnly(_host.JournalView);
+                    break;
+
+                case "Image06":
+                    await _host.ShowOnly(_host.StrategiesView);
+                    break;
+
+                case "Image07":
+                    await _host.ShowOnly(_host.OptionPricingView);
+                    break;
+
+                case "Image08":
+                    await _host.ShowOnly(_host.GurukulView);
+                    break;
+
+                case "Image09":
+                    await _host.ShowOnly(_host.SettingsView);
+                    break;
+            }
+        }
+    }
+}

@@ -1,0 +1,337 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Media;
+using Avalonia.VisualTree;
+using LiveChartsCore;
+using LiveChartsCore.Kernel.Sketches;
+using LiveChartsCore.SkiaSharpView;
+using LiveChartsCore.SkiaSharpView.Avalonia;
+using LiveChartsCore.SkiaSharpView.Painting;
+using Microsoft.Data.Sqlite;
+using SkiaSharp;
+using QuaroDor._01_Classes;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Timers;
+using Avalonia.Controls;
+using System.Threading.Tasks;
+using Avalonia.Threading;
+
+
+namespace QuaroDor._02_Views;
+
+public partial class W050400Indian : UserControl
+{
+  
+    // ========================================================================
+    // LINE CHART UPDATE
+    // ========================================================================
+
+
+    private void Update_LineChart()
+    {
+
+        List<string> timeLabels = [];
+        List<double?> ndData = [];
+        List<double?> bndData = [];
+
+        TimeSpan startTime = TimeSpan.Parse("09:15");
+        TimeSpan endTime = TimeSpan.Parse("15:30");
+
+        // --- Prepare 1-minute time slots ---
+        for (TimeSpan now = startTime; now <= endTime; now = now.Add(TimeSpan.FromMinutes(1)))
+        {
+            timeLabels.Add(now.ToString(@"hh\:mm"));
+            ndData.Add(null);
+            bndData.Add(null);
+        }
+
+
+        // --- Determine Table ---
+        string tableName = App.GlobalVariables.OiTable switch
+        {
+            1 => "NiftyChangeOI",
+            2 => "BankniftyChangeOI",
+            3 => "FinniftyChangeOI",
+            _ => "NiftyChangeOI"
+        };
+
+
+        using var cn = GlobalDatabase.GetSqLiteConnection();
+        try
+        {
+
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+
+            cmd.CommandText = $"SELECT Time, CEChangeOI, PEChangeOI FROM {tableName} WHERE Time >= '09:15' AND Time <= '15:30' ORDER BY Time";
+            {
+                using var reader = cmd.ExecuteReader();
+                while (reader.Read())
+                {
+                    string timeStr = reader["Time"].ToString() ?? "";
+                    if (!TimeSpan.TryParse(timeStr, out var t)) continue;
+
+                    int index = (int)(t - startTime).TotalMinutes;
+                    if (index < 0 || index >= ndData.Count) continue;
+
+                    ndData[index] = double.TryParse(reader["CEChangeOI"].ToString(), out var nd) ? nd : 0;
+                    bndData[index] = double.TryParse(reader["PEChangeOI"].ToString(), out var bnd) ? bnd : 0;
+
+                }
+                // --- Continuity logic (carry forward last value) ---
+                int lastNDIndex = ndData.FindLastIndex(v => v.HasValue);
+                int lastBNDIndex = bndData.FindLastIndex(v => v.HasValue);
+
+                var ndClean = new List<double?>(ndData);
+                var bndClean = new List<double?>(bndData);
+                var ndFuture = new List<double?>(new double?[ndData.Count]);
+                var bndFuture = new List<double?>(new double?[bndData.Count]);
+
+                // --- Continuity logic ---
+                if (lastNDIndex >= 0)
+                {
+                    double lastND = ndData[lastNDIndex]!.Value;
+                    for (int i = lastNDIndex + 1; i < ndData.Count; i++)
+                    {
+                        ndClean[i] = null;
+                        ndFuture[i] = lastND;
+                    }
+                }
+
+                if (lastBNDIndex >= 0)
+                {
+                    double lastBND = bndData[lastBNDIndex]!.Value;
+                    for (int i = lastBNDIndex + 1; i < bndData.Count; i++)
+                    {
+                        bndClean[i] = null;
+                        bndFuture[i] = lastBND;
+                    }
+                }
+
+                var dashedPaint = new SolidColorPaint(SKColor.Parse("#162D2D")) { StrokeThickness = 2 };
+
+
+                // --- Chart Configuration ---
+                LineChart.Series = new ISeries[]
+                {
+                    // Real CE line
+                    new LineSeries<double?>
+                    {
+                        Values = ndClean,
+                        Name = "CE Change OI",
+                        Stroke = new SolidColorPaint(SKColors.DarkGreen) { StrokeThickness = 2 },
+                        Fill = null,
+                        GeometrySize = 0,
+                        GeometryStroke = null
+                    },
+
+                    // Real PE line
+                    new LineSeries<double?>
+                    {
+                        Values = bndClean,
+                        Name = "PE Change OI",
+                        Stroke = new SolidColorPaint(SKColors.DarkRed) { StrokeThickness = 2 },
+                        Fill = null,
+                        GeometrySize = 0,
+                        GeometryStroke = null
+                    },
+
+                    // CE continuation line
+                    new LineSeries<double?>
+                    {
+                        Values = ndFuture,
+                        Name = "CE Change OI (future)",
+                        Stroke = dashedPaint,
+                        Fill = null,
+                        GeometrySize = 0,
+                        GeometryStroke = null,
+                        IsHoverable = false,
+                        IsVisibleAtLegend = false
+                    },
+
+                    // PE continuation line
+                    new LineSeries<double?>
+                    {
+                        Values = bndFuture,
+                        Name = "PE Change OI (future)",
+                        Stroke = dashedPaint,
+                        Fill = null,
+                        GeometrySize = 0,
+                        GeometryStroke = null,
+                        IsHoverable = false,
+                        IsVisibleAtLegend = false
+                    }
+                };
+
+
+
+            }
+        }
+        finally
+        {
+            cn.Dispose();
+        }
+
+
+        // --- X-Axis setup ---
+        LineChart.XAxes = new[]
+        {
+            new Axis
+            {
+                Labels = timeLabels,
+                LabelsRotation = 45,
+                LabelsPaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
+                NamePaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
+                TextSize = 12,
+                SeparatorsPaint = null
+            }
+        };
+
+        LineChart.YAxes = new[]
+        {
+            new Axis
+            {
+                LabelsPaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
+                NamePaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
+                TextSize = 12,
+                SeparatorsPaint = null
+            }
+        };
+
+        LineChart.ZoomMode = LiveChartsCore.Measure.ZoomAndPanMode.PanX | LiveChartsCore.Measure.ZoomAndPanMode.PanY;
+
+
+
+
+
+    }
+
+    private void LabelValue_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is not Label label) return;
+        var tag = label.Tag as string;
+        if (tag == null) return;
+        if (!int.TryParse(tag, out int tableNumber)) return;
+
+        App.GlobalVariables.OiTable = tableNumber;   // tell the subpage
+        new W050417OiTable().Show();                 // show it (stays open)
+    }
+
+    private void Label_OnPointerEntered(object? sender, PointerEventArgs e)
+    {
+        if (sender is not Label label) return;
+
+        // Resolve the brush from the label's own resources / the nearest
+        // scoped resource in the logical tree (local styles count too).
+        if (label.FindResource("Vatika") is IBrush brush)
+            label.Background = brush;                 // set the Label's own property
+    }
+
+    private void Label_OnPointerExited(object? sender, PointerEventArgs e)
+    {
+        if (sender is not Label label) return;
+
+        // Setting the control's own Background property always wins over
+        // any style/template underneath it - even when the new brush comes
+        // from ResourceDictionary.MergedDictionaries.
+        if (label.FindResource("Vana") is IBrush brush)
+            label.Background = brush;
+    }
+
+
+    private void Label_OnPointerPressed(object? sender, PointerPressedEventArgs e) => HandleLabelPointerPressedAsync(sender, e);
+    private async Task HandleLabelPointerPressedAsync(object? sender, PointerPressedEventArgs c)
+    {
+        if (_host is not null && sender is Label wLabel)
+        {
+            switch (wLabel.Name)
+            {
+                case "Label02":
+                    await _host.ShowOnly(_host.HintsView);
+                    break;
+                case "Label03":
+                    await _host.ShowOnly(_host.PurviewView);
+                    break;
+                case "Label04":
+                    await _host.ShowOnly(_host.HighwayView);
+                    break;
+                case "Label05":
+                    await _host.ShowOnly(_host.PerimeterView);
+                    break;
+                case "Label06":
+                    await _host.ShowOnly(_host.BoundaryView);
+                    break;
+                case "Label07":
+                    await _host.ShowOnly(_host.HindsightView);
+                    break;
+                case "Label08":
+                    await _host.ShowOnly(_host.PortalView);
+                    break;
+                case "Label09":
+                    await _host.ShowOnly(_host.BoxView);
+                    break;
+                case "Label10":
+                    await _host.ShowOnly(_host.InsiderView);
+                    break;
+                case "Label11":
+                    await _host.ShowOnly(_host.SpaceView);
+                    break;
+                case "Label12":
+                    await _host.ShowOnly(_host.GateView);
+                    break;
+                case "Label13":
+                    await _host.ShowOnly(_host.BorderView);
+                    break;
+                case "Label14":
+                    await _host.ShowOnly(_host.LimitView);
+                    break;
+                case "Label15":
+                    await _host.ShowOnly(_host.SlopeView);
+                    break;
+                case "Label16":
+                    await _host.ShowOnly(_host.HereafterView);
+                    break;
+                case "Label17":
+                    await _host.ShowOnly(_host.ResurrectView);
+                    break;
+            }
+        }
+    }
+    private void Image_OnPointerPressed(object? sender, PointerPressedEventArgs e) => HandleImagePointerPressedAsync(sender);
+    private async Task HandleImagePointerPressedAsync(object? sender)
+    {
+        if (_host is not null && sender is Image wImage)
+        {
+            switch (wImage.Name)
+            {
+                case "Image01":
+                    await _host.ShowOnly(_host.DashboardView);
+                    break;
+                case "Image02":
+                    await _host.ShowOnly(_host.PerformanceView);
+                    break;
+                case "Image03":
+                    await _host.ShowOnly(_host.RadarView);
+                    break;
+                case "Image05":
+                    await _host.ShowOnly(_host.JournalView);
+                    break;
+                case "Image06":
+                    await _host.ShowOnly(_host.StrategiesView);
+                    break;
+                case "Image07":
+                    await _host.ShowOnly(_host.OptionPricingView);
+                    break;
+                case "Image08":
+                    await _host.ShowOnly(_host.GurukulView);
+                    break;
+                case "Image09":
+                    await _host.ShowOnly(_host.SettingsView);
+                    break;
+            }
+        }
+    }
+}

@@ -1,0 +1,463 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Text;
+using QuaroDor._01_Classes;
+using QuaroDor;
+using QuaroDor._03_Models;
+using QuaroDor._08_Services;
+using System.Threading.Tasks;
+using System.Text.Json;
+using Avalonia.Collections;
+using System.Net.Http;
+using Avalonia.Layout;
+using System.Text.Json.Serialization;
+
+namespace QuaroDor._02_Views
+{
+    public partial class W050500OptionPricing : UserControl
+    {
+        private void TextBoxAmount_OnTextChanged(object? sender, TextChangedEventArgs e)
+        {
+            if (_isFormatting || sender is not TextBox textBox) return;
+
+            var rawText = textBox.Text ?? "";
+            var caret = textBox.CaretIndex;
+
+            _isFormatting = true;
+            var cleaned = rawText.Replace("₹", "").Replace(",", "").Trim();
+            var digitCountBeforeCaret = 0;
+
+            for (var i = 0; i < caret && i < rawText.Length; i++)
+            {
+                if (!char.IsDigit(rawText[i]) && rawText[i] != '.') continue;
+                digitCountBeforeCaret++;
+            }
+
+            var numericBuilder = new StringBuilder();
+            var hasDecimalPoint = false;
+            foreach (var ch in cleaned)
+            {
+                if (char.IsDigit(ch))
+                {
+                    numericBuilder.Append(ch);
+                    continue;
+                }
+
+                if (ch != '.' || hasDecimalPoint) continue;
+                numericBuilder.Append(ch);
+                hasDecimalPoint = true;
+            }
+
+            var numericText = numericBuilder.ToString();
+
+            if (!decimal.TryParse(numericText, out var amount))
+            {
+                _isFormatting = false;
+                return;
+            }
+
+            var formatted = "₹ " + amount.ToString("N2", CultureInfo.GetCultureInfo("en-IN"));
+
+            var newCaret = 2;
+            var newDigitCount = 0;
+            for (var i = 2; i < formatted.Length; i++)
+            {
+                if (char.IsDigit(formatted[i]) || formatted[i] == '.')
+                    newDigitCount++;
+
+                if (newDigitCount != digitCountBeforeCaret) continue;
+                newCaret = i + 1;
+                break;
+            }
+
+            textBox.Text = formatted;
+            textBox.CaretIndex = Math.Min(newCaret, formatted.Length);
+
+            _isFormatting = false;
+        }
+
+        private void Button01_OnClick(object? sender, RoutedEventArgs e)
+        {
+            _ = HandleButton01ClickAsync();
+        }
+
+        private async Task HandleButton01ClickAsync()
+        {
+            try
+            {
+                var strategy = ComboBox01.SelectedItem?.ToString() ?? string.Empty;
+                var optionType = ComboBox04.SelectedItem?.ToString()?.ToUpperInvariant() ?? string.Empty;
+
+                if (string.IsNullOrWhiteSpace(strategy))
+                {
+                    ShowButtonValidationError("Please select a strategy.");
+                    return;
+                }
+
+                if (optionType != "CALL" && optionType != "PUT")
+                {
+                    ShowButtonValidationError("Please select CALL or PUT.");
+                    return;
+                }
+
+                if (!TryParseNumber(ComboBox03.SelectedItem?.ToString(), out var strike) || strike <= 0)
+                {
+                    ShowButtonValidationError("Please select a valid strike.");
+                    return;
+                }
+
+                if (!TryParseNumber(TextBox05.Text, out var entryOptionPrice) || entryOptionPrice <= 0)
+                {
+                    ShowButtonValidationError("Enter a valid entry option price.");
+                    TextBox05.Focus();
+                    return;
+                }
+
+                var isOtherStrategy = strategy.Equals("Other", StringComparison.OrdinalIgnoreCase);
+
+                if (!TryGetLevel(isOtherStrategy, TextBox01.Text, Label20.Content?.ToString(), out var entryLevel) || entryLevel <= 0)
+                {
+                    ShowButtonValidationError("Enter or select a valid index entry level.");
+                    return;
+                }
+
+                var firstTarget = GetOptionalLevel(isOtherStrategy, TextBox02.Text, Label22.Content?.ToString());
+                var secondTarget = GetOptionalLevel(isOtherStrategy, TextBox03.Text, Label24.Content?.ToString());
+
+                if (!TryGetLevel(isOtherStrategy, TextBox04.Text, Label26.Content?.ToString(), out var stopLevel) || stopLevel <= 0)
+                {
+                    ShowButtonValidationError("Enter or select a valid stop-loss level.");
+                    return;
+                }
+
+                if (!TryParseNumber(Label11.Content?.ToString(), out var volatility))
+                {
+                    ShowButtonValidationError("Option IV is unavailable. Re-select the strike and option.");
+                    return;
+                }
+
+                if (volatility > 1)
+                {
+                    volatility /= 100;
+                }
+
+                if (volatility is <= 0 or > 5)
+                {
+                    ShowButtonValidationError("The selected option has an invalid implied volatility.");
+                    return;
+                }
+
+                if (!TryGetSelectedExpiryDate(out var expiryDate))
+                {
+                    ShowButtonValidationError("Expiry date is unavailable for the selected index.");
+                    return;
+                }
+
+                var expiry = expiryDate.Date
+                    .AddHours(15)
+                    .AddMinutes(30);
+
+                var timeToExpiryYears = Math.Max(0, (expiry - DateTime.Now).TotalSeconds / (365 * 24 * 60 * 60));
+                var isCall = optionType == "CALL";
+
+                Label30.Content = $"₹{entryOptionPrice:N2}";
+                Label32.Content = FormatProjection(entryOptionPrice, entryLevel, firstTarget, strike, timeToExpiryYears, volatility, isCall);
+                Label34.Content = FormatProjection(entryOptionPrice, entryLevel, secondTarget, strike, timeToExpiryYears, volatility, isCall);
+                Label36.Content = FormatProjection(entryOptionPrice, entryLevel, stopLevel, strike, timeToExpiryYears, volatility, isCall);
+
+                VisibilityToggler.ToggleControlsVisibility(this, "Label", 28, 42, true);
+                AppLogger.Log("Option price projections calculated successfully.");
+                await Task.CompletedTask;
+            }
+            catch (Exception ex)
+            {
+                QuaroDor._01_Classes.MessageBoxHelper.Show("Unable to calculate projected option prices. Check the selected data.", false);
+                AppLogger.LogError("Failed to calculate projected option prices.", ex);
+            }
+        }
+
+        private static void ShowButtonValidationError(string message)
+        {
+            QuaroDor._01_Classes.MessageBoxHelper.Show(message, false);
+            AppLogger.Log(message);
+        }
+
+        private static double ProjectOptionPrice(
+            double entryOptionPrice,
+            double indexEntry,
+            double projectedIndex,
+            double strike,
+            double timeToExpiryYears,
+            double volatility,
+            bool isCall)
+        {
+            var currentOptionPrice = BlackScholesPrice(
+                indexEntry,
+                strike,
+                timeToExpiryYears,
+                volatility,
+                RiskFreeRate,
+                0,
+                isCall);
+
+            var projectedOptionPrice = BlackScholesPrice(
+                projectedIndex,
+                strike,
+                timeToExpiryYears,
+                volatility,
+                RiskFreeRate,
+                0,
+                isCall);
+
+            return Math.Max(0, entryOptionPrice + projectedOptionPrice - currentOptionPrice);
+        }
+
+        private static string FormatProjection(
+            double entryOptionPrice,
+            double indexEntry,
+            double? projectedIndex,
+            double strike,
+            double timeToExpiryYears,
+            double currentIv,
+            bool isCall)
+        {
+            if (projectedIndex == null)
+            {
+                return "—";
+            }
+
+            var projectedOptionPrice = ProjectOptionPrice(
+                entryOptionPrice,
+                indexEntry,
+                projectedIndex.Value,
+                strike,
+                timeToExpiryYears,
+                currentIv,
+                isCall);
+
+            return $"₹{projectedOptionPrice:N2}";
+        }
+
+        private static double BlackScholesPrice(
+            double spot,
+            double strike,
+            double timeToExpiryYears,
+            double volatility,
+            double riskFreeRate,
+            double dividendYield,
+            bool isCall)
+        {
+            if (spot <= 0 || strike <= 0)
+            {
+                return 0;
+            }
+
+            if (timeToExpiryYears <= 0 || volatility <= 0)
+            {
+                return Math.Max(0, isCall ? spot - strike : strike - spot);
+            }
+
+            var sqrtTime = Math.Sqrt(timeToExpiryYears);
+            var d1 = (Math.Log(spot / strike) + (riskFreeRate - dividendYield + 0.5 * volatility * volatility) * timeToExpiryYears)
+                / (volatility * sqrtTime);
+            var d2 = d1 - volatility * sqrtTime;
+
+            var discountedSpot = spot * Math.Exp(-dividendYield * timeToExpiryYears);
+            var discountedStrike = strike * Math.Exp(-riskFreeRate * timeToExpiryYears);
+
+            var price = isCall
+                ? (discountedSpot * NormalCdf(d1)) - (discountedStrike * NormalCdf(d2))
+                : (discountedStrike * NormalCdf(-d2)) - (discountedSpot * NormalCdf(-d1));
+
+            return Math.Max(0, price);
+        }
+
+        private static double NormalCdf(double value)
+        {
+            const double p = 0.2316419;
+            const double b1 = 0.319381530;
+            const double b2 = -0.356563782;
+            const double b3 = 1.781477937;
+            const double b4 = -1.821255978;
+            const double b5 = 1.330274429;
+
+            var absoluteValue = Math.Abs(value);
+            var t = 1.0 / (1.0 + p * absoluteValue);
+            var density = 0.3989422804014327 * Math.Exp(-0.5 * absoluteValue * absoluteValue);
+            var polynomial = ((((b5 * t + b4) * t + b3) * t + b2) * t + b1) * t;
+            var cdf = 1.0 - density * polynomial;
+
+            return value >= 0 ? cdf : 1.0 - cdf;
+        }
+
+        private static bool TryGetLevel(bool isOther, string textBoxValue, string? labelValue, out double value)
+        {
+            return TryParseNumber(isOther ? textBoxValue : labelValue, out value);
+        }
+
+        private static double? GetOptionalLevel(bool isOther, string textBoxValue, string? labelValue)
+        {
+            var rawValue = isOther ? textBoxValue : labelValue;
+            if (string.IsNullOrWhiteSpace(rawValue) || rawValue.Trim() is "-" or "—")
+            {
+                return null;
+            }
+
+            return TryParseNumber(rawValue, out var parsed) ? parsed : null;
+        }
+
+        private static bool TryParseNumber(string? text, out double value)
+        {
+            value = 0;
+
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return false;
+            }
+
+            var sanitized = text.Trim()
+                .Replace("₹", string.Empty, StringComparison.Ordinal)
+                .Replace(",", string.Empty, StringComparison.Ordinal)
+                .Replace("%", string.Empty, StringComparison.Ordinal)
+                .Trim();
+
+            return double.TryParse(
+                       sanitized,
+                       NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent,
+                       CultureInfo.InvariantCulture,
+                       out value)
+                   || double.TryParse(
+                       sanitized,
+                       NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent,
+                       CultureInfo.GetCultureInfo("en-IN"),
+                       out value);
+        }
+
+        private bool TryGetSelectedExpiryDate(out DateTime expiryDate)
+        {
+            expiryDate = default;
+
+            var selectedIndex = ComboBox02.SelectedItem?.ToString()?.Trim().ToUpperInvariant()
+                                ?? Label03.Content?.ToString()?.Trim().ToUpperInvariant();
+
+            var expiryValue = selectedIndex switch
+            {
+                "NIFTY" => App.GlobalVariables.Niftyexpiry,
+                "BANKNIFTY" => App.GlobalVariables.Bankniftyexpiry,
+                "FINNIFTY" => App.GlobalVariables.Finniftyexpiry,
+                _ => null
+            };
+
+            return TryParseExpiryValue(expiryValue, out expiryDate);
+        }
+
+        private static bool TryParseExpiryValue(object? value, out DateTime expiryDate)
+        {
+            expiryDate = default;
+
+            if (value == null)
+            {
+                return false;
+            }
+
+            if (value is DateTime dateTimeValue)
+            {
+                expiryDate = dateTimeValue.Date;
+                return true;
+            }
+
+            if (value is DateTimeOffset dateTimeOffsetValue)
+            {
+                expiryDate = dateTimeOffsetValue.Date;
+                return true;
+            }
+
+            var text = Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim() ?? string.Empty;
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return false;
+            }
+
+            var exactFormats = new[]
+            {
+                "dd-MMM-yyyy",
+                "d-MMM-yyyy",
+                "dd-MMMM-yyyy",
+                "d-MMMM-yyyy",
+                "yyyy-MM-dd",
+                "dd-MMM-yy",
+                "d-MMM-yy",
+                "dd/MM/yyyy",
+                "d/M/yyyy",
+                "MM/dd/yyyy",
+                "M/d/yyyy",
+                "yyyyMMdd"
+            };
+
+            if (DateTime.TryParseExact(
+                    text,
+                    exactFormats,
+                    CultureInfo.InvariantCulture,
+                    DateTimeStyles.AllowWhiteSpaces,
+                    out expiryDate)
+                || DateTime.TryParse(text, CultureInfo.GetCultureInfo("en-IN"), DateTimeStyles.AllowWhiteSpaces, out expiryDate)
+                || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out expiryDate))
+            {
+                expiryDate = expiryDate.Date;
+                return true;
+            }
+
+            return false;
+        }
+
+        private void Image_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            _ = HandleImagePointerPressedAsync(sender);
+        }
+
+        private async Task HandleImagePointerPressedAsync(object? sender)
+        {
+            if (_host is null || sender is not Image image) return;
+
+            switch (image.Name)
+            {
+                case "Image01":
+                    await _host.ShowOnly(_host.DashboardView);
+                    break;
+                case "Image02":
+                    await _host.ShowOnly(_host.PerformanceView);
+                    break;
+                case "Image03":
+                    await _host.ShowOnly(_host.RadarView);
+                    break;
+                case "Image04":
+                    await _host.ShowOnly(_host.IndianView);
+                    break;
+                case "Image05":
+                    await _host.ShowOnly(_host.JournalView);
+                    break;
+                case "Image06":
+                    await _host.ShowOnly(_host.StrategiesView);
+                    break;
+                case "Image08":
+                    await _host.ShowOnly(_host.GurukulView);
+                    break;
+                case "Image09":
+                    await _host.ShowOnly(_host.SettingsView);
+                    break;
+            }
+        }
+    }
+}
