@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
-using App.Interfaces;
 
 namespace QuaroDor._01_Classes
 {

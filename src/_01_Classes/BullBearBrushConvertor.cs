@@ -23,7 +23,7 @@ namespace QuaroDor._01_Classes
             else if (interpretation == "Long Unwinding" || interpretation == "Short Build-Up")
             {
                 // It becomes short
-                colorbg = Avalonia.Application.Current.Resources["Raktta"] as IBrush ?? Brushes.DarkRed;
+                colorbg = Avalonia.Application.Current.Resources["Rakta"] as IBrush ?? Brushes.DarkRed;
             }
 
             if (returnType == "Foreground")

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using MongoDB.Driver;
-using QuaroDor.Models;
 using static System.Math;
 //Main data for Finnifty Derivatives
 

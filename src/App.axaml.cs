@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Avalonia;
+using Avalonia.Markup.Xaml;
+using QuaroDor._01_Classes;
+
+namespace QuaroDor;
+
+public partial class App : Application
+{
+    /// <summary>
+    /// Raised after each option-chain refresh cycle, on a thread-pool thread.
+    /// </summary>
+    public static event EventHandler? OptionChainCycleCompleted;
+
+    public static NotificationService NotificationService { get; } = new();
+
+    public override void Initialize()
+    {
+        AvaloniaXamlLoader.Load(this);
+        Styles.Add(CompiledAvaloniaXaml.XamlIlPopulateOverride.LoadAppStyles());
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        GlobalVariables.InitializeVariables(Assembly.GetExecutingAssembly());
+        GlobalDatabase.EnsureSchema();
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    public static class GlobalVariables
+    {
+        // Identity and membership
+        public static string? DbFullName, Dbmimenexid;
+        public static string FirstName = string.Empty;
+        public static DateTime? MembershipDate;
+        // App version
+        public static DateTime LastUpdate;
+        public static Version? Version;
+        // Calendar, market state, configuration
+        public static string ApiUrl = string.Empty, HintsCollectionName = string.Empty, Market = string.Empty;
+        public static DateTime Todaydate, Yesterdaydate;
+        // Expiries (set by ExpiryFetch)
+        public static string Bankniftyexpiry = string.Empty, Bankniftyexpirytext = string.Empty, Finniftyexpiry = string.Empty, Finniftyexpirytext = string.Empty, Niftyexpiry = string.Empty, Niftyexpirytext = string.Empty;
+        // Option-chain and market data
+        public static string BankNiftyOptionsDataPath = string.Empty, BankNiftyOptionsDatabase = string.Empty, BankniftySentiment = string.Empty, EquityExecutionTime = string.Empty, FinniftySentiment = string.Empty, Hereafterpts = string.Empty, NiftyOptionsDataPath = string.Empty, NiftyOptionsDatabase = string.Empty, NiftySentiment = string.Empty;
+        public static int BankniftyLowerBound, BankniftyUpperBound, Distribution, FinniftyLowerBound, FinniftyUpperBound, NiftyLowerBound, NiftyUpperBound, OiTable;
+        public static decimal LatestBankNiftyUnderlyingValue, LatestNiftyUnderlyingValue;
+        // Journal
+        public static double Brokerage, EntryPrice, ExitPrice, NetProfit, Quantity, TotalProfit;
+        public static decimal Gross;
+        public static DateTime WeekCommencingDate;
+        // Highway strategy
+        public static double HghceEntry, HghceHigh, HghceSl, HghceTarget, HghpeEntry, HghpeHigh, HghpeSl, HghpeTarget;
+        // Perimeter strategy
+        public static string PerimeterDirection = string.Empty, PerimeterTrade = string.Empty;
+        public static double PerimeterStrike, PerimeterYesClose, PerimeterYesHigh, PerimeterYesLow, PerimeterYesOpen;
+        // Boundary strategy
+        public static double BoundaryCeEntry, BoundaryCeStrike, BoundaryCeTarget1, BoundaryPeEntry, BoundaryPeStrike, BoundaryPeTarget1, BoundaryStopLoss, BoundaryYesClose, BoundaryYesHigh, BoundaryYesLow, BoundaryYesOpen;
+        // Hindsight strategy
+        public static double Hindsight1515Close, Hindsight1515High, Hindsight1515Low, Hindsight1515Open, Hindsight915Close, Hindsight915High, Hindsight915Low, Hindsight915Open, Hindsight930Close, Hindsight930High, Hindsight930Low, Hindsight930Open, HindsightCeStrike, HindsightPeStrike, HindsightTodayHigh, HindsightTodayLow;
+        public static string HindsightTrade = string.Empty;
+        // Portal strategy
+        public static double PortalCe, PortalCond1, PortalCond2, PortalPe, PortalPreOpen, PortalYesClose, PortalYesHigh, PortalYesLow, PortalYesOpen;
+        public static string PortalStatus = string.Empty;
+        // Insider strategy
+        public static double Insider915Close, Insider915High, Insider915Low, Insider920Close, Insider920High, Insider920Low, Insider920Open, Insider925Close, Insider925High, Insider925Low, Insider925Open, Insider930Close, Insider930High, Insider930Low, Insider930Open, InsiderCe, InsiderPe;
+        public static double? Insider915Open;
+        public static int InsiderCond1, InsiderCond2, InsiderCond3, InsiderScore;
+        public static string InsiderTrade = string.Empty;
+        // Space strategy
+        public static double SpaceCe, SpaceMark, SpacePe;
+        // Gate strategy
+        public static double GateClose, GateHigh, GateIr, GateIrClose, GateIrHigh, GateIrLow, GateIrOpen, GateLow, GateOpen;
+        public static bool GateCondition;
+        public static string GateDirection = string.Empty;
+        public static int GateStrikePrice;
+        // Border strategy
+        public static double Border3CeStrike, Border3PeStrike, Border9158Ema, Border915Close, Border915High, Border915Low, Border915Open, Border9308Ema, Border930Close, Border930High, Border930Low, Border930Open, BorderStrike, BorderTrade;
+        public static string BorderCondition = string.Empty;
+        // Slope strategy
+        public static double Entry, LowestLow, Slope100, SlopeHigh, Strike, Target1, Target2;
+        // Hereafter strategy
+        public static string? HereafterDirection, HereafterOi, HereafterPcr, HereafterSignal;
+        public static double HereafterHa, HereafterNormal;
+        public static string HereafterTrade = string.Empty;
+
+        /// <summary>
+        /// Sets what nothing else sets: version and build date, today and the previous trading day,
+        /// whether the market trades today, and the MongoDB collection of strategy hints.
+        /// </summary>
+        public static void InitializeVariables(Assembly assembly)
+        {
+            Version = assembly.GetName().Version;
+            LastUpdate = File.Exists(assembly.Location) ? File.GetLastWriteTime(assembly.Location) : DateTime.Today;
+            Todaydate = DateTime.Today;
+            Yesterdaydate = Todaydate.AddDays(-1);
+            while (!IsTradingDay(Yesterdaydate))
+                Yesterdaydate = Yesterdaydate.AddDays(-1);
+            Market = IsTradingDay(Todaydate) ? "Open" : "Closed";
+            HintsCollectionName = "Hints";
+        }
+
+        /// <summary>
+        /// A HolidayList entry decides the day (a full holiday or a special session); otherwise
+        /// weekdays trade and weekends don't.
+        /// </summary>
+        private static bool IsTradingDay(DateTime day) =>
+            HolidayList.Entries.TryGetValue(DateOnly.FromDateTime(day), out var window)
+                ? window.Start is not null && window.End is not null
+                : day.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
+    }
+}
