@@ -46,11 +46,6 @@ namespace QuaroDor._01_Classes
             catch { /* ignore */ }
         }
 
-        public static void LogDebug(string message, string context = "",
-                                    [CallerLineNumber] int lineNumber = 0,
-                                    [CallerFilePath] string filePath = "")
-            => Log(message, context, lineNumber, filePath);
-
         public static void LogError(string message, Exception ex,
                                     [CallerMemberName] string memberName = "",
                                     [CallerLineNumber] int lineNumber = 0,

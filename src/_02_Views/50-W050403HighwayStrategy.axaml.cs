@@ -153,11 +153,6 @@ public partial class W050403HighwayStrategy : UserControl
         HandleNotificationAsync(notification);
     }
 
-    private async Task HandleNotificationAsync(AppNotification notification)
-    {
-        await Task.CompletedTask;
-    }
-
     private void NotificationService_NotificationsChanged(object? sender, EventArgs e)
     {
         var unreadCount = App.NotificationService.UnreadCount;

@@ -10,46 +10,6 @@ namespace QuaroDor._02_Views;
 
 public partial class W050200Performance : UserControl
 {
-    /// <summary>
-    /// Holds sector metadata
-    /// </summary>
-    private sealed class SectorInfo
-    {
-        public string Name { get; init; } = "";
-        public Label? Label { get; init; }
-        public double PChange { get; init; }
-    }
-    
-    /// <summary>
-    /// Represents the user's sector selection and its corresponding UI label and distribution mapping.
-    /// </summary>
-    private sealed class SectorSelection
-    {
-        public string Key { get; init; } = "";                 // key for JSON
-        public string DisplayName { get; init; } = "";         // pretty name for popup title
-        public Label? Label { get; init; }                     // label clicked in UI
-        public int Distribution { get; init; }                 // for opening chart
-        public bool HasDistributionImage { get; init; }
-    }
-    
-    /// <summary>
-    /// UI binding model for one row inside Top Gainers / Losers table.
-    /// Each TopMoverRow holds references to the 7 Label controls used in that row.
-    /// </summary>
-    private sealed class TopMoverRow
-    {
-        /// <summary>
-        /// The null! only quiets nullable warnings. All seven labels must be set in the object
-        /// initializer, or they stay null.
-        /// </summary>
-        public Label Symbol { get; init; } = null!;
-        public Label Ltp { get; init; } = null!;
-        public Label Change { get; init; } = null!;
-        public Label Volume { get; init; } = null!;
-        public Label DayHigh { get; init; } = null!;
-        public Label DayLow { get; init; } = null!;
-        public Label Prabal { get; init; } = null!;
-    }
     
     /// <summary>
     /// Represents a single stock working mover row used by PRABAL Pick engine.

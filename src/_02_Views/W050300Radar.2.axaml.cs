@@ -17,11 +17,6 @@ using LiveChartsCore.SkiaSharpView.Drawing;
 using LiveChartsCore.SkiaSharpView.Drawing.Geometries;
 using LiveChartsCore.SkiaSharpView.Painting;
 using SkiaSharp;
-using QuaroDor._01_Models;
-using QuaroDor._03_Columns;
-using QuaroDor._06_Screens;
-using QuaroDor._08_Services;
-using QuaroDor._11_Workflows;
 
 namespace QuaroDor._02_Views;
 

@@ -3,7 +3,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using QuaroDor._03_Resources._03_Language;
 using QuaroDor._01_Classes;
 using System;
 using System.Threading.Tasks;

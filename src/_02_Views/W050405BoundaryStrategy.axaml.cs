@@ -154,11 +154,6 @@ public partial class W050405BoundaryStrategy : UserControl
         _ = HandleNotificationAsync(notification);
     }
 
-    private async Task HandleNotificationAsync(AppNotification notification)
-    {
-        await _host.ShowOnly(_host.OptionPricingView);
-    }
-
     private void NotificationService_NotificationsChanged(
         object? sender,
         EventArgs e)

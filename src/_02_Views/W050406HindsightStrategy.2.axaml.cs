@@ -152,11 +152,6 @@ public partial class W050406HindsightStrategy : UserControl
         _ = HandleNotificationAsync(notification);
     }
 
-    private async Task HandleNotificationAsync(AppNotification notification)
-    {
-        App.NotificationService.MarkAsRead(notification);
-    }
-
     private void NotificationService_NotificationsChanged(object? sender, EventArgs e)
     {
         var unread = App.NotificationService.UnreadCount;

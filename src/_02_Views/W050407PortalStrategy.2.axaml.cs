@@ -17,7 +17,6 @@ namespace QuaroDor._02_Views;
 
 public partial class W050407PortalStrategy : UserControl
 {
-    private MainWindow? _host;
 
     private async Task HandleNotificationAsync(AppNotification notification)
     {

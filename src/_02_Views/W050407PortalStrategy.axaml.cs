@@ -187,26 +187,6 @@ public partial class W050407PortalStrategy : UserControl
         _ = HandleNotificationAsync(notification);
     }
 
-    private async Task HandleNotificationAsync(AppNotification notification)
-    {
-        if (!notification.IsOpened
-            && !string.IsNullOrWhiteSpace(notification.ScreenCode)
-            && MasterCall.RootView is Screens screens)
-        {
-            NotificationPanel.IsVisible = false;
-            NotificationOverlay.IsVisible = false;
-
-            bool opened = await screens.OpenResultForScreenAsync(notification.ScreenCode);
-            if (opened)
-            {
-                App.NotificationService.MarkOpened(notification);
-                return;
-            }
-        }
-
-        App.NotificationService.MarkRead(notification);
-    }
-
     private void NotificationService_NotificationsChanged(object? sender, EventArgs e)
     {
         int unreadCount = App.NotificationService.UnreadCount;

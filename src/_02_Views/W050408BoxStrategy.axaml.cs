@@ -173,19 +173,6 @@ public partial class W050408BoxStrategy : UserControl
         _ = HandleNotificationAsync(notification);
     }
 
-    private async Task HandleNotificationAsync(AppNotification notification)
-    {
-        if (!App.NotificationService.MarkAsRead(notification)) return;
-        App.NotificationService.Remove(notification);
-
-        switch (notification.PageToOpen)
-        {
-            case NotificationPageTarget.Dashboard:
-                await _host!.ShowOnly(_host!.DashboardView);
-                break;
-        }
-    }
-
     private void NotificationService_NotificationsChanged(object? sender, EventArgs e)
     {
         var unread = App.NotificationService.UnreadCount;

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using QuaroDor._04_Controllers;
 using QuaroDor._01_Classes;
 using Avalonia.Media.Imaging;
 

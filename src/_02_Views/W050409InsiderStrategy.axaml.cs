@@ -241,12 +241,6 @@ namespace QuaroDor._02_Views
             _ = HandleNotificationAsync(notification);
         }
         
-        private async Task HandleNotificationAsync(AppNotification notification)
-        {
-            NotificationPanel.IsVisible = false;
-            NotificationOverlay.IsVisible = false;
-        }
-
         private void NotificationService_NotificationsChanged(object? sender, EventArgs e)
         {
             var unreadCount = App.NotificationService.UnreadCount;

@@ -122,16 +122,6 @@ public partial class W050410SpaceStrategy : UserControl
         _ = HandleNotificationAsync(notification);
     }
 
-    private async Task HandleNotificationAsync(AppNotification notification)
-    {
-        App.NotificationService.SelectNotification(notification);
-        App.NotificationService.MarkAsRead(notification);
-        if (_host != null)
-            await _host.ShowOnly(_host.StrategyEngineView);
-        NotificationPanel.IsVisible = false;
-        NotificationOverlay.IsVisible = false;
-    }
-
     private void NotificationService_NotificationsChanged(object? sender, EventArgs e)
     {
         var unreadCount = App.NotificationService.UnreadCount;

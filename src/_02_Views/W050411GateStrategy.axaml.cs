@@ -19,7 +19,7 @@ namespace QuaroDor._02_Views
         // --- NOTIFICATION LOGIC (Gate Specific) ---
 
         // Opens the strategy tab of a clicked notification and loads its data
-        private async void HandleNotificationAsync(AppNotification notification)
+        private async Task HandleNotificationAsync(AppNotification notification)
         {
             try
             {

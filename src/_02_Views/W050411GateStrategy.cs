@@ -196,10 +196,6 @@ namespace QuaroDor._02_Views
                 _ = HandleNotificationAsync(notification);
             }
         }
-        private async Task HandleNotificationAsync(AppNotification notification)
-        {
-            await NotificationActionHandler.HandleNotificationActionAsync(this, notification);
-        }
 
         private void NotificationService_NotificationsChanged(object sender, EventArgs e)
         {

@@ -12,7 +12,6 @@ namespace QuaroDor._02_Views
 	using Avalonia.Media;
 	using Avalonia.Media.Immutable;
 	using QuaroDor._01_Classes;
-	using QuaroDor._02_Views.subviews;
 	using Button = Avalonia.Controls.Button;
 	using Colors = Avalonia.Media.Colors;
 

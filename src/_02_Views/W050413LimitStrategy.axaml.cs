@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
-using QuaroDor._03_ViewModels;
 
 namespace QuaroDor._02_Views;
 

@@ -197,11 +197,6 @@ public partial class W050414SlopeStrategy : UserControl
         _ = HandleNotificationAsync(notification);
     }
 
-    private async Task HandleNotificationAsync(AppNotification notification)
-    {
-        await App.UiManager.ShowWindowAndAwaitClosureAsync<W010020Adddetails>(W050114SlopeStrategy.GoldenRatioView, TimeSpan.Zero);
-    }
-
     private void NotificationService_NotificationsChanged(object? sender, EventArgs e)
     {
         var unreadCount = App.NotificationService.UnreadCount;

@@ -147,70 +147,9 @@ public partial class W050415HereafterStrategy : UserControl
         _ = HandleLoadNiftyDataAsync();
     }
 
-    private async Task HandleLoadNiftyDataAsync()
-    {
-        try
-        {
-            var url = $"{App.GlobalVariables.ApiUrl}/api/options?symbol=NIFTY&expiry={Uri.EscapeDataString(App.GlobalVariables.Hereafterpts)}";
-            var data = await ApiDataClient.GetOptionDataAsync(url);
-            
-            var underlying = (double)data.UnderlyingValue;
-            
-            var roundedValue = Math.Round(underlying / 100) * 100;
-            
-            var symbol = $"OPTIDX_NIFTY_{App.GlobalVariables.Hereafterpts}_CE_{roundedValue}.00";
-            var query = new OptionChainQuery(App.GlobalVariables.NiftyOptionsDatabase);
-            var priceData = query.GetPriceAndVolume(App.GlobalVariables.NiftyOptionsDatabase, symbol);
-            Label31.Content = $"NIFTY {roundedValue} CE {Math.Round(priceData.LTP, 2)}";
-            
-            symbol = $"OPTIDX_NIFTY_{App.GlobalVariables.Hereafterpts}_PE_{roundedValue}.00";
-            priceData = query.GetPriceAndVolume(App.GlobalVariables.NiftyOptionsDatabase, symbol);
-            Label32.Content = $"NIFTY {roundedValue} PE {Math.Round(priceData.LTP, 2)}";
-        }
-        catch
-        {
-            Label31.Content = GetSelectedOptionPrice(
-                App.GlobalVariables.NiftyOptionsDataPath,
-                (double)App.GlobalVariables.LatestNiftyUnderlyingValue,
-                App.GlobalVariables.Hereafterpts,
-                "CE");
-            Label32.Content = GetSelectedOptionPrice(
-                App.GlobalVariables.NiftyOptionsDataPath,
-                (double)App.GlobalVariables.LatestNiftyUnderlyingValue,
-                App.GlobalVariables.Hereafterpts,
-                "PE");
-        }
-    }
-    
     private void LoadBankniftyData()
     {
         _ = HandleLoadBankniftyDataAsync();
-    }
-
-    private async Task HandleLoadBankniftyDataAsync()
-    {
-        try
-        {
-            var url = $"{App.GlobalVariables.ApiUrl}/api/options?symbol=BANKNIFTY&expiry={Uri.EscapeDataString(App.GlobalVariables.Hereafterpts)}";
-            var data = await ApiDataClient.GetOptionDataAsync(url);
-            
-            var underlying = (double)data.UnderlyingValue;
-            
-            var roundedValue = Math.Round(underlying / 100) * 100;
-            
-            var symbol = $"OPTIDX_BANKNIFTY_{App.GlobalVariables.Hereafterpts}_CE_{roundedValue}.00";
-            var query = new OptionChainQuery(App.GlobalVariables.BankNiftyOptionsDatabase);
-            var priceData = query.GetPriceAndVolume(App.GlobalVariables.BankNiftyOptionsDatabase, symbol);
-            Label33.Content = $"BANKNIFTY {roundedValue} CE {Math.Round(priceData.LTP, 2)}";
-        }
-        catch
-        {
-            Label33.Content = GetSelectedOptionPrice(
-                App.GlobalVariables.BankNiftyOptionsDataPath,
-                (double)App.GlobalVariables.LatestBankNiftyUnderlyingValue,
-                App.GlobalVariables.Hereafterpts,
-                "CE");
-        }
     }
 
     private void NotificationLabel_OnPointerPressed(object? sender, PointerPressedEventArgs e)
@@ -243,22 +182,6 @@ public partial class W050415HereafterStrategy : UserControl
 
         e.Handled = true;
         _ = HandleNotificationAsync(notification);
-    }
-
-    private async Task HandleNotificationAsync(AppNotification notification)
-    {
-        if (notification.Type == NotificationType.GithubUpdate)
-        {
-            if (!await ReleaseUpdateService.CheckGithubUpdateAsync(GetWindow()))
-                return;
-
-            NotificationPanel.IsVisible = false;
-            NotificationOverlay.IsVisible = false;
-            return;
-        }
-
-        NotificationPanel.IsVisible = false;
-        NotificationOverlay.IsVisible = false;
     }
 
     private void NotificationService_NotificationsChanged(object? sender, EventArgs e)

@@ -15,11 +15,6 @@ namespace QuaroDor._02_Views
     public partial class W050415HereafterStrategy : UserControl
     {
 
-        public W050415HereafterStrategy()
-        {
-            InitializeComponent();
-        }
-
         private async void BtnLoadNiftyData_Click(object? sender, RoutedEventArgs e)
         {
             await HandleLoadNiftyDataAsync();

@@ -10,21 +10,12 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Microsoft.Data.Sqlite;
-using QuaroDor._00_Classes_Shields;
-using QuaroDor._01_ViewModels;
-using QuaroDor._09_Classes_Common;
-using QuaroDor._10_Services;
-using QuaroDor._11_Services_Database;
 using SkiaSharp;
-using Tick = QuaroDor._01_ViewModels.W05_GoogleApi_OITable.Tick;
 
 namespace QuaroDor._02_Views;
 
 public partial class W050417OiTable : Window
 {
-    public W050417OiTable()
-    {
-    }
 
     // Chip cell templates: one bull/bear chip and four ATM-highlighted chips.
     private IDataTemplate[] CreateChipTemplates()

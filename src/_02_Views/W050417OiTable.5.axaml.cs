@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using System;
 using MongoDB.Bson;
-using QuaroDor._04_Utilities;
 
 namespace QuaroDor._02_Views;
 

@@ -6,24 +6,11 @@ using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using QuaroDor._03_ViewModels;
 
 namespace QuaroDor._02_Views
 {
     public partial class W050417OiTable : Window
     {
-        // XAML pages design-time compile preview ke liye 'public parameterless constructor' chahiye.
-        public W050417OiTable()
-        {
-            InitializeComponent();
-        }
-
-        /// <summary>
-        /// Chaining to this() makes InitializeComponent run before anything else.
-        /// </summary>
-        public W050417OiTable(OI_ATM_Table vm) : this()
-        {
-        }
 
         private static class AtmCellTemplates
         {

@@ -9,9 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using QuaroDor;
-using QuaroDor.Properties;
-using QuaroDor._04_Classes;
-using QuaroDor._05_Services;
 
 namespace QuaroDor._02_Views
 {

@@ -15,8 +15,6 @@ using System.Reactive.Disposables;
 using System.Text;
 using QuaroDor._01_Classes;
 using QuaroDor;
-using QuaroDor._03_Models;
-using QuaroDor._08_Services;
 using System.Threading.Tasks;
 using System.Text.Json;
 using Avalonia.Collections;

@@ -8,9 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using QuaroDor._05_Data;
-using QuaroDor._06_BinData;
-using QuaroDor._07_Functions;
 
 namespace QuaroDor._02_Views;
 

@@ -19,9 +19,6 @@ using LiveChartsCore.SkiaSharpView.Painting;
 using SkiaSharp;
 using QuaroDor._01_Classes;
 using QuaroDor._02_Views;
-using QuaroDor._02_Views.Customised;
-using QuaroDor._Interface;
-using QuaroDor.Customised;
 
 namespace QuaroDor._02_Views
 {

@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Input;
-using QuaroDor._03_ViewModels;
 using Avalonia.Media.Immutable;
 
 namespace QuaroDor._02_Views;
