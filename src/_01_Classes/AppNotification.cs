@@ -7,7 +7,8 @@ namespace QuaroDor._01_Classes
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public string StrategyName { get; set; } = string.Empty;
-        public DateTime NotificationTime { get; set; } = DateTime.Now;
+        public DateTime Timestamp { get; set; } = DateTime.Now;
+        public string Message => $"{StrategyName} has been updated.";
         public bool IsRead { get; set; } = false;
     }
     #endregion
