@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Reflection;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using QuaroDor._01_Classes;
+using QuaroDor._02_Views;
 
 namespace QuaroDor;
 
@@ -26,7 +29,32 @@ public partial class App : Application
     {
         GlobalVariables.InitializeVariables(Assembly.GetExecutingAssembly());
         GlobalDatabase.EnsureSchema();
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.MainWindow = OpenFirstWindow();
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>
+    /// The setup wizard, with the version window over it, until the wizard has stored a user
+    /// (a row in SetUp); the login after that.
+    /// </summary>
+    public static Window OpenFirstWindow()
+    {
+        using var connection = GlobalDatabase.GetSqLiteConnection();
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COUNT(*) FROM SetUp";
+        if ((long)command.ExecuteScalar()! > 0)
+        {
+            var login = new W040000Login();
+            login.Show();
+            return login;
+        }
+
+        var setup = new W030000Setup();
+        setup.Show();
+        new W010100VersionUpdate().Show(setup);
+        return setup;
     }
 
     public static class GlobalVariables
