@@ -7,7 +7,8 @@ using MongoDB.Driver;
 namespace QuaroDor._01_Classes;
 
 /// <summary>
-/// The program's local SQLite file (folder from the setting QUARODOR_HOME) and its MongoDB databases.
+/// The program's local SQLite file (folder from the setting QUARODOR_HOME) and its MongoDB databases
+/// (server from the setting QUARODOR_MONGO): membership, expiry dates and strategy hints.
 /// </summary>
 public static class GlobalDatabase
 {
@@ -17,9 +18,12 @@ public static class GlobalDatabase
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaroDor"),
         "QuaroDor.sqlite");
 
-    public static IMongoDatabase? MongoDatabase1 { get; set; }
-    public static IMongoDatabase? MongoDatabase2 { get; set; }
-    public static IMongoDatabase MongoDatabase3 { get; set; } = null!;
+    private static readonly MongoClient MongoClient = new(
+        Environment.GetEnvironmentVariable("QUARODOR_MONGO") is { Length: > 0 } uri ? uri : "mongodb://localhost:27017");
+
+    public static IMongoDatabase? MongoDatabase1 { get; } = MongoClient.GetDatabase("Membership");
+    public static IMongoDatabase? MongoDatabase2 { get; } = MongoClient.GetDatabase("Expiry");
+    public static IMongoDatabase MongoDatabase3 { get; } = MongoClient.GetDatabase("Hints");
     public static string? MongoCollectionName { get; set; }
 
     public static IMongoCollection<BsonDocument> GetCollection(string name) =>
