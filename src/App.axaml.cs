@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -18,6 +19,23 @@ public partial class App : Application
     public static event EventHandler? OptionChainCycleCompleted;
 
     public static NotificationService NotificationService { get; } = new();
+
+    private static Task? _optionChainStart;
+    private static OptionChainScheduler? _optionChainScheduler;
+
+    /// <summary>
+    /// For a user who is in: loads this week's expiry dates, then starts the option-chain refresh
+    /// (once per run).
+    /// </summary>
+    public static Task StartOptionChainRefreshAsync() => _optionChainStart ??= StartOptionChainSchedulerAsync();
+
+    private static async Task StartOptionChainSchedulerAsync()
+    {
+        await ExpiryFetch.InitializeExpiryDatesAsync();
+        _optionChainScheduler = new OptionChainScheduler(
+            [new NiftyOptionChain(), new BankniftyOptionChain(), new FinniftyOptionChain(), new EquityPerformance()]);
+        _optionChainScheduler.CycleCompleted += (sender, e) => OptionChainCycleCompleted?.Invoke(sender, e);
+    }
 
     public override void Initialize()
     {

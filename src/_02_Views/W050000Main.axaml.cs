@@ -34,6 +34,7 @@ public partial class W050000Main : Window
         try
         {
             await ShowOnly(DashboardView);
+            await App.StartOptionChainRefreshAsync();
         }
         catch (Exception ex)
         {
