@@ -113,7 +113,7 @@ namespace QuaroDor._02_Views
                 };
                 timeText.Bind(TextBlock.ForegroundProperty, timeText.GetResourceObservable("Dhumra"));
                 Grid.SetColumn(timeText, 0);
-                timeText.Bind(TextBlock.TextProperty, new Binding("CurrentTime") { StringFormat = "{0:HH:mm}" });
+                timeText.Bind(TextBlock.TextProperty, new Binding("Timestamp") { StringFormat = "{0:HH:mm}" });
                 timeText.VerticalAlignment = VerticalAlignment.Center;
                 itemGrid.Children.Add(timeText);
 

@@ -40,6 +40,7 @@ public partial class W050404PerimeterStrategy : UserControl
         App.NotificationService.NotificationsChanged += NotificationService_NotificationsChanged;
         NotificationService_NotificationsChanged(null, EventArgs.Empty);
         NotificationItems.ItemsSource = App.NotificationService.Notifications;
+        NotificationItems.ItemTemplate = CreateNotificationItemTemplate();
         _notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
         _notificationBlinkTimer.Tick += NotificationBlinkTimer_Tick;
 

@@ -33,6 +33,7 @@ public partial class W050405BoundaryStrategy : UserControl
         App.NotificationService.NotificationsChanged += NotificationService_NotificationsChanged;
         NotificationService_NotificationsChanged(null, EventArgs.Empty);
         NotificationItems.ItemsSource = App.NotificationService.Notifications;
+        NotificationItems.ItemTemplate = CreateNotificationTemplate();
 
         _notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
         _notificationBlinkTimer.Tick += NotificationBlinkTimer_Tick;

@@ -62,6 +62,7 @@ public partial class W050406HindsightStrategy : UserControl
 
 		// Attach notifications to UI
 		NotificationItems.ItemsSource = App.NotificationService.Notifications;
+		NotificationItems.ItemTemplate = CreateNotificationItemTemplate();
 
 		//Notification blink time
 		_notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
@@ -117,7 +118,7 @@ public partial class W050406HindsightStrategy : UserControl
 			return;
 		}
 
-		VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 35);
+		VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 35, true);
 		
 		_hindsight915Open = fetch?.GetValue("915open").ToString();
 		_hindsight915High = fetch?.GetValue("915high").ToString();
