@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -38,19 +39,20 @@ public partial class W050407PortalStrategy : UserControl
         App.NotificationService.NotificationsChanged += NotificationService_NotificationsChanged;
         NotificationService_NotificationsChanged(null, EventArgs.Empty);
         NotificationItems.ItemsSource = App.NotificationService.Notifications;
+        NotificationItems.ItemTemplate = new FuncDataTemplate<AppNotification>((_, _) => BuildNotificationItem());
         _notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
         _notificationBlinkTimer.Tick += NotificationBlinkTimer_Tick;
         Label17.IsVisible = (DateTime.Now.DayOfWeek == DayOfWeek.Friday);
 
-        ZoomHelper.AttachZoomEffect(Image01, zoomFactor: 1.20, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image02, zoomFactor: 1.20, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image03, zoomFactor: 1.20, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image04, zoomFactor: 1.20, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image05, zoomFactor: 1.20, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image06, zoomFactor: 1.20, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image07, zoomFactor: 1.20, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image08, zoomFactor: 1.20, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image09, zoomFactor: 1.20, durationMs: 150);
+        ZoomHelper.AttachZoomEffect(Image01, 1.20, 150);
+        ZoomHelper.AttachZoomEffect(Image02, 1.20, 150);
+        ZoomHelper.AttachZoomEffect(Image03, 1.20, 150);
+        ZoomHelper.AttachZoomEffect(Image04, 1.20, 150);
+        ZoomHelper.AttachZoomEffect(Image05, 1.20, 150);
+        ZoomHelper.AttachZoomEffect(Image06, 1.20, 150);
+        ZoomHelper.AttachZoomEffect(Image07, 1.20, 150);
+        ZoomHelper.AttachZoomEffect(Image08, 1.20, 150);
+        ZoomHelper.AttachZoomEffect(Image09, 1.20, 150);
     }
 
     private void Control_OnLoaded(object? sender, RoutedEventArgs e)

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -39,6 +40,7 @@ public partial class W050408BoxStrategy : UserControl
         App.NotificationService.NotificationsChanged += NotificationService_NotificationsChanged;
         NotificationService_NotificationsChanged(null, EventArgs.Empty);
         NotificationItems.ItemsSource = App.NotificationService.Notifications;
+        NotificationItems.ItemTemplate = new FuncDataTemplate<AppNotification>((_, _) => BuildNotificationItem());
 
         _notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
         _notificationBlinkTimer.Tick += NotificationBlinkTimer_Tick;
@@ -72,7 +74,7 @@ public partial class W050408BoxStrategy : UserControl
         {
             ComboBox01.Items.Add($"₹ {item:N0}");
         }
-        VisibilityToggler.ToggleControlsVisibility(this, "Label", 24, 41);
+        VisibilityToggler.ToggleControlsVisibility(this, "Label", 24, 41, false);
     }
 
     public async Task TriggerDataLoadAsync()
@@ -94,9 +96,9 @@ public partial class W050408BoxStrategy : UserControl
             Label18.Content = "Market is closed today. Enjoy!";
             Grid.SetColumnSpan(Label18, 3);
             Grid.SetRow(Label18, 0);
-            VisibilityToggler.ToggleControlsVisibility(this, "Button", 1, 3);
-            VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 41);
-            VisibilityToggler.ToggleControlsVisibility(this, "ComboBox", 1, 1);
+            VisibilityToggler.ToggleControlsVisibility(this, "Button", 1, 3, false);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 41, false);
+            VisibilityToggler.ToggleControlsVisibility(this, "ComboBox", 1, 1, false);
         }
         else
         {
@@ -105,8 +107,8 @@ public partial class W050408BoxStrategy : UserControl
                 Label18.Content = "Waiting for Pre Open to close";
                 Grid.SetColumnSpan(Label18, 3);
                 Grid.SetRow(Label18, 1);
-                VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 41);
-                VisibilityToggler.ToggleControlsVisibility(this, "ComboBox", 1, 1);
+                VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 41, false);
+                VisibilityToggler.ToggleControlsVisibility(this, "ComboBox", 1, 1, false);
             }
             else if (doc.Contains("stock"))
             {
@@ -115,8 +117,8 @@ public partial class W050408BoxStrategy : UserControl
                     Label18.Content = "This strategy is not activated today!";
                     Grid.SetColumnSpan(Label18, 3);
                     Grid.SetRow(Label18, 1);
-                    VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 41);
-                    VisibilityToggler.ToggleControlsVisibility(this, "ComboBox", 1, 1);
+                    VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 41, false);
+                    VisibilityToggler.ToggleControlsVisibility(this, "ComboBox", 1, 1, false);
                 }
                 else
                 {
@@ -279,7 +281,7 @@ public partial class W050408BoxStrategy : UserControl
             else
             {
                 MessageBoxHelper.Show("Please select a valid Box Loss value.");
-                VisibilityToggler.ToggleControlsVisibility(this, "Label", 24, 41);
+                VisibilityToggler.ToggleControlsVisibility(this, "Label", 24, 41, false);
                 return;
             }
 

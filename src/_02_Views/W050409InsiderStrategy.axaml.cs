@@ -36,6 +36,7 @@ namespace QuaroDor._02_Views
             NotificationService_NotificationsChanged(null, EventArgs.Empty);
 
             NotificationItems.ItemsSource = App.NotificationService.Notifications;
+            NotificationItems.ItemTemplate = CreateNotificationItemTemplate();
 
             _notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
             _notificationBlinkTimer.Tick += NotificationBlinkTimer_Tick;
