@@ -1,4 +1,9 @@
+using System;
+using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
+using QuaroDor._01_Classes;
 
 namespace QuaroDor._02_Views;
 
@@ -9,7 +14,75 @@ public partial class W050402PurviewStrategy : UserControl
     public W050402PurviewStrategy()
     {
         InitializeComponent();
+
+        Label17.IsVisible = DateTime.Now.DayOfWeek == DayOfWeek.Friday;
+
+        ZoomHelper.AttachZoomEffect(Image01, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image02, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image03, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image04, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image05, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image06, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image07, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image08, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image09, 1.2, 150);
     }
 
     public void SetHost(W050000Main host) => _host = host;
+
+    private void Label_OnPointerEntered(object? sender, PointerEventArgs e)
+    {
+        if (sender is Label label && label.FindResource("Vatika") is IBrush hoverBrush) label.Background = hoverBrush;
+    }
+
+    private void Label_OnPointerExited(object? sender, PointerEventArgs e)
+    {
+        if (sender is Label label && label.FindResource("Vana") is IBrush normalBrush) label.Background = normalBrush;
+    }
+
+    private void Label_OnPointerPressed(object? sender, PointerPressedEventArgs e) => _ = HandleLabelPointerPressedAsync(sender, e);
+
+    private async Task HandleLabelPointerPressedAsync(object? sender, PointerPressedEventArgs e)
+    {
+        if (_host is null || sender is not Label label) return;
+
+        switch (label.Name)
+        {
+            case "Label02": await _host.ShowOnly(_host.HintsView); break;
+            case "Label04": await _host.ShowOnly(_host.HighwayView); break;
+            case "Label05": await _host.ShowOnly(_host.PerimeterView); break;
+            case "Label06": await _host.ShowOnly(_host.BoundaryView); break;
+            case "Label07": await _host.ShowOnly(_host.HindsightView); break;
+            case "Label08": await _host.ShowOnly(_host.PortalView); break;
+            case "Label09": await _host.ShowOnly(_host.BoxView); break;
+            case "Label10": await _host.ShowOnly(_host.InsiderView); break;
+            case "Label11": await _host.ShowOnly(_host.SpaceView); break;
+            case "Label12": await _host.ShowOnly(_host.GateView); break;
+            case "Label13": await _host.ShowOnly(_host.BorderView); break;
+            case "Label14": await _host.ShowOnly(_host.LimitView); break;
+            case "Label15": await _host.ShowOnly(_host.SlopeView); break;
+            case "Label16": await _host.ShowOnly(_host.HereafterView); break;
+            case "Label17": await _host.ShowOnly(_host.ResurrectView); break;
+        }
+    }
+
+    private void Image_OnPointerPressed(object? sender, PointerPressedEventArgs e) => _ = HandleImagePointerPressedAsync(sender);
+
+    private async Task HandleImagePointerPressedAsync(object? sender)
+    {
+        if (_host is null || sender is not Image img) return;
+
+        switch (img.Name)
+        {
+            case "Image01": await _host.ShowOnly(_host.DashboardView); break;
+            case "Image02": await _host.ShowOnly(_host.PerformanceView); break;
+            case "Image03": await _host.ShowOnly(_host.RadarView); break;
+            case "Image04": await _host.ShowOnly(_host.IndianView); break;
+            case "Image05": await _host.ShowOnly(_host.JournalView); break;
+            case "Image06": await _host.ShowOnly(_host.StrategiesView); break;
+            case "Image07": await _host.ShowOnly(_host.OptionPricingView); break;
+            case "Image08": await _host.ShowOnly(_host.GurukulView); break;
+            case "Image09": await _host.ShowOnly(_host.SettingsView); break;
+        }
+    }
 }
