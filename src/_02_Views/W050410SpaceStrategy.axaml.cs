@@ -24,6 +24,7 @@ public partial class W050410SpaceStrategy : UserControl
         App.NotificationService.NotificationsChanged += NotificationService_NotificationsChanged;
         NotificationService_NotificationsChanged(null, EventArgs.Empty);
         NotificationItems.ItemsSource = App.NotificationService.Notifications;
+        NotificationItems.ItemTemplate = CreateNotificationItemTemplate();
         _notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
         _notificationBlinkTimer.Tick += NotificationBlinkTimer_Tick;
 

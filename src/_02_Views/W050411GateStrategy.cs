@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -30,19 +31,20 @@ namespace QuaroDor._02_Views
             App.NotificationService.NotificationsChanged += NotificationService_NotificationsChanged;
             NotificationService_NotificationsChanged(null, EventArgs.Empty);
             NotificationItems.ItemsSource = App.NotificationService.Notifications;
+            NotificationItems.ItemTemplate = new FuncDataTemplate<AppNotification>((_, _) => BuildNotificationItem());
             _notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
             _notificationBlinkTimer.Tick += NotificationBlinkTimer_Tick;
             Label17.IsVisible = DateTime.Now.DayOfWeek == DayOfWeek.Friday;
 
-            ZoomHelper.AttachZoomEffect(Image01, scale: 1.2, duration: 150);
-            ZoomHelper.AttachZoomEffect(Image02, scale: 1.2, duration: 150);
-            ZoomHelper.AttachZoomEffect(Image03, scale: 1.2, duration: 150);
-            ZoomHelper.AttachZoomEffect(Image04, scale: 1.2, duration: 150);
-            ZoomHelper.AttachZoomEffect(Image05, scale: 1.2, duration: 150);
-            ZoomHelper.AttachZoomEffect(Image06, scale: 1.2, duration: 150);
-            ZoomHelper.AttachZoomEffect(Image07, scale: 1.2, duration: 150);
-            ZoomHelper.AttachZoomEffect(Image08, scale: 1.2, duration: 150);
-            ZoomHelper.AttachZoomEffect(Image09, scale: 1.2, duration: 150);
+            ZoomHelper.AttachZoomEffect(Image01, 1.2, 150);
+            ZoomHelper.AttachZoomEffect(Image02, 1.2, 150);
+            ZoomHelper.AttachZoomEffect(Image03, 1.2, 150);
+            ZoomHelper.AttachZoomEffect(Image04, 1.2, 150);
+            ZoomHelper.AttachZoomEffect(Image05, 1.2, 150);
+            ZoomHelper.AttachZoomEffect(Image06, 1.2, 150);
+            ZoomHelper.AttachZoomEffect(Image07, 1.2, 150);
+            ZoomHelper.AttachZoomEffect(Image08, 1.2, 150);
+            ZoomHelper.AttachZoomEffect(Image09, 1.2, 150);
         }
 
         private void Control_OnLoaded(object sender, RoutedEventArgs e)
