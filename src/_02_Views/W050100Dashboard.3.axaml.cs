@@ -1,10 +1,15 @@
 using System;
 using System.Globalization;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Media;
 using LiveChartsCore.Kernel;
+using LiveChartsCore.Painting;
 using LiveChartsCore.SkiaSharpView.Drawing.Geometries;
+using LiveChartsCore.SkiaSharpView.Painting;
 using Microsoft.Data.Sqlite;
+using SkiaSharp;
 using QuaroDor._01_Classes;
 
 namespace QuaroDor._02_Views;
@@ -190,4 +195,9 @@ public partial class W050100Dashboard : UserControl
 			point.Visual.Fill = GetThemePaint(GetShadeKey(primaryValue));
 		}
 	}
+
+	private static Paint GetThemePaint(string key) =>
+		new SolidColorPaint(Application.Current?.FindResource(key) is ISolidColorBrush brush
+			? new SKColor(brush.Color.R, brush.Color.G, brush.Color.B, brush.Color.A)
+			: SKColors.Transparent);
 }

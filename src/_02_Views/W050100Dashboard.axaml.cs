@@ -21,6 +21,8 @@ namespace QuaroDor._02_Views;
 
 public partial class W050100Dashboard : UserControl
 {
+    private W050000Main? _host;
+
     public void SetHost(W050000Main host) => _host = host;
 
     public W050100Dashboard()

@@ -52,6 +52,10 @@ public partial class W050200Performance : UserControl
     private readonly List<TopMoverRow> _loserRows;
     private readonly DispatcherTimer _countdownTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
     private readonly Dictionary<string, int> _sectorRanks = new();
+    private W050000Main? _host;
+    private SectorSelection? _selectedSector;
+
+    public void SetHost(W050000Main host) => _host = host;
 
     public W050200Performance()
     {
@@ -465,6 +469,8 @@ public partial class W050200Performance : UserControl
 
         await LoadTopMoversAsync(sector);
     }
+
+    private Task LoadTopMoversAsync(SectorSelection sector) => Task.CompletedTask;
 
     /// <summary>
     /// Rows past the number of stocks are blanked so entries from an earlier sector don't linger;

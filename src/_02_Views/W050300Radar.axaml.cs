@@ -14,6 +14,35 @@ namespace QuaroDor._02_Views
 {
     public partial class W050300Radar : UserControl
     {
+        private W050000Main? _host;
+
+        public W050300Radar()
+        {
+            InitializeComponent();
+        }
+
+        public void SetHost(W050000Main host) => _host = host;
+
+        public Task TriggerDataLoadAsync() => Task.CompletedTask;
+
+        private void Control_OnLoaded(object? sender, RoutedEventArgs e)
+        {
+            Label01.Content = App.GlobalVariables.Todaydate.ToString("dd-MMMM-yy");
+        }
+
+        private void Image_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            _ = HandleImagePointerPressedAsync(sender!, e);
+        }
+
+        private void Button_OnClick(object? sender, RoutedEventArgs e)
+        {
+        }
+
+        private void CheckBox_IsCheckedChanged(object? sender, RoutedEventArgs e)
+        {
+        }
+
         private async Task HandleImagePointerPressedAsync(object sender, PointerPressedEventArgs e)
         {
             if (_host == null)
