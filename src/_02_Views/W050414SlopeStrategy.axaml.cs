@@ -35,21 +35,22 @@ public partial class W050414SlopeStrategy : UserControl
         App.NotificationService.NotificationsChanged += NotificationService_NotificationsChanged;
         NotificationService_NotificationsChanged(null, EventArgs.Empty);
         NotificationItems.ItemsSource = App.NotificationService.Notifications;
+        NotificationItems.ItemTemplate = NotificationItemTemplate;
 
         _notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
         _notificationBlinkTimer.Tick += NotificationBlinkTimer_Tick;
 
         Label17.IsVisible = DateTime.Now.DayOfWeek == DayOfWeek.Friday;
 
-        ZoomHelper.AttachZoomEffect(Image01, zoomFactor: 1.2, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image02, zoomFactor: 1.2, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image03, zoomFactor: 1.2, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image04, zoomFactor: 1.2, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image05, zoomFactor: 1.2, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image06, zoomFactor: 1.2, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image07, zoomFactor: 1.2, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image08, zoomFactor: 1.2, durationMs: 150);
-        ZoomHelper.AttachZoomEffect(Image09, zoomFactor: 1.2, durationMs: 150);
+        ZoomHelper.AttachZoomEffect(Image01, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image02, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image03, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image04, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image05, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image06, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image07, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image08, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image09, 1.2, 150);
     }
 
     private void Control_OnLoaded(object? sender, Avalonia.Interactivity.RoutedEventArgs e)

@@ -87,14 +87,14 @@ public partial class W050415HereafterStrategy : UserControl
         {
             Label18.Content = "Market is closed today. Enjoy!";
             Grid.SetColumnSpan(Label18, 2);
-            VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 33);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 33, false);
             return;
         }
         
         if (documents == null)
         {
             Label19.Content = "Waiting for update!";
-            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 33);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 33, false);
             return;
         }
         
@@ -132,7 +132,7 @@ public partial class W050415HereafterStrategy : UserControl
         {
             Label29.Content = "This strategy is not activated today!";
             Grid.SetColumnSpan(Label29, 2);
-            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 33);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 33, true);
         }
         
         Label21.Content = _normal;

@@ -34,6 +34,7 @@ public partial class W050416ResurrectStrategy : UserControl
         NotificationService_NotificationsChanged(null, EventArgs.Empty);
 
         NotificationItems.ItemsSource = App.NotificationService.Notifications;
+        NotificationItems.ItemTemplate = CreateNotificationItemTemplate();
 
         _notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
         _notificationBlinkTimer.Tick += NotificationBlinkTimer_Tick;
