@@ -89,19 +89,19 @@ public partial class W040100Reset : Window
     {
         bool isValidControl;
 
-        isValidControl = await ValidateControl.Validate(TextBox01);
+        isValidControl = TextBox02.IsVisible || await ValidateControl.Validate(TextBox01);
         if (!isValidControl)
         {
             return;
         }
 
-        isValidControl = await ValidateControl.Validate(TextBox02);
+        isValidControl = !TextBox02.IsVisible || await ValidateControl.Validate(TextBox02);
         if (!isValidControl)
         {
             return;
         }
 
-        isValidControl = await ValidateControl.Validate(TextBox03);
+        isValidControl = !TextBox02.IsVisible || await ValidateControl.Validate(TextBox03);
         if (!isValidControl)
         {
             return;
