@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.VisualTree;
@@ -24,6 +25,61 @@ namespace QuaroDor._02_Views;
 
 public partial class W050400Indian : UserControl
 {
+    private W050000Main? _host;
+
+    public void SetHost(W050000Main host) => _host = host;
+
+    public W050400Indian()
+    {
+        InitializeComponent();
+    }
+
+    private void Control_OnLoaded(object? sender, RoutedEventArgs e)
+    {
+        Label01.Content = App.GlobalVariables.Todaydate.ToString("dd-MMMM-yy");
+        App.OptionChainCycleCompleted += OnOptionChainCycleCompleted;
+    }
+
+    private void Control_OnUnloaded(object? sender, RoutedEventArgs e)
+    {
+        App.OptionChainCycleCompleted -= OnOptionChainCycleCompleted;
+    }
+
+    public Task TriggerDataLoadAsync()
+    {
+        UpdateCharts();
+        return Task.CompletedTask;
+    }
+
+    private void OnOptionChainCycleCompleted(object? sender, EventArgs e)
+    {
+        Dispatcher.UIThread.Post(UpdateCharts);
+    }
+
+    private void UpdateCharts()
+    {
+        try
+        {
+            Update_BarChart();
+            Update_LineChart();
+        }
+        catch (Exception ex)
+        {
+            AppLogger.LogError("Error updating Indian charts: ", ex);
+        }
+    }
+
+    private void Nifty_OnPointerPressed(object? sender, PointerPressedEventArgs e) => SelectIndex(1);
+
+    private void Banknifty_OnPointerPressed(object? sender, PointerPressedEventArgs e) => SelectIndex(2);
+
+    private void Finnifty_OnPointerPressed(object? sender, PointerPressedEventArgs e) => SelectIndex(3);
+
+    private void SelectIndex(int oiTable)
+    {
+        App.GlobalVariables.OiTable = oiTable;
+        UpdateCharts();
+    }
   
     // ========================================================================
     // LINE CHART UPDATE

@@ -336,13 +336,12 @@ public partial class W050500OptionPricing : UserControl
 
     private static TextBox AddTextBox(Grid grid, INameScope nameScope, string name, string placeholder, int row)
     {
-        var textBox = new TextBox { PlaceholderText = placeholder };
+        var textBox = new TextBox { Watermark = placeholder };
         Register(nameScope, textBox, name);
         textBox.Classes.Add("SSTextBox");
         Grid.SetColumn(textBox, 1);
         Grid.SetColumnSpan(textBox, 4);
         Grid.SetRow(textBox, row);
-        BindResource(textBox, TextBox.PlaceholderForegroundProperty, "Dhumra");
         grid.Children.Add(textBox);
         return textBox;
     }

@@ -26,6 +26,132 @@ namespace QuaroDor._02_Views
 {
     public partial class W050500OptionPricing : UserControl
     {
+        private const double RiskFreeRate = 0.05333;
+        private static readonly CultureInfo EnIn = CultureInfo.GetCultureInfo("en-IN");
+
+        private W050000Main? _host;
+        private bool _isFormatting;
+        private bool _isFormattingTextBoxStrike;
+
+        private readonly ComboBox ComboBox01;
+        private readonly ComboBox ComboBox02;
+        private readonly ComboBox ComboBox03;
+        private readonly ComboBox ComboBox04;
+        private readonly TextBox TextBox01;
+        private readonly TextBox TextBox02;
+        private readonly TextBox TextBox03;
+        private readonly TextBox TextBox04;
+        private readonly TextBox TextBox05;
+        private readonly Label Label01;
+        private readonly Label Label03;
+        private readonly Label Label05;
+        private readonly Label Label11;
+        private readonly Label Label20;
+        private readonly Label Label22;
+        private readonly Label Label24;
+        private readonly Label Label26;
+        private readonly Label Label30;
+        private readonly Label Label32;
+        private readonly Label Label34;
+        private readonly Label Label36;
+
+        public W050500OptionPricing()
+        {
+            PopulateLayout(this);
+
+            ComboBox01 = this.FindControl<ComboBox>("ComboBox01")!;
+            ComboBox02 = this.FindControl<ComboBox>("ComboBox02")!;
+            ComboBox03 = this.FindControl<ComboBox>("ComboBox03")!;
+            ComboBox04 = this.FindControl<ComboBox>("ComboBox04")!;
+            TextBox01 = this.FindControl<TextBox>("TextBox01")!;
+            TextBox02 = this.FindControl<TextBox>("TextBox02")!;
+            TextBox03 = this.FindControl<TextBox>("TextBox03")!;
+            TextBox04 = this.FindControl<TextBox>("TextBox04")!;
+            TextBox05 = this.FindControl<TextBox>("TextBox05")!;
+            Label01 = this.FindControl<Label>("Label01")!;
+            Label03 = this.FindControl<Label>("Label03")!;
+            Label05 = this.FindControl<Label>("Label05")!;
+            Label11 = this.FindControl<Label>("Label11")!;
+            Label20 = this.FindControl<Label>("Label20")!;
+            Label22 = this.FindControl<Label>("Label22")!;
+            Label24 = this.FindControl<Label>("Label24")!;
+            Label26 = this.FindControl<Label>("Label26")!;
+            Label30 = this.FindControl<Label>("Label30")!;
+            Label32 = this.FindControl<Label>("Label32")!;
+            Label34 = this.FindControl<Label>("Label34")!;
+            Label36 = this.FindControl<Label>("Label36")!;
+        }
+
+        public void SetHost(W050000Main host) => _host = host;
+
+        public Task TriggerDataLoadAsync() => Task.CompletedTask;
+
+        private void Control_OnLoaded(object? sender, RoutedEventArgs e)
+        {
+            Label01.Content = App.GlobalVariables.Todaydate.ToString("dd-MMMM-yy");
+            VisibilityToggler.ToggleControlsVisibility(this, "TextBox", 1, 4, false);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 28, 42, false);
+        }
+
+        private void ComboBox01_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
+        {
+            var isOther = ComboBox01.SelectedItem as string == "Other";
+
+            foreach (var textBox in new[] { TextBox01, TextBox02, TextBox03, TextBox04 })
+                textBox.IsVisible = isOther;
+            foreach (var label in new[] { Label20, Label22, Label24, Label26 })
+                label.IsVisible = !isOther;
+        }
+
+        private void ComboBox02_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
+        {
+            Label05.Content = (ComboBox02.SelectedItem as string) switch
+            {
+                "NIFTY" => App.GlobalVariables.Niftyexpiry,
+                "BANKNIFTY" => App.GlobalVariables.Bankniftyexpiry,
+                "FINNIFTY" => App.GlobalVariables.Finniftyexpiry,
+                _ => string.Empty
+            };
+        }
+
+        private void ComboBox04_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
+        {
+        }
+
+        private void TextBoxStrike_OnTextChanged(object? sender, TextChangedEventArgs e)
+        {
+            if (_isFormattingTextBoxStrike || sender is not TextBox textBox) return;
+
+            _isFormattingTextBoxStrike = true;
+
+            string text = textBox.Text?.Replace(",", "").Trim() ?? "";
+
+            if (long.TryParse(text, out long value))
+            {
+                string formattedValue = value.ToString("N0", EnIn);
+                textBox.Text = formattedValue;
+                textBox.CaretIndex = formattedValue.Length;
+            }
+
+            _isFormattingTextBoxStrike = false;
+        }
+
+        private void TextBoxAmount_OnTextInput(object? sender, TextInputEventArgs e)
+        {
+            if (string.IsNullOrEmpty(e.Text) || (!char.IsDigit(e.Text[0]) && e.Text != "."))
+            {
+                e.Handled = true;
+                QuaroDor._01_Classes.MessageBoxHelper.Show("Only numbers and a decimal point are allowed.");
+                return;
+            }
+
+            if (sender is TextBox textBox && e.Text == "." && (textBox.Text ?? "").Contains('.'))
+            {
+                e.Handled = true;
+                QuaroDor._01_Classes.MessageBoxHelper.Show("Only one decimal point is allowed.");
+            }
+        }
+
         private void TextBoxAmount_OnTextChanged(object? sender, TextChangedEventArgs e)
         {
             if (_isFormatting || sender is not TextBox textBox) return;

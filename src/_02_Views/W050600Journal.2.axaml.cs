@@ -366,10 +366,9 @@ public partial class W050600Journal : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             IsTodayHighlighted = true,
             Margin = margin,
-            PlaceholderText = placeholder
+            Watermark = placeholder
         };
         datePicker.Classes.Add("SSDatePicker");
-        BindResource(datePicker, CalendarDatePicker.PlaceholderForegroundProperty, "Dhumra");
         nameScope.Register(name, datePicker);
         return datePicker;
     }
@@ -381,7 +380,7 @@ public partial class W050600Journal : UserControl
             Name = name,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Margin = margin,
-            PlaceholderText = placeholder
+            Watermark = placeholder
         };
         textBox.Classes.Add("SSTextBox");
         if (isMultiLine)
@@ -389,7 +388,6 @@ public partial class W050600Journal : UserControl
             textBox.AcceptsReturn = true;
             textBox.TextWrapping = TextWrapping.WrapWithOverflow;
         }
-        BindResource(textBox, TextBox.PlaceholderForegroundProperty, "Dhumra");
         nameScope.Register(name, textBox);
         return textBox;
     }
