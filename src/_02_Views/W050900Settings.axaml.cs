@@ -13,6 +13,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Input;
+using QuaroDor._03_ViewModels;
 using Avalonia.Media.Immutable;
 
 namespace QuaroDor._02_Views;
@@ -60,6 +61,15 @@ public partial class W050900Settings : UserControl
     private ComboBox ComboBox01;
     private ListBox ListBox01;
     private VideoPlayerControl FaqVideoView;
+    private TextBox TextBox_LoginCode;
+    private TextBox TextBox_RedeemDhanpatra;
+    private TextBox TxtB_MongoBrokers;
+    private ListBox ListBox_Brokers;
+    private W050000Main? _host;
+
+    public void SetHost(W050000Main host) => _host = host;
+
+    public Task TriggerDataLoadAsync() => Task.CompletedTask;
     
     public W050900Settings()
     {
@@ -218,6 +228,11 @@ public partial class W050900Settings : UserControl
         Button02.VerticalAlignment = VerticalAlignment.Top;
         Grid01.Children.Add(Place(Button02, 3, 2));
 
+        TextBox_RedeemDhanpatra = Named(new TextBox { PasswordChar = '●' }, "TextBox_RedeemDhanpatra");
+        TextBox_RedeemDhanpatra.Classes.Add("SSTextBox");
+        Grid.SetColumnSpan(TextBox_RedeemDhanpatra, 2);
+        Grid01.Children.Add(Place(TextBox_RedeemDhanpatra, 1, 2));
+
         Grid01.Children.Add(RowRule(3));
         Grid01.Children.Add(FormLabel("Add or Delete Broker", 4));
 
@@ -246,6 +261,26 @@ public partial class W050900Settings : UserControl
         Grid01.Children.Add(Place(Button04, 3, 4));
 
         Grid01.Children.Add(RowRule(5));
+
+        TxtB_MongoBrokers = Named(new TextBox(), "TxtB_MongoBrokers");
+        TxtB_MongoBrokers.Classes.Add("SSTextBox");
+        Grid01.Children.Add(Place(TxtB_MongoBrokers, 1, 6));
+
+        ListBox_Brokers = Named(new ListBox { FontFamily = new FontFamily("Verdana") }, "ListBox_Brokers");
+        ListBox_Brokers.Classes.Add("SSListBox");
+        Grid.SetColumnSpan(ListBox_Brokers, 2);
+        Grid.SetRowSpan(ListBox_Brokers, 2);
+        Grid01.Children.Add(Place(ListBox_Brokers, 2, 6));
+
+        TextBox_LoginCode = Named(new TextBox
+        {
+            Height = 70,
+            IsReadOnly = true,
+            Margin = new Thickness(10, 440, 10, 0),
+            TextWrapping = TextWrapping.Wrap,
+            VerticalAlignment = VerticalAlignment.Top
+        }, "TextBox_LoginCode");
+        TextBox_LoginCode.Classes.Add("SSTextBox");
 
         var infoGrid = new Grid
         {
@@ -380,6 +415,7 @@ public partial class W050900Settings : UserControl
         contentGrid.Children.Add(Button01);
         contentGrid.Children.Add(Separator01);
         contentGrid.Children.Add(Grid01);
+        contentGrid.Children.Add(TextBox_LoginCode);
         contentGrid.Children.Add(infoGrid);
         contentGrid.Children.Add(footerRuleUpper);
         contentGrid.Children.Add(footerRuleLower);
@@ -554,9 +590,9 @@ public partial class W050900Settings : UserControl
 
         await window.ShowDialog((Window)this.VisualRoot!);
 
-        if (this.Tag != null && !string.IsNullOrEmpty(this.Tag.ToString()))
+        if (profilePic.Tag != null && !string.IsNullOrEmpty(profilePic.Tag.ToString()))
         {
-            string imageType = this.Tag.ToString() ?? "";
+            string imageType = profilePic.Tag.ToString() ?? "";
             W0509ProfilePic(imageType);
         }
     }
@@ -657,7 +693,7 @@ public partial class W050900Settings : UserControl
                 else
                 {
                     using var stream = new FileStream(_httpSaveImage, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    ProfilePic.Source = new Bitmap(stream);
+                    Image10.Source = new Bitmap(stream);
                     stream.Close();
                     
                     return;
@@ -666,7 +702,7 @@ public partial class W050900Settings : UserControl
                 break;
         }
         
-        ProfilePic.Source = new Bitmap(AssetLoader.Open(new Uri(AssetBase, imageFile)));
+        Image10.Source = new Bitmap(AssetLoader.Open(new Uri(AssetBase, imageFile)));
     }
      
     private async void Button01_OnClick(object? sender, RoutedEventArgs e)
@@ -760,6 +796,44 @@ public partial class W050900Settings : UserControl
         }
     }
     
+    private void Image_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        _ = HandleImagePointerPressedAsync(sender);
+    }
+
+    private async Task HandleImagePointerPressedAsync(object? sender)
+    {
+        if (_host is null || sender is not Image image) return;
+
+        switch (image.Name)
+        {
+            case "Image01":
+                await _host.ShowOnly(_host.DashboardView);
+                break;
+            case "Image02":
+                await _host.ShowOnly(_host.PerformanceView);
+                break;
+            case "Image03":
+                await _host.ShowOnly(_host.RadarView);
+                break;
+            case "Image04":
+                await _host.ShowOnly(_host.IndianView);
+                break;
+            case "Image05":
+                await _host.ShowOnly(_host.JournalView);
+                break;
+            case "Image06":
+                await _host.ShowOnly(_host.StrategiesView);
+                break;
+            case "Image07":
+                await _host.ShowOnly(_host.OptionPricingView);
+                break;
+            case "Image08":
+                await _host.ShowOnly(_host.GurukulView);
+                break;
+        }
+    }
+
     private void CF_Player()
     {
         FaqVideoView.AutoPlay = true;

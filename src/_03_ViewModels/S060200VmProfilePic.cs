@@ -1,0 +1,5 @@
+namespace QuaroDor._03_ViewModels;
+
+public class S060200VmProfilePic
+{
+}
