@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Input;
-using QuaroDor._03_ViewModels;
 using Avalonia.Media.Immutable;
 
 namespace QuaroDor._02_Views;
@@ -574,10 +573,7 @@ public partial class W050900Settings : UserControl
     
     private async void ProfilePic_OnPointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        W0101ProfilePic profilePic = new W0101ProfilePic()
-        {
-            DataContext = new S060200VmProfilePic()
-        };
+        W0101ProfilePic profilePic = new W0101ProfilePic();
  
         var window = new Window
         {

@@ -1,5 +1,0 @@
-namespace QuaroDor._03_ViewModels;
-
-public class S060200VmProfilePic
-{
-}
