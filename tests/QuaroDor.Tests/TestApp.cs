@@ -1,21 +1,97 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Microsoft.Data.Sqlite;
+using MongoStandIn;
+using NseStandIn;
 using QuaroDor;
+using QuaroDor._01_Classes;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(QuaroDor.Tests.TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace QuaroDor.Tests;
 
 /// <summary>
-/// Starts the program's own App headless, with its SQLite file in a fresh folder.
+/// Starts the program's own App headless, with its SQLite file in a fresh folder and its settings
+/// pointing at the MongoDB and NSE stand-ins, started here on free ports.
 /// </summary>
 public static class TestApp
 {
     public static string Home { get; } = Directory.CreateTempSubdirectory("quarodor-tests").FullName;
+    public static string MongoData { get; } = Path.Combine(Home, "mongo");
+    public static string NseData { get; } = Path.Combine(Home, "nse");
+    public static MongoStandInServer Mongo { get; } = new(MongoData);
+    public static NseStandInServer Nse { get; } = new(NseData);
+
+    /// <summary>Windows open now, newest last.</summary>
+    public static List<Window> OpenWindows { get; } = new();
 
     public static AppBuilder BuildAvaloniaApp()
     {
+        Directory.CreateDirectory(Path.Combine(NseData, "option-chain"));
+        Directory.CreateDirectory(Path.Combine(NseData, "indices"));
         Environment.SetEnvironmentVariable("QUARODOR_HOME", Home);
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        Environment.SetEnvironmentVariable("QUARODOR_MONGO", $"mongodb://127.0.0.1:{Mongo.Start()}");
+        Environment.SetEnvironmentVariable("QUARODOR_NSE", $"http://127.0.0.1:{Nse.Start()}");
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Add((Window)s!));
+        Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Remove((Window)s!));
+        return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
+}
+
+/// <summary>
+/// What a user does: click, wait for the program, read the database.
+/// </summary>
+public static class Ui
+{
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    public static async Task Until(Func<bool> condition, int timeoutMs = 8000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("The program did not get there in time.");
+            await Task.Delay(20);
+        }
+    }
+
+    public static T Open<T>() where T : Window => TestApp.OpenWindows.OfType<T>().Last();
+
+    public static string? LastMessage() =>
+        TestApp.OpenWindows.OfType<QuaroDor._02_Views.W060000MessageBox>().LastOrDefault()?.FindControl<TextBlock>("TextBlock01")?.Text;
+
+    public static void CloseAll()
+    {
+        foreach (var window in TestApp.OpenWindows.ToList()) window.Close();
+    }
+
+    public static object? Sql(string sql, params (string Name, object Value)[] parameters)
+    {
+        using var connection = GlobalDatabase.GetSqLiteConnection();
+        connection.Open();
+        using var command = new SqliteCommand(sql, connection);
+        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);
+        return command.ExecuteScalar();
+    }
+
+    /// <summary>Empties every table the start windows use.</summary>
+    public static void ClearUser()
+    {
+        foreach (var table in new[] { "SetUp", "Image", "LoginID", "Security", "RememberBiometrics", "RememberLogin", "BrokerIND", "AccountIND" })
+            Sql($"DELETE FROM {table}");
+    }
+
+    /// <summary>A user as the setup wizard leaves one.</summary>
+    public static void StoreUser(string fullName = "Asha Rao", string id = "MX1001", string login = "asha", string password = "pass1")
+    {
+        ClearUser();
+        Sql("INSERT INTO SetUp (FullName, MimenexID) VALUES (@n, @i)", ("@n", fullName), ("@i", id));
+        Sql("INSERT INTO LoginID (Login, Password) VALUES (@l, @p)", ("@l", login), ("@p", password));
+        Sql("INSERT INTO Security (Question, Answer) VALUES ('Name of your First Pet?', 'Bruno')");
+        Sql("INSERT INTO BrokerIND (Name, Capital) VALUES ('Zerodha', 100000)");
     }
 }
