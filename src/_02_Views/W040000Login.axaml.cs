@@ -152,7 +152,6 @@ public partial class W040000Login : Window
     private bool ConnectToMongoDb(SqliteConnection? existingConnection = null)
     {
         if (_isMembershipChecked) return true;
-        _isMembershipChecked = true;
 
         try
         {
@@ -181,7 +180,7 @@ public partial class W040000Login : Window
             return false;
         }
 
-        return CheckMongoMembership();
+        return _isMembershipChecked = CheckMongoMembership();
     }
 
     private bool CheckMongoMembership()

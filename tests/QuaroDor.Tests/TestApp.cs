@@ -23,18 +23,36 @@ public static class TestApp
     public static string Home { get; } = Directory.CreateTempSubdirectory("quarodor-tests").FullName;
     public static string MongoData { get; } = Path.Combine(Home, "mongo");
     public static string NseData { get; } = Path.Combine(Home, "nse");
-    public static MongoStandInServer Mongo { get; } = new(MongoData);
+    public static MongoStandInServer Mongo { get; private set; } = new(MongoData);
+    public static int MongoPort { get; private set; }
     public static NseStandInServer Nse { get; } = new(NseData);
 
     /// <summary>Windows open now, newest last.</summary>
     public static List<Window> OpenWindows { get; } = new();
+
+    /// <summary>Stops the MongoDB stand-in until the returned object is disposed.</summary>
+    public static IDisposable MongoDown()
+    {
+        Mongo.Stop();
+        return new Restart();
+    }
+
+    private sealed class Restart : IDisposable
+    {
+        public void Dispose()
+        {
+            Mongo = new MongoStandInServer(MongoData);
+            Mongo.Start(MongoPort);
+        }
+    }
 
     public static AppBuilder BuildAvaloniaApp()
     {
         Directory.CreateDirectory(Path.Combine(NseData, "option-chain"));
         Directory.CreateDirectory(Path.Combine(NseData, "indices"));
         Environment.SetEnvironmentVariable("QUARODOR_HOME", Home);
-        Environment.SetEnvironmentVariable("QUARODOR_MONGO", $"mongodb://127.0.0.1:{Mongo.Start()}");
+        MongoPort = Mongo.Start();
+        Environment.SetEnvironmentVariable("QUARODOR_MONGO", $"mongodb://127.0.0.1:{MongoPort}/?serverSelectionTimeoutMS=2000");
         Environment.SetEnvironmentVariable("QUARODOR_NSE", $"http://127.0.0.1:{Nse.Start()}");
         Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Add((Window)s!));
         Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Remove((Window)s!));
