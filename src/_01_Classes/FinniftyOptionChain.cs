@@ -22,6 +22,7 @@ namespace QuaroDor._01_Classes
         private readonly SemaphoreSlim _fetchLock = new SemaphoreSlim(1, 1);
         public string Symbol => "FINNIFTY";
         private const double RiskFreeRate = 0.0533; // 5.33%
+        private static readonly JsonElement EmptyJson = JsonDocument.Parse("{}").RootElement.Clone();
 
         public Task LoadDataAsync() => LoadFinniftyData();
         public async Task LoadFinniftyData()
@@ -180,10 +181,10 @@ namespace QuaroDor._01_Classes
                         continue;
                     }
 
-                    var ceData = item.TryGetProperty("CE", out var ce) ? ce : default;
-                    var peData = item.TryGetProperty("PE", out var pe) ? pe : default;
+                    var ceData = item.TryGetProperty("CE", out var ce) ? ce : EmptyJson;
+                    var peData = item.TryGetProperty("PE", out var pe) ? pe : EmptyJson;
 
-                    if (ceData.ValueKind == JsonValueKind.Undefined && peData.ValueKind == JsonValueKind.Undefined)
+                    if (ce.ValueKind == JsonValueKind.Undefined && pe.ValueKind == JsonValueKind.Undefined)
                         continue;
 
                     // --- CE raw fields ---

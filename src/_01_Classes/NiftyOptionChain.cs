@@ -25,6 +25,7 @@ public class NiftyOptionChain : IOptionChainLoader, IDisposable
     /// An annual rate, applied with continuous discounting through Exp(-rT) in the theta terms.
     /// </summary>
     private const double RiskFreeRate = 0.05333;
+    private static readonly JsonElement EmptyJson = JsonDocument.Parse("{}").RootElement.Clone();
     private readonly SemaphoreSlim _fetchLock = new SemaphoreSlim(1, 1);
 
     public string Symbol => "NIFTY";
@@ -229,11 +230,11 @@ public class NiftyOptionChain : IOptionChainLoader, IDisposable
                     continue;
                 }
 
-                JsonElement niftyceData = record.TryGetProperty("CE", out JsonElement ce) ? ce : default;
-                JsonElement niftypeData = record.TryGetProperty("PE", out JsonElement pe) ? pe : default;
+                JsonElement niftyceData = record.TryGetProperty("CE", out JsonElement ce) ? ce : EmptyJson;
+                JsonElement niftypeData = record.TryGetProperty("PE", out JsonElement pe) ? pe : EmptyJson;
 
                 // A strike with neither a CE nor a PE entry carries nothing to store.
-                if (niftyceData.ValueKind == JsonValueKind.Undefined && niftypeData.ValueKind == JsonValueKind.Undefined)
+                if (ce.ValueKind == JsonValueKind.Undefined && pe.ValueKind == JsonValueKind.Undefined)
                 {
                     continue;
                 }

@@ -27,6 +27,9 @@ public static class TestApp
     public static int MongoPort { get; private set; }
     public static NseStandInServer Nse { get; } = new(NseData);
 
+    /// <summary>How many option-chain cycles the program has completed.</summary>
+    public static int CyclesCompleted;
+
     /// <summary>Windows open now, newest last.</summary>
     public static List<Window> OpenWindows { get; } = new();
 
@@ -51,11 +54,13 @@ public static class TestApp
         Directory.CreateDirectory(Path.Combine(NseData, "option-chain"));
         Directory.CreateDirectory(Path.Combine(NseData, "indices"));
         Environment.SetEnvironmentVariable("QUARODOR_HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, "config")).FullName);
         MongoPort = Mongo.Start();
         Environment.SetEnvironmentVariable("QUARODOR_MONGO", $"mongodb://127.0.0.1:{MongoPort}/?serverSelectionTimeoutMS=2000");
         Environment.SetEnvironmentVariable("QUARODOR_NSE", $"http://127.0.0.1:{Nse.Start()}");
         Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Add((Window)s!));
         Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Remove((Window)s!));
+        App.OptionChainCycleCompleted += (_, _) => Interlocked.Increment(ref CyclesCompleted);
         return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 }
