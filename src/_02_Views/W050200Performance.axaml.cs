@@ -566,9 +566,12 @@ public partial class W050200Performance : UserControl
                 await _host.ShowOnly(_host.StrategiesView);
                 break;
             case "Image07":
-                await _host.ShowOnly(_host.GurukulView);
+                await _host.ShowOnly(_host.OptionPricingView);
                 break;
             case "Image08":
+                await _host.ShowOnly(_host.GurukulView);
+                break;
+            case "Image09":
                 await _host.ShowOnly(_host.SettingsView);
                 break;
         }

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Media.Imaging;
 using QuaroDor._02_Views;
 using Xunit;
@@ -58,8 +57,7 @@ public class LoginTests
     {
         Ui.StoreUser();
         var login = await OpenLoginAsync();
-        login.FindControl<TextBlock>("Label03")!.RaiseEvent(new PointerPressedEventArgs(login, new Pointer(0, PointerType.Mouse, true),
-            login, default, 0, new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
+        Ui.Press(login.FindControl<TextBlock>("Label03")!);
         var reset = Ui.Open<W040100Reset>();
         await Ui.Until(() => reset.FindControl<Label>("Label02")!.Content as string == "Name of your First Pet?");
 

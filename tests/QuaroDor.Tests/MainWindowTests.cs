@@ -11,8 +11,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public async Task MainWindowHoldsTheTwentyFiveViewsAndShowsOneAtATime()
     {
-        var main = new W050000Main();
-        main.Show();
+        var main = await Ui.OpenMainAsync();
         var views = main.FindControl<Border>("StrategyToast")!.Parent is Grid grid
             ? grid.Children.OfType<UserControl>().ToList()
             : [];

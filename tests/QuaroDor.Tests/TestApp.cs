@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Microsoft.Data.Sqlite;
 using MongoStandIn;
@@ -72,6 +73,10 @@ public static class Ui
 {
     public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+    public static void Press(Control control) =>
+        control.RaiseEvent(new PointerPressedEventArgs(control, new Pointer(0, PointerType.Mouse, true), control, default, 0,
+            new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
+
     public static async Task Until(Func<bool> condition, int timeoutMs = 8000)
     {
         var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
@@ -80,6 +85,16 @@ public static class Ui
             if (DateTime.UtcNow > end) throw new TimeoutException("The program did not get there in time.");
             await Task.Delay(20);
         }
+    }
+
+    /// <summary>The main window, once its Loaded handler has shown the Dashboard.</summary>
+    public static async Task<QuaroDor._02_Views.W050000Main> OpenMainAsync()
+    {
+        var main = new QuaroDor._02_Views.W050000Main();
+        main.Show();
+        await Until(() => main.IsLoaded);
+        await Task.Delay(200);
+        return main;
     }
 
     public static T Open<T>() where T : Window => TestApp.OpenWindows.OfType<T>().Last();
