@@ -112,7 +112,7 @@ public partial class W050414SlopeStrategy : UserControl
             App.GlobalVariables.Target2 = App.GlobalVariables.LowestLow + (App.GlobalVariables.LowestLow * 0.0047329088700369700);
             App.GlobalVariables.Strike = (Math.Floor(App.GlobalVariables.Entry / 100) * 100) + 100; 
 
-            VisibilityToggler.ToggleControlsVisibility(this, "Label", 28, 42, true);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 42, true);
 
             Label19.Content = $"NIFTY - CANDLESTICK - 05 MINS";
             Label22.Content = _iniOpen;
@@ -147,7 +147,7 @@ public partial class W050414SlopeStrategy : UserControl
         App.GlobalVariables.SlopeHigh = NumberUtils.ParseOrZero(_iniHigh);
         App.GlobalVariables.Slope100 = App.GlobalVariables.SlopeHigh - 100;
 
-        VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 27, true);
+        VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 32, true);
         VisibilityToggler.ToggleControlsVisibility(this, "Label", 33, 42, false);
 
         Label19.Content = $"NIFTY - CANDLESTICK - 05 MINS";

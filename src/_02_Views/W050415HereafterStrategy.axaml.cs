@@ -121,8 +121,11 @@ public partial class W050415HereafterStrategy : UserControl
               string.Equals(App.GlobalVariables.HereafterPcr, "Lesser", StringComparison.OrdinalIgnoreCase)))
                 ? "Trade" : "No Trade";
 
+        Label19.Content = null;
         if (App.GlobalVariables.HereafterTrade == "Trade")
         {
+            Grid.SetColumnSpan(Label29, 1);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 33, true);
             Label29.Content = App.GlobalVariables.Niftyexpirytext.Replace("Expiry Week", "Nifty Expiry");
             Label30.Content = App.GlobalVariables.Bankniftyexpirytext.Replace("Expiry Week", "BNF Expiry");
             LoadNiftyData();
@@ -132,7 +135,8 @@ public partial class W050415HereafterStrategy : UserControl
         {
             Label29.Content = "This strategy is not activated today!";
             Grid.SetColumnSpan(Label29, 2);
-            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 33, true);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 29, true);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 30, 33, false);
         }
         
         Label21.Content = _normal;

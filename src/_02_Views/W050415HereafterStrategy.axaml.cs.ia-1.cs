@@ -70,7 +70,7 @@ namespace QuaroDor._02_Views
                     AppLogger.Log("Invalid expiry format");
                 }
 
-                string expiryDateFormatted = niftyExpiryDate.ToString("dd-MM-yyyy");
+                string expiryDateFormatted = niftyExpiryDate.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture);
                 OptionData? closestOption = null;
                 double closestDifference = double.MaxValue;
                 int recordCount = 0;
@@ -87,15 +87,7 @@ namespace QuaroDor._02_Views
                         continue;
                     }
 
-                    string? recordExpiry = null;
-                    if (hasCE)
-                    {
-                        recordExpiry = ceElement.GetProperty("expiryDate").GetString();
-                    }
-                    else if (hasPE)
-                    {
-                        recordExpiry = peElement.GetProperty("expiryDate").GetString();
-                    }
+                    string? recordExpiry = item.TryGetProperty("expiryDates", out JsonElement expiryElement) ? expiryElement.GetString() : null;
 
                     if (recordExpiry != expiryDateFormatted) continue;
 
@@ -186,11 +178,11 @@ namespace QuaroDor._02_Views
                 string filePath = Path.Combine(
                     Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                        "Selmetec Galdeto",
-                        "Mimenex",
+                        "QuataVel",
+                        "QuaroDor",
                         "JSON"
                     ),
-                "responsebnf.json");
+                "responsebanknifty.json");
 
                 if (!File.Exists(filePath))
                 {
@@ -218,7 +210,7 @@ namespace QuaroDor._02_Views
                     AppLogger.Log("Invalid expiry format");
                 }
 
-                string expiryDateFormatted = bankNiftyExpiryDate.ToString("dd-MM-yyyy");
+                string expiryDateFormatted = bankNiftyExpiryDate.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture);
                 OptionData? closestOption = null;
                 double closestDifference = double.MaxValue;
                 int recordCount = 0;
@@ -235,15 +227,7 @@ namespace QuaroDor._02_Views
                         continue;
                     }
 
-                    string? recordExpiry = null;
-                    if (hasCE)
-                    {
-                        recordExpiry = ceElement.GetProperty("expiryDate").GetString();
-                    }
-                    else if (hasPE)
-                    {
-                        recordExpiry = peElement.GetProperty("expiryDate").GetString();
-                    }
+                    string? recordExpiry = item.TryGetProperty("expiryDates", out JsonElement expiryElement) ? expiryElement.GetString() : null;
 
                     if (recordExpiry != expiryDateFormatted) continue;
 

@@ -86,8 +86,8 @@ public partial class W050416ResurrectStrategy : UserControl
         else
         {
             Label19.Content = "NIFTY - CANDLESTICK - 05 MINUTES";
-            DateTime expiry = DateTime.Parse(App.GlobalVariables.Niftyexpiry);
-            var expiryWeek = expiry.AddDays(7);
+            DateTime? expiry = DateTime.TryParse(App.GlobalVariables.Niftyexpiry, out var tempNifty) ? tempNifty : null;
+            var expiryWeek = expiry?.AddDays(7);
 
             Label22.Content = $"Expiry Week: {expiryWeek:dd-MMM-yy}";
 
@@ -130,7 +130,7 @@ public partial class W050416ResurrectStrategy : UserControl
                 AppLogger.Log("Invalid Nifty expiry format.");
             }
 
-            var expiryStr = expiryDate.ToString("dd-MM-yyyy");
+            var expiryStr = expiryDate.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture);
 
             int? ceStrike = null, peStrike = null;
 
@@ -141,11 +141,7 @@ public partial class W050416ResurrectStrategy : UserControl
 
                 if (!hasCE && !hasPE) continue;
 
-                string? itemExpiry = null;
-                if (hasCE)
-                    itemExpiry = ce.GetProperty("expiryDate").GetString();
-                else if (hasPE)
-                    itemExpiry = pe.GetProperty("expiryDate").GetString();
+                string? itemExpiry = item.TryGetProperty("expiryDates", out var expiryElement) ? expiryElement.GetString() : null;
 
                 if (itemExpiry != expiryStr) continue;
 
