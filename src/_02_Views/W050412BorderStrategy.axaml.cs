@@ -133,7 +133,7 @@ public partial class W050412BorderStrategy : UserControl
             App.GlobalVariables.Border3PeStrike = Math.Floor(App.GlobalVariables.Border930Low / 100.0) * 100.0;
 
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 33, 40, false);
-            VisibilityToggler.ToggleControlsVisibility(this, "Label", 25, 32, true);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 32, true);
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 41, 51, true);
 
             GridCond3.Margin = new Avalonia.Thickness(10, 50, 10, 0);
