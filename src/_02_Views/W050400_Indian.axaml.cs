@@ -62,10 +62,51 @@ public partial class W050400Indian : UserControl
         {
             Update_BarChart();
             Update_LineChart();
+            Update_Summary();
         }
         catch (Exception ex)
         {
             AppLogger.LogError("Error updating Indian charts: ", ex);
+        }
+    }
+
+    // Index values of all three indices, and support, PCRs and resistance of the chosen one, as the
+    // option-chain loaders leave them in Underlying.
+    private void Update_Summary()
+    {
+        var enIn = System.Globalization.CultureInfo.GetCultureInfo("en-IN");
+        string selected = App.GlobalVariables.OiTable switch
+        {
+            2 => "BANKNIFTY",
+            3 => "FINNIFTY",
+            _ => "NIFTY 50"
+        };
+        foreach (var label in new[] { Label24, Label25, Label26, Label27 })
+            label.Content = "-";
+
+        using var cn = GlobalDatabase.GetSqLiteConnection();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "SELECT \"Index\", Value, IntradayPCR, TotalPCR, Support, Resistance FROM Underlying";
+        using var reader = cmd.ExecuteReader();
+        while (reader.Read())
+        {
+            string index = reader["Index"].ToString() ?? "";
+            Label? valueLabel = index switch
+            {
+                "NIFTY 50" => Label21,
+                "BANKNIFTY" => Label22,
+                "FINNIFTY" => Label23,
+                _ => null
+            };
+            if (valueLabel is null) continue;
+            valueLabel.Content = Convert.ToDouble(reader["Value"]).ToString("N2", enIn);
+            if (index != selected) continue;
+
+            Label24.Content = Convert.ToDouble(reader["Support"]).ToString("N0", enIn);
+            Label25.Content = Convert.ToDouble(reader["TotalPCR"]).ToString("N2", enIn);
+            Label26.Content = Convert.ToDouble(reader["IntradayPCR"]).ToString("N2", enIn);
+            Label27.Content = Convert.ToDouble(reader["Resistance"]).ToString("N0", enIn);
         }
     }
 

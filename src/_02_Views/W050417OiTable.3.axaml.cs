@@ -17,19 +17,6 @@ namespace QuaroDor._02_Views;
 public partial class W050417OiTable : Window
 {
 
-    // Chip cell templates: one bull/bear chip and four ATM-highlighted chips.
-    private IDataTemplate[] CreateChipTemplates()
-    {
-        return new[]
-        {
-            CreateChipTemplate("Bias", "BullBearBrushConverter", "Bias"),
-            CreateChipTemplate("IsAtm", "AtmBrushConverter", "PeOi"),
-            CreateChipTemplate("IsAtm", "AtmBrushConverter", "PeChange"),
-            CreateChipTemplate("IsAtm", "AtmBrushConverter", "CeOi"),
-            CreateChipTemplate("IsAtm", "AtmBrushConverter", "CeChange")
-        };
-    }
-
     private IDataTemplate CreateChipTemplate(string backgroundPath, string converterKey, string textPath)
     {
         // This runs once per cell, so the resource lookups repeat for every chip. Bindings resolve

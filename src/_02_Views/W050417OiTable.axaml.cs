@@ -26,6 +26,19 @@ namespace QuaroDor._02_Views
         {
             InitializeComponent();                           // OI201
 
+            // Cell templates: the interpretation ("Code") as a bull/bear chip, every other figure on
+            // a badge that marks the ATM row.
+            string[] basicPaths = { "CeInterpretation", "CeTotalOi", "CeChangeOi", "CeVolume", "CeChange", "CeLtp", "Strike",
+                "PeLtp", "PeChange", "PeVolume", "PeChangeOi", "PeTotalOi", "PeInterpretation" };
+            string[] greeksPaths = { "CeIv", "CeVega", "CeGamma", "CeTheta", "CeDelta", "Strike",
+                "PeDelta", "PeTheta", "PeGamma", "PeVega", "PeIv" };
+            for (int i = 0; i < basicPaths.Length; i++)
+                ((DataGridTemplateColumn)BasicDataGrid.Columns[i]).CellTemplate = basicPaths[i].EndsWith("Interpretation")
+                    ? CreateChipTemplate(basicPaths[i], "BullBearBrushConverter", basicPaths[i])
+                    : CreateAtmCellTemplate("IsAtmStrike", basicPaths[i]);
+            for (int i = 0; i < greeksPaths.Length; i++)
+                ((DataGridTemplateColumn)GreeksDataGrid.Columns[i]).CellTemplate = CreateAtmCellTemplate("IsAtmStrike", greeksPaths[i]);
+
             _selectedIndex = App.GlobalVariables.OiTable;    // OI202
 
             _ = RefreshAsync();                              // OI203

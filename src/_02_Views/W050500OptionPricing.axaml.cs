@@ -45,7 +45,11 @@ namespace QuaroDor._02_Views
         private readonly Label Label01;
         private readonly Label Label03;
         private readonly Label Label05;
+        private readonly Label Label09;
         private readonly Label Label11;
+        private readonly Label Label13;
+        private readonly Label Label15;
+        private readonly Label Label17;
         private readonly Label Label20;
         private readonly Label Label22;
         private readonly Label Label24;
@@ -71,7 +75,11 @@ namespace QuaroDor._02_Views
             Label01 = this.FindControl<Label>("Label01")!;
             Label03 = this.FindControl<Label>("Label03")!;
             Label05 = this.FindControl<Label>("Label05")!;
+            Label09 = this.FindControl<Label>("Label09")!;
             Label11 = this.FindControl<Label>("Label11")!;
+            Label13 = this.FindControl<Label>("Label13")!;
+            Label15 = this.FindControl<Label>("Label15")!;
+            Label17 = this.FindControl<Label>("Label17")!;
             Label20 = this.FindControl<Label>("Label20")!;
             Label22 = this.FindControl<Label>("Label22")!;
             Label24 = this.FindControl<Label>("Label24")!;
@@ -112,11 +120,67 @@ namespace QuaroDor._02_Views
                 "FINNIFTY" => App.GlobalVariables.Finniftyexpiry,
                 _ => string.Empty
             };
+
+            // The strikes the option-chain loaders keep for the chosen index.
+            ComboBox03.Items.Clear();
+            if (OptionChainTable() is not { } table) return;
+            try
+            {
+                using var connection = GlobalDatabase.GetSqLiteConnection();
+                connection.Open();
+                using var command = connection.CreateCommand();
+                command.CommandText = $"SELECT Strike FROM {table} ORDER BY Strike";
+                using var reader = command.ExecuteReader();
+                while (reader.Read())
+                    ComboBox03.Items.Add(Convert.ToString(reader["Strike"], CultureInfo.InvariantCulture));
+            }
+            catch (Exception ex)
+            {
+                AppLogger.LogError("Failed to load strikes for option pricing.", ex);
+            }
         }
 
         private void ComboBox04_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
+            // LTP, IV and greeks of the chosen strike and side, from the option-chain table.
+            foreach (var label in new[] { Label09, Label11, Label13, Label15, Label17 })
+                label.Content = string.Empty;
+
+            var side = (ComboBox04.SelectedItem as string) switch
+            {
+                "CALL" => "CE",
+                "PUT" => "PE",
+                _ => null
+            };
+            if (side is null || OptionChainTable() is not { } table || ComboBox03.SelectedItem is not string strike) return;
+            try
+            {
+                using var connection = GlobalDatabase.GetSqLiteConnection();
+                connection.Open();
+                using var command = connection.CreateCommand();
+                command.CommandText = $"SELECT {side}LTP, {side}IV, {side}Delta, {side}Theta, {side}Vega FROM {table} WHERE Strike = @Strike";
+                command.Parameters.AddWithValue("@Strike", strike);
+                using var reader = command.ExecuteReader();
+                if (!reader.Read()) return;
+                Label09.Content = Convert.ToString(reader[0], CultureInfo.InvariantCulture);
+                Label11.Content = Convert.ToString(reader[1], CultureInfo.InvariantCulture);
+                Label13.Content = Convert.ToString(reader[2], CultureInfo.InvariantCulture);
+                Label15.Content = Convert.ToString(reader[3], CultureInfo.InvariantCulture);
+                Label17.Content = Convert.ToString(reader[4], CultureInfo.InvariantCulture);
+            }
+            catch (Exception ex)
+            {
+                AppLogger.LogError("Failed to load option data for option pricing.", ex);
+            }
         }
+
+        private string? OptionChainTable() => (ComboBox02.SelectedItem as string) switch
+        {
+            "NIFTY" => "NiftyOptionChain",
+            "BANKNIFTY" => "BankniftyOptionChain",
+            "FINNIFTY" => "FinniftyOptionChain",
+            _ => null
+        };
 
         private void TextBoxStrike_OnTextChanged(object? sender, TextChangedEventArgs e)
         {
