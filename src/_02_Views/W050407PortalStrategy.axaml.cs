@@ -68,6 +68,7 @@ public partial class W050407PortalStrategy : UserControl
 
     public async Task TriggerDataLoadAsync()
     {
+        FetchWindow();                                                                  // Yesterday's candle may have come after Loaded
         FetchUpdatedWindow();
         await Task.CompletedTask;
     }
@@ -113,7 +114,7 @@ public partial class W050407PortalStrategy : UserControl
         var collection = _database?.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);  // Get collection
         var filter = Builders<BsonDocument>.Filter.Eq("name", name);                        // Filter by strategy name
         var doc = collection?.Find(filter).FirstOrDefault();                              // Find strategy document
-        if (doc != null && doc.Contains("preopen"))                                                 // If exists, update the windows
+        if (doc != null && doc.Contains("preopen") && App.GlobalVariables.Market != "Closed")  // If exists, update the windows
         {
             _preOpen  = doc.GetValue("preopen").ToString();
             TypingAnimator.Stop(Label27);

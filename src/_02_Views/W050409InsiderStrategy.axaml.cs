@@ -89,6 +89,7 @@ namespace QuaroDor._02_Views
                 return;
             }
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 53, true);
+            Label19.Content = "BANKNIFTY - 5 MINUTES CANDLES";    // Caption back in place of "Waiting for update!"
             
             
 
