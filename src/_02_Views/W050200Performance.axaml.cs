@@ -470,7 +470,73 @@ public partial class W050200Performance : UserControl
         await LoadTopMoversAsync(sector);
     }
 
-    private Task LoadTopMoversAsync(SectorSelection sector) => Task.CompletedTask;
+    /// <summary>
+    /// The sector's constituents come from the same file the tiles read: root[key].data.data, whose
+    /// first entry is the index itself (the tile's figure) and the rest its stocks. Each stock is
+    /// scored by PrabalEngine with the sector's rank; the five largest rises and the five largest
+    /// falls fill the rows.
+    /// </summary>
+    private async Task LoadTopMoversAsync(SectorSelection sector)
+    {
+        try
+        {
+            string dbPath = System.IO.Path.Combine(
+               Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+               "QuataVel",
+               "Mimenex",
+               "JSON",
+               "equityperformance.json");
+
+            var stocks = new List<TopMover>();
+
+            if (System.IO.File.Exists(dbPath))
+            {
+                using var doc = JsonDocument.Parse(await System.IO.File.ReadAllTextAsync(dbPath));
+
+                if (doc.RootElement.TryGetProperty(sector.Key, out var body))
+                {
+                    foreach (var item in body.GetProperty("data").GetProperty("data").EnumerateArray().Skip(1))
+                    {
+                        var stock = new TopMover
+                        {
+                            Symbol = item.TryGetProperty("symbol", out var symbol) ? symbol.ToString() : "",
+                            Ltp = GetDecimal(item, "lastPrice"),
+                            PChange = GetDecimal(item, "pChange"),
+                            Volume = (long)GetDecimal(item, "totalTradedVolume"),
+                            DayHigh = GetDecimal(item, "dayHigh"),
+                            DayLow = GetDecimal(item, "dayLow"),
+                            PreviousClose = GetDecimal(item, "previousClose"),
+                            YearHigh = GetDecimal(item, "yearHigh"),
+                            YearLow = GetDecimal(item, "yearLow"),
+                            NearWkh = GetDecimal(item, "nearWKH"),
+                            NearWkl = GetDecimal(item, "nearWKL"),
+                            PerChange30D = GetDecimal(item, "perChange30d"),
+                        };
+                        stock.Prabal = PrabalEngine.Calculate(stock, _sectorRanks.GetValueOrDefault(sector.Key)).Score;
+                        stocks.Add(stock);
+                    }
+                }
+            }
+
+            // A change of exactly 0 counts as a gainer, as in PrabalEngine and PopulateRows.
+            PopulateRows(_gainerRows, stocks.Where(x => x.PChange >= 0).OrderByDescending(x => x.PChange).ToList());
+            PopulateRows(_loserRows, stocks.Where(x => x.PChange < 0).OrderBy(x => x.PChange).ToList());
+        }
+        catch (Exception ex)
+        {
+            AppLogger.LogError("Unable to load Top Movers.", ex);
+        }
+    }
+
+    /// <summary>
+    /// NSE sends figures as numbers, or as text such as "-" when there is none; those read as 0.
+    /// </summary>
+    private static decimal GetDecimal(JsonElement item, string name)
+    {
+        if (!item.TryGetProperty(name, out var value)) return 0;
+        if (value.ValueKind == JsonValueKind.Number) return value.GetDecimal();
+        return decimal.TryParse(value.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0;
+    }
 
     /// <summary>
     /// Rows past the number of stocks are blanked so entries from an earlier sector don't linger;

@@ -67,7 +67,7 @@ public partial class W050201Distribution : Window
 
     private Bitmap LoadImageFromAssets(string fileName)
     {
-        var uri = new Uri($"avares://Mimenex/00_Assets/Images/{fileName}");
+        var uri = new Uri($"avares://QuaroDor/00_Assets/Images/{fileName}");
         // The bitmap is decoded while it is constructed, so disposing the stream on return leaves
         // the bitmap usable.
         using var stream = AssetLoader.Open(uri);

@@ -210,7 +210,7 @@ public partial class W050300Radar : UserControl
         (Button09, CheckBoxAverageShadow) = AddRadarCell(swingGrid, nameScope, 3, 0, "Button09", "🌗 Avg. Shadow", "Average Shadow", "CheckBoxAverageShadow");
         (Button10, CheckBoxBullFractal) = AddRadarCell(swingGrid, nameScope, 0, 1, "Button10", "🐂 Bull Fractal", "Bull Fractal", "CheckBoxBullFractal");
         (Button11, CheckBoxBearFractal) = AddRadarCell(swingGrid, nameScope, 1, 1, "Button11", "🐻 Bear Fractal", "Bear Fractal", "CheckBoxBearFractal");
-        (Button12, CheckBoxNarrowRange) = AddRadarCell(swingGrid, nameScope, 2, 1, "Button12", "📏 Narrow Range", "Bear Fractal", "CheckBoxNarrowRange");
+        (Button12, CheckBoxNarrowRange) = AddRadarCell(swingGrid, nameScope, 2, 1, "Button12", "📏 Narrow Range", "Narrow Range", "CheckBoxNarrowRange");
 
         var intradayGrid = CreateRadarGrid(2, 15);
         AddRadarExpander(GridRadarSection, "⚡ Intraday Trading", 185, 110, intradayGrid).TabIndex = 1;

@@ -7,6 +7,8 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using QuaroDor._02_Views;
 using System;
+using System.Linq;
+using QuaroDor._01_Classes;
 using System.Text.Json;
 using System.Threading.Tasks;
 
@@ -35,12 +37,49 @@ namespace QuaroDor._02_Views
             _ = HandleImagePointerPressedAsync(sender!, e);
         }
 
+        /// <summary>
+        /// Scanner and favourite buttons share this handler and carry only the scanner's name in Tag;
+        /// an empty favourite has none. No scanner is built into the program yet, so a click tells
+        /// the user so.
+        /// </summary>
         private void Button_OnClick(object? sender, RoutedEventArgs e)
         {
+            if (sender is not Button { Tag: string tag })
+                return;
+
+            MessageBoxHelper.Show($"{tag} scanner is not available yet", false);
         }
 
+        /// <summary>
+        /// Ticking a cell's box puts its scanner (the button beside it) on the first free favourite
+        /// button; with all four taken the box is cleared again. Clearing the box takes the scanner
+        /// off its favourite button.
+        /// </summary>
         private void CheckBox_IsCheckedChanged(object? sender, RoutedEventArgs e)
         {
+            if (sender is not CheckBox { Parent: Grid cell } checkBox)
+                return;
+
+            var scanner = cell.Children.OfType<Button>().First();
+            var favorites = new[] { ButtonFav01, ButtonFav02, ButtonFav03, ButtonFav04 };
+
+            if (checkBox.IsChecked == true)
+            {
+                var free = favorites.FirstOrDefault(x => x.Tag == null);
+                if (free == null)
+                {
+                    checkBox.IsChecked = false;
+                    return;
+                }
+
+                free.Content = scanner.Content;
+                free.Tag = scanner.Tag;
+            }
+            else if (favorites.FirstOrDefault(x => Equals(x.Tag, scanner.Tag)) is { } favorite)
+            {
+                favorite.Content = null;
+                favorite.Tag = null;
+            }
         }
 
         private async Task HandleImagePointerPressedAsync(object sender, PointerPressedEventArgs e)
