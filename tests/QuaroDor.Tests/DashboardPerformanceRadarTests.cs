@@ -98,8 +98,8 @@ public class DashboardPerformanceRadarTests
 
         // 3 wins of 5 non-zero trades: 60%; the two slices grow to 3 and 2.
         Assert.Equal("60%", Text(view, "Label45"));
-        var slices = Find<PieChart>(view, "PieChartView").Series.Cast<PieSeries<double>>().Select(s => s.Values!.Single()).ToList();
-        Assert.Equal([3.0, 2.0], slices);
+        List<double> Slices() => Find<PieChart>(view, "PieChartView").Series.Cast<PieSeries<double>>().Select(s => s.Values!.Single()).ToList();
+        await Ui.Until(() => Slices().SequenceEqual([3.0, 2.0]));
         // Profit factor (0.04 + 0.02 + 0.03) / (0.01 + 0.03) = 2.25 -> "2.3"; ratio avg loss 300 / avg win 300 = 1.0.
         Assert.Equal("2.3", Text(view, "Label46"));
         Assert.Equal("1.0", Text(view, "Label47"));
