@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
@@ -211,7 +212,7 @@ public class DashboardPerformanceRadarTests
         await Ui.Until(() => grid.ItemsSource != null);
         var rows = grid.ItemsSource.Cast<Dictionary<string, object?>>().ToList();
         Assert.Equal(["Hints", "Box"], rows.Select(r => r["Strategy"]));
-        Assert.Equal([400.0, -150.0], rows.Select(r => r["PnL"]));
+        Assert.Equal([400.0, -150.0], rows.Select(r => Convert.ToDouble(r["PnL"], CultureInfo.InvariantCulture)));
 
         Ui.CloseAll();
         ClearTables();

@@ -139,6 +139,8 @@ public class IndianOptionPricingTests
         Chain(24000, 200, 15, 10000, "Long Build-Up", 40, -12, 70000, "Short Build-Up");
         Chain(24050, 170, 10, 9000, "Long Build-Up", 60, -10, 60000, "Short Build-Up");
         var main = await Ui.OpenMainAsync();
+        await App.StartOptionChainRefreshAsync(); // its expiry fetch would otherwise replace the expiry set here
+        App.GlobalVariables.Niftyexpiry = expiry.ToString("dd-MMM-yy", CultureInfo.InvariantCulture);
         var view = main.FindControl<W050500OptionPricing>("OptionPricingView")!;
         await main.ShowOnly(view);
         T C<T>(string name) where T : Control => view.FindControl<T>(name)!;

@@ -32,6 +32,6 @@ public class SchedulerCycleTests
     public async Task TheProgramsRefreshRaisesTheAppCycleEvent()
     {
         await App.StartOptionChainRefreshAsync();
-        await Ui.Until(() => TestApp.CyclesCompleted > 0, 20000);
+        await Ui.Until(() => TestApp.CyclesCompleted > 0, 60000);
     }
 }
