@@ -64,6 +64,7 @@ CREATE TABLE IF NOT EXISTS Journal (WCDate TEXT, Type TEXT, Style TEXT, Account 
     Quantity REAL, Leverage TEXT, EntryPrice REAL, ExitPrice REAL, Brokerage REAL, PnL REAL, Gross REAL,
     Candle TEXT, Chart TEXT, Indicator TEXT, Logic TEXT, Emotions TEXT, Comments TEXT);
 CREATE TABLE IF NOT EXISTS Disclaimer (Name TEXT, DateTime TEXT, Page TEXT);
+CREATE TABLE IF NOT EXISTS Tbl_16_License (TraderCode TEXT);
 CREATE TABLE IF NOT EXISTS Underlying (""Index"" TEXT, Value REAL, IntradayPCR REAL, TotalPCR REAL, Parameter REAL,
     Trend TEXT, Support REAL, Resistance REAL);
 CREATE TABLE IF NOT EXISTS NiftyChangeOI (Time TEXT, CEChangeOI REAL, PEChangeOI REAL);
