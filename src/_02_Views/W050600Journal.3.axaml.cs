@@ -62,7 +62,8 @@ namespace QuaroDor._02_Views
 
                 if (selectedDate.HasValue )
                 {
-                     App.GlobalVariables.WeekCommencingDate = selectedDate.Value.AddDays(-(int)selectedDate.Value.DayOfWeek);
+                     // The week commences on Monday (the name below); -DayOfWeek alone gave the Sunday before.
+                     App.GlobalVariables.WeekCommencingDate = selectedDate.Value.AddDays(-(((int)selectedDate.Value.DayOfWeek + 6) % 7));
                 }
 
                 DateTime monday = App.GlobalVariables.WeekCommencingDate;

@@ -14,6 +14,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Input;
 using Avalonia.Media.Immutable;
+using QuaroDor._01_Classes;
 
 namespace QuaroDor._02_Views;
 
@@ -21,8 +22,8 @@ public partial class W050900Settings : UserControl
 {
     private static readonly Uri AssetBase = new("avares://QuaroDor/02_Views/W050900Settings.axaml");
 
-    private readonly string _constFilePath;
     private readonly string _httpSaveImage ;
+    private readonly string _brokerListFile = Path.Combine("_Log", "02_Misc", "List_Brokers.txt");
 
     private Image Image01;
     private Image Image02;
@@ -74,9 +75,8 @@ public partial class W050900Settings : UserControl
     {
         InitializeComponent();
         
-        string _absoluteFilePath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\QuaroDor\";
+        string _absoluteFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor");
         _httpSaveImage = Path.Combine(_absoluteFilePath, "_Log", "01_Img", "ProfilePic.png");
-        _constFilePath = _absoluteFilePath + @"\_Data\DataSrc.sqlite";
     }
 
     private void InitializeComponent()
@@ -388,7 +388,7 @@ public partial class W050900Settings : UserControl
 
         var socialGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*,*,*,*,*") };
         Grid.SetColumn(socialGrid, 0);
-        socialGrid.Children.Add(Image11 = Named(SocialImage(0, "../00_Assets/Images/Img_22_Arattai.png", "11", Image_OnPointerPressed), "Image11"));
+        socialGrid.Children.Add(Image11 = Named(SocialImage(0, "../00_Assets/Images/Img_22_Arattai.png", "11", ImageLink_OnPointerPressed), "Image11"));
         socialGrid.Children.Add(Image12 = Named(SocialImage(1, "/00_Assets/Images/Img_23_WhatsApp.png", "12", ImageLink_OnPointerPressed), "Image12"));
         socialGrid.Children.Add(Image13 = Named(SocialImage(2, "/00_Assets/Images/Img_24_Telegram.png", "13", ImageLink_OnPointerPressed), "Image13"));
         socialGrid.Children.Add(Image14 = Named(SocialImage(3, "../00_Assets/Images/Img_25_Facebook.png", "14", ImageLink_OnPointerPressed), "Image14"));
@@ -568,6 +568,7 @@ public partial class W050900Settings : UserControl
     
     private void Control_OnLoaded(object? sender, RoutedEventArgs e)
     {
+        Label01.Content = App.GlobalVariables.Todaydate.ToString("dd-MMMM-yy");
         W0509ProfilePic("");
     }
     
@@ -703,7 +704,7 @@ public partial class W050900Settings : UserControl
      
     private async void Button01_OnClick(object? sender, RoutedEventArgs e)
     {
-        await using var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={_constFilePath}");
+        await using var connection = GlobalDatabase.GetSqLiteConnection();
         await connection.OpenAsync();
         
         string queryLicense = $"SELECT * FROM Tbl_16_License";
@@ -725,7 +726,7 @@ public partial class W050900Settings : UserControl
 
     private void Button03_OnClick(object? sender, RoutedEventArgs e)
     {
-        ListBox_Brokers.ItemsSource = File.ReadAllLines(@"_Log\02_Misc\List_Brokers.txt");
+        ListBox_Brokers.ItemsSource = File.ReadAllLines(_brokerListFile);
 
         TxtB_MongoBrokers.Text = ((string[])ListBox_Brokers.ItemsSource!)[0];
     }
@@ -738,16 +739,19 @@ public partial class W050900Settings : UserControl
             {
                 case 0 :
                     
-                    File.AppendAllText(@"_Log\02_Misc\List_Brokers.txt", TxtB_MongoBrokers.Text + Environment.NewLine);
-                    ListBox_Brokers.ItemsSource = File.ReadAllLines(@"_Log\02_Misc\List_Brokers.txt");
+                    File.AppendAllText(_brokerListFile, TxtB_MongoBrokers.Text + Environment.NewLine);
+                    ListBox_Brokers.ItemsSource = File.ReadAllLines(_brokerListFile);
                     break;
                 
                 case 1 :
                     
-                    File.WriteAllLines(@"_Log\02_Misc\List_Brokers.txt",
+                    // The brokers the user trades with (BrokerIND) are deleted in their own window.
+                    new W050903DelBroker().Show();
+
+                    File.WriteAllLines(_brokerListFile,
                         ((string[])ListBox_Brokers.ItemsSource!).Where(line => line != ((string[])ListBox_Brokers.ItemsSource!)[ListBox_Brokers.SelectedIndex]));
 
-                    ListBox_Brokers.ItemsSource = File.ReadAllLines(@"_Log\02_Misc\List_Brokers.txt");
+                    ListBox_Brokers.ItemsSource = File.ReadAllLines(_brokerListFile);
                     
                     break;
             }
@@ -763,27 +767,27 @@ public partial class W050900Settings : UserControl
         {
             case 0 :
                 CF_Player();
-                FaqVideoView.OpenFile = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\QuaroDor\_Data\Faq\Add Broker.mp4";
+                FaqVideoView.OpenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor", "_Data", "Faq", "Add Broker.mp4");
                 break;
             
             case 1 :
                 CF_Player();
-                FaqVideoView.OpenFile = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\QuaroDor\_Data\Faq\Dashboard_Tradings.mp4";
+                FaqVideoView.OpenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor", "_Data", "Faq", "Dashboard_Tradings.mp4");
                 break;
             
             case 2 :
                 CF_Player();
-                FaqVideoView.OpenFile = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\QuaroDor\_Data\Faq\Faq_1.mp4";
+                FaqVideoView.OpenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor", "_Data", "Faq", "Faq_1.mp4");
                 break;
             
             case 3 :
                 CF_Player();
-                FaqVideoView.OpenFile = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\QuaroDor\_Data\Faq\Faq_2.mp4";
+                FaqVideoView.OpenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor", "_Data", "Faq", "Faq_2.mp4");
                 break;
             
             case 4 :
                 CF_Player();
-                FaqVideoView.OpenFile = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\QuaroDor\_Data\Faq\Option Pricing.mp4";
+                FaqVideoView.OpenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor", "_Data", "Faq", "Option Pricing.mp4");
                 break;
             
             case >= 5 :
