@@ -72,6 +72,12 @@ public partial class W050403HighwayStrategy : UserControl
             // Hide Label19 through Label43
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 43, false);
         }
+        else if (result == null)
+        {
+            Label19.Content = "Waiting for update!";
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 43, false);
+            return;
+        }
         else
         {
             Label19.Content = $"BNF STRIKE - CANDLESTICK - DAILY";

@@ -84,8 +84,15 @@ public partial class W050404PerimeterStrategy : UserControl
             Grid.SetColumnSpan(Label18, 2);
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 33, false);
         }
+        else if (document == null)
+        {
+            Label25.Content = "Waiting for update!";
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 24, false);
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 26, 33, false);
+        }
         else if (App.GlobalVariables.Border9158Ema != 0)
         {
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 24, true);
             _perimeterOpen = document?.GetValue("open")?.ToString();
             _perimeterHigh = document?.GetValue("high")?.ToString();
             _perimeterLow = document?.GetValue("low")?.ToString();

@@ -78,6 +78,12 @@ public partial class W050405BoundaryStrategy : UserControl
             Grid.SetColumnSpan(Label18, 2);
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 41, false);
         }
+        else if (sqliteData == null)
+        {
+            Label19.Content = "Waiting for update!";
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 41, false);
+            return;
+        }
         else
         {
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 41, true);

@@ -118,6 +118,13 @@ public partial class W050406HindsightStrategy : UserControl
 			return;
 		}
 
+		if (fetch == null)
+		{
+			Label19.Content = "Waiting for update!";
+			VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 35, false);
+			return;
+		}
+
 		VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 35, true);
 		
 		_hindsight915Open = fetch?.GetValue("915open").ToString();
