@@ -53,7 +53,8 @@ public class StrategyViews2bTests
     {
         foreach (var file in new[] { "Selmetec Galdeto/QuaroDor/JSON/responsenifty", "QuataVel/QuaroDor/JSON/responsebanknifty" })
         foreach (var suffix in new[] { ".json", "_backup.json" })
-            File.Delete(Path.Combine(TestApp.Home, "config", file + suffix));
+            if (File.Exists(Path.Combine(TestApp.Home, "config", file + suffix)))
+                File.Delete(Path.Combine(TestApp.Home, "config", file + suffix));
     }
 
     private static async Task Close(W050000Main main)
