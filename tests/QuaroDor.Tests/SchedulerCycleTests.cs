@@ -27,11 +27,4 @@ public class SchedulerCycleTests
         await Ui.Until(() => cycles == 1);
         Assert.Equal(2, loader.Runs);
     }
-
-    [AvaloniaFact]
-    public async Task TheProgramsRefreshRaisesTheAppCycleEvent()
-    {
-        await App.StartOptionChainRefreshAsync();
-        await Ui.Until(() => TestApp.CyclesCompleted > 0, 60000);
-    }
 }

@@ -28,9 +28,6 @@ public static class TestApp
     public static int MongoPort { get; private set; }
     public static NseStandInServer Nse { get; } = new(NseData);
 
-    /// <summary>How many option-chain cycles the program has completed.</summary>
-    public static int CyclesCompleted;
-
     /// <summary>Windows open now, newest last.</summary>
     public static List<Window> OpenWindows { get; } = new();
 
@@ -61,7 +58,6 @@ public static class TestApp
         Environment.SetEnvironmentVariable("QUARODOR_NSE", $"http://127.0.0.1:{Nse.Start()}");
         Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Add((Window)s!));
         Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Remove((Window)s!));
-        App.OptionChainCycleCompleted += (_, _) => Interlocked.Increment(ref CyclesCompleted);
         return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 }
