@@ -9,7 +9,8 @@ public static class ForegroundHandler
 {
     /// <summary>
     /// Keeps the control's Foreground on the brush <paramref name="emptyKey"/> while nothing is chosen
-    /// (combo box on no item or its first, prompt item; check box unticked) and on <paramref name="chosenKey"/> after.
+    /// (combo box on no item, or on its first item when that item is the prompt because the box has no
+    /// placeholder text; check box unticked) and on <paramref name="chosenKey"/> after.
     /// </summary>
     public static void AttachDynamicForeground(Control control, string emptyKey, string chosenKey)
     {
@@ -17,7 +18,7 @@ public static class ForegroundHandler
         {
             bool chosen = control switch
             {
-                ComboBox comboBox => comboBox.SelectedIndex > 0,
+                ComboBox comboBox => comboBox.SelectedIndex > (string.IsNullOrEmpty(comboBox.PlaceholderText) ? 0 : -1),
                 ToggleButton toggle => toggle.IsChecked == true,
                 _ => false
             };
