@@ -29,6 +29,14 @@ public partial class W050000Main : Window
         AttachHosts();
     }
 
+    // Stops the hints listener and the toast subscription that the constructor started.
+    protected override void OnClosed(EventArgs e)
+    {
+        _cts.Cancel();
+        App.NotificationService.NotificationAdded -= NotificationService_NotificationAdded;
+        base.OnClosed(e);
+    }
+
     private async void Control_OnLoaded(object sender, RoutedEventArgs e)
     {
         try
