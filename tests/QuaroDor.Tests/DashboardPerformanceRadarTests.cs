@@ -170,7 +170,7 @@ public class DashboardPerformanceRadarTests
         Assert.Equal(["Month-Year", "Nov-26", "Dec-26"], months.Items.Cast<string>());
 
         accounts.SelectedItem = "Zerodha";
-        await Ui.Until(() => Rows() == "01-Nov-26;02-Nov-26;05-Dec-26");
+        await Ui.Until(() => Rows() == "01-Nov-26;02-Nov-26;05-Dec-26" && Text(view, "Label204") == "Zerodha");
         // Carry forward 100000 (the zero-profit row), profit 1500 + 2000, latest capital 103500,
         // growth (103500 - 100000) / 100000 = 3.50%.
         Assert.Equal(["Zerodha", "₹ 1,00,000.00", "₹ 3,500.00", "₹ 1,03,500.00", "3.50%"],

@@ -1,5 +1,9 @@
+using System.Globalization;
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using QuaroDor._01_Classes;
 using QuaroDor._02_Views;
 using Xunit;
@@ -22,6 +26,41 @@ public class MainWindowTests
             Assert.Equal([view], views.Where(v => v.IsVisible));
         }
         main.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task OpeningTheMainWindowLoadsTheExpiryDatesThenRefreshesTheChainsOnce()
+    {
+        var hints = GlobalDatabase.MongoDatabase2!.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        hints.DeleteMany(new BsonDocument());
+        var expiry = DateTime.Today.AddDays(20);
+        hints.InsertOne(new BsonDocument { { "name", "NIFTY" }, { "expiry", expiry.ToString("dd-MMM-yy", CultureInfo.InvariantCulture) } });
+        var side = "{\"underlyingValue\": 24137.6, \"openInterest\": 50000, \"changeinOpenInterest\": 1000, \"totalTradedVolume\": 100, " +
+                   "\"impliedVolatility\": 12, \"lastPrice\": 150, \"change\": 5}";
+        File.WriteAllText(Path.Combine(TestApp.NseData, "option-chain", "NIFTY.json"),
+            $"{{\"records\": {{\"data\": [{{\"strikePrice\": 24100, \"expiryDates\": \"{expiry.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture)}\", " +
+            $"\"CE\": {side}, \"PE\": {side}}}]}}}}");
+        Ui.Sql("DELETE FROM Underlying");
+        var cycles = 0;
+        EventHandler count = (_, _) => Interlocked.Increment(ref cycles);
+        App.OptionChainCycleCompleted += count;
+        TestApp.HoldOptionChainRefresh(false);
+        try
+        {
+            var main = await Ui.OpenMainAsync();
+            await Ui.Until(() => cycles == 1, 20000);
+            Assert.Equal(expiry.ToString("dd-MMM-yy", CultureInfo.InvariantCulture), App.GlobalVariables.Niftyexpiry);
+            Assert.Equal(24137.6, Ui.Sql("SELECT Value FROM Underlying WHERE \"Index\" = 'NIFTY 50'"));
+            main.Close();
+        }
+        finally
+        {
+            App.OptionChainCycleCompleted -= count;
+            (typeof(App).GetField("_optionChainScheduler", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null) as IDisposable)?.Dispose();
+            TestApp.HoldOptionChainRefresh(true);
+            hints.DeleteMany(new BsonDocument());
+            Ui.CloseAll();
+        }
     }
 
     [AvaloniaFact]

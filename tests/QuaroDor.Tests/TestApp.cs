@@ -12,6 +12,9 @@ using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(QuaroDor.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One Application and dispatcher for the run: rebuilding them before each test races the program's background work
+// (hints listener, timers) posting to the dispatcher, which left later tests without fonts or a UI thread.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace QuaroDor.Tests;
 
@@ -47,6 +50,10 @@ public static class TestApp
         }
     }
 
+    /// <summary>Held: opening the main window starts no option-chain refresh, as if one already ran.</summary>
+    public static void HoldOptionChainRefresh(bool held) =>
+        typeof(App).GetField("_optionChainStart", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, held ? Task.CompletedTask : null);
+
     public static AppBuilder BuildAvaloniaApp()
     {
         Directory.CreateDirectory(Path.Combine(NseData, "option-chain"));
@@ -56,6 +63,9 @@ public static class TestApp
         MongoPort = Mongo.Start();
         Environment.SetEnvironmentVariable("QUARODOR_MONGO", $"mongodb://127.0.0.1:{MongoPort}/?serverSelectionTimeoutMS=2000");
         Environment.SetEnvironmentVariable("QUARODOR_NSE", $"http://127.0.0.1:{Nse.Start()}");
+        // The program's own option-chain refresh (expiry dates, then the loaders at start and every market minute)
+        // writes into the tables and files that tests fill; it runs only in the test that checks it.
+        HoldOptionChainRefresh(true);
         Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Add((Window)s!));
         Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Remove((Window)s!));
         return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
