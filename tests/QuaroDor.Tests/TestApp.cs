@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Microsoft.Data.Sqlite;
 using MongoStandIn;
 using NseStandIn;
@@ -66,7 +67,13 @@ public static class TestApp
         // The program's own option-chain refresh (expiry dates, then the loaders at start and every market minute)
         // writes into the tables and files that tests fill; it runs only in the test that checks it.
         HoldOptionChainRefresh(true);
-        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Add((Window)s!));
+        // A test closes a window at once; the program never closes its windows while their views still have work
+        // posted (Resurrect's cursor), so that work runs before the window goes.
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) =>
+        {
+            OpenWindows.Add((Window)s!);
+            ((Window)s!).Closing += (_, _) => Dispatcher.UIThread.RunJobs();
+        });
         Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Remove((Window)s!));
         return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
