@@ -35,11 +35,7 @@ public class MainWindowTests
         hints.DeleteMany(new BsonDocument());
         var expiry = DateTime.Today.AddDays(20);
         hints.InsertOne(new BsonDocument { { "name", "NIFTY" }, { "expiry", expiry.ToString("dd-MMM-yy", CultureInfo.InvariantCulture) } });
-        var side = "{\"underlyingValue\": 24137.6, \"openInterest\": 50000, \"changeinOpenInterest\": 1000, \"totalTradedVolume\": 100, " +
-                   "\"impliedVolatility\": 12, \"lastPrice\": 150, \"change\": 5}";
-        File.WriteAllText(Path.Combine(TestApp.NseData, "option-chain", "NIFTY.json"),
-            $"{{\"records\": {{\"data\": [{{\"strikePrice\": 24100, \"expiryDates\": \"{expiry.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture)}\", " +
-            $"\"CE\": {side}, \"PE\": {side}}}]}}}}");
+        OptionChainLoaderTests.ServeNifty();
         Ui.Sql("DELETE FROM Underlying");
         var cycles = 0;
         EventHandler count = (_, _) => Interlocked.Increment(ref cycles);
@@ -47,11 +43,10 @@ public class MainWindowTests
         TestApp.HoldOptionChainRefresh(false);
         try
         {
-            var main = await Ui.OpenMainAsync();
+            await Ui.OpenMainAsync();
             await Ui.Until(() => cycles == 1, 20000);
             Assert.Equal(expiry.ToString("dd-MMM-yy", CultureInfo.InvariantCulture), App.GlobalVariables.Niftyexpiry);
             Assert.Equal(24137.6, Ui.Sql("SELECT Value FROM Underlying WHERE \"Index\" = 'NIFTY 50'"));
-            main.Close();
         }
         finally
         {

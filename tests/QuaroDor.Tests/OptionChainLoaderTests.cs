@@ -36,7 +36,8 @@ public class OptionChainLoaderTests
         return values;
     }
 
-    private static void ServeNifty()
+    /// <summary>Serves a NIFTY chain (spot 24137.6) for the expiry 20 days from today.</summary>
+    internal static void ServeNifty()
     {
         const double spot = 24137.6;
         Serve("NIFTY",
