@@ -24,17 +24,26 @@ public partial class App : Application
     private static OptionChainScheduler? _optionChainScheduler;
 
     /// <summary>
-    /// For a user who is in: loads this week's expiry dates, then starts the option-chain refresh
-    /// (once per run).
+    /// For a user who is in: loads this week's expiry dates, which the strategy views read as they load,
+    /// then opens the main window.
+    /// </summary>
+    public static async Task OpenMainWindowAsync()
+    {
+        await ExpiryFetch.InitializeExpiryDatesAsync();
+        new W050000Main().Show();
+    }
+
+    /// <summary>
+    /// Starts the option-chain refresh from the main window, once the expiry dates are loaded (once per run).
     /// </summary>
     public static Task StartOptionChainRefreshAsync() => _optionChainStart ??= StartOptionChainSchedulerAsync();
 
-    private static async Task StartOptionChainSchedulerAsync()
+    private static Task StartOptionChainSchedulerAsync()
     {
-        await ExpiryFetch.InitializeExpiryDatesAsync();
         _optionChainScheduler = new OptionChainScheduler(
             [new NiftyOptionChain(), new BankniftyOptionChain(), new FinniftyOptionChain(), new EquityPerformance()]);
         _optionChainScheduler.CycleCompleted += (sender, e) => OptionChainCycleCompleted?.Invoke(sender, e);
+        return Task.CompletedTask;
     }
 
     public override void Initialize()
@@ -53,15 +62,15 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// The setup wizard, with the version window over it, until the wizard has stored a user
-    /// (a row in SetUp); the login after that.
+    /// The setup wizard, with the version window over it, until the wizard has stored what the login needs
+    /// (the user ID and the security question); the login after that.
     /// </summary>
     public static Window OpenFirstWindow()
     {
         using var connection = GlobalDatabase.GetSqLiteConnection();
         connection.Open();
         using var command = connection.CreateCommand();
-        command.CommandText = "SELECT COUNT(*) FROM SetUp";
+        command.CommandText = "SELECT EXISTS (SELECT 1 FROM LoginID) AND EXISTS (SELECT 1 FROM Security)";
         if ((long)command.ExecuteScalar()! > 0)
         {
             var login = new W040000Login();

@@ -27,6 +27,7 @@ public partial class W030400Broker : UserControl
     public W030400Broker()
     {
         InitializeComponent();
+        TextBox02.AddHandler(TextInputEvent, TextBox02_OnTextInput, RoutingStrategies.Tunnel);
         this.GetObservable(IsVisibleProperty)
             .Where(visible => visible)
             .Subscribe(OnVisibleChanged);

@@ -81,10 +81,9 @@ public partial class W030500AnoBroker : UserControl
         }
     }
     
-    private void Button02_OnClick(object? sender, RoutedEventArgs e)
+    private async void Button02_OnClick(object? sender, RoutedEventArgs e)
     {
-        var w050000Main = new W050000Main();
-        w050000Main.Show();
+        await App.OpenMainWindowAsync();
         _host?.Close();
     }
 }

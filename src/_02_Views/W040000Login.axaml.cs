@@ -78,7 +78,7 @@ public partial class W040000Login : Window
                     return;
                 }
 
-                new W050000Main().Show();
+                await App.OpenMainWindowAsync();
                 Close();
             }
         }
@@ -291,7 +291,7 @@ public partial class W040000Login : Window
                     insertCmd.Parameters.AddWithValue("@status", rememberMeStatus);
                     await insertCmd.ExecuteNonQueryAsync();
                     
-                    new W050000Main().Show();
+                    await App.OpenMainWindowAsync();
                     Close();
                 }
                 else

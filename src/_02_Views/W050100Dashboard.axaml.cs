@@ -170,17 +170,7 @@ public partial class W050100Dashboard : UserControl
                 };
 
                 #pragma warning disable CS0419
-                barSeries.PointMeasured += point =>
-                {
-                    double? hoverAmount = null;
-                    double value = barData[point.Index];
-
-                    if (value > 0 && value == maxProfit)
-                        hoverAmount = 36;
-
-                    else if (value < 0 && value == maxLoss)
-                        hoverAmount = -9;
-                };
+                barSeries.PointMeasured += new ProfitLossShading { maxProfit = maxProfit, maxLoss = maxLoss }.ApplyShade;
                 #pragma warning restore CS0419
                 
                 BarChartView.Series =

@@ -70,8 +70,8 @@ public partial class W050400Indian : UserControl
         }
     }
 
-    // Index values of all three indices, and support, PCRs and resistance of the chosen one, as the
-    // option-chain loaders leave them in Underlying.
+    // Index values of all three indices, and support, PCRs, resistance and trend of the chosen one, as the
+    // option-chain loaders leave them in Underlying; the chosen one's sentiment as its loader set it.
     private void Update_Summary()
     {
         var enIn = System.Globalization.CultureInfo.GetCultureInfo("en-IN");
@@ -83,11 +83,18 @@ public partial class W050400Indian : UserControl
         };
         foreach (var label in new[] { Label24, Label25, Label26, Label27 })
             label.Content = "-";
+        Label28.Content = null;
+        Label29.Content = "Sentiment: " + selected switch
+        {
+            "BANKNIFTY" => App.GlobalVariables.BankniftySentiment,
+            "FINNIFTY" => App.GlobalVariables.FinniftySentiment,
+            _ => App.GlobalVariables.NiftySentiment
+        };
 
         using var cn = GlobalDatabase.GetSqLiteConnection();
         cn.Open();
         using var cmd = cn.CreateCommand();
-        cmd.CommandText = "SELECT \"Index\", Value, IntradayPCR, TotalPCR, Support, Resistance FROM Underlying";
+        cmd.CommandText = "SELECT \"Index\", Value, IntradayPCR, TotalPCR, Support, Resistance, Trend FROM Underlying";
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
         {
@@ -107,6 +114,7 @@ public partial class W050400Indian : UserControl
             Label25.Content = Convert.ToDouble(reader["TotalPCR"]).ToString("N2", enIn);
             Label26.Content = Convert.ToDouble(reader["IntradayPCR"]).ToString("N2", enIn);
             Label27.Content = Convert.ToDouble(reader["Resistance"]).ToString("N0", enIn);
+            Label28.Content = "Trend: " + reader["Trend"];
         }
     }
 

@@ -210,7 +210,7 @@ public partial class W050500OptionPricing : UserControl
 
         AddCaption(grid, nameScope, "Label27", "Price", 0, 13);
         var priceTextBox = AddTextBox(grid, nameScope, "TextBox05", "Enter Entry Price", 13);
-        priceTextBox.TextInput += root.TextBoxAmount_OnTextInput;
+        priceTextBox.AddHandler(InputElement.TextInputEvent, root.TextBoxAmount_OnTextInput, RoutingStrategies.Tunnel);
         priceTextBox.TextChanged += root.TextBoxAmount_OnTextChanged;
 
         var calculateButton = new Button

@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -395,7 +396,7 @@ public partial class W050600Journal : UserControl
     private TextBox CreateAmountTextBox(INameScope nameScope, string name, Thickness margin, string placeholder)
     {
         var textBox = CreateTextBox(nameScope, name, margin, placeholder);
-        textBox.TextInput += TextBoxAmount_OnTextInput;
+        textBox.AddHandler(TextInputEvent, TextBoxAmount_OnTextInput, RoutingStrategies.Tunnel);
         textBox.TextChanged += TextBoxAmount_OnTextChanged;
         return textBox;
     }

@@ -69,7 +69,22 @@ public partial class W050900Settings : UserControl
 
     public void SetHost(W050000Main host) => _host = host;
 
-    public Task TriggerDataLoadAsync() => Task.CompletedTask;
+    // The profile beside the picture, as the wizard stored it and the login found it, and the version.
+    public async Task TriggerDataLoadAsync()
+    {
+        await using var connection = GlobalDatabase.GetSqLiteConnection();
+        await connection.OpenAsync();
+        await using var command = new Microsoft.Data.Sqlite.SqliteCommand("SELECT FullName, MimenexID FROM SetUp LIMIT 1", connection);
+        await using var reader = await command.ExecuteReaderAsync();
+        if (await reader.ReadAsync())
+        {
+            Label02.Content = reader["FullName"].ToString();
+            Label03.Content = reader["MimenexID"].ToString();
+        }
+
+        Label04.Content = App.GlobalVariables.MembershipDate?.ToString("dd-MMMM-yyyy");
+        Label08.Content = $"Version: {App.GlobalVariables.Version?.ToString(3)}";
+    }
     
     public W050900Settings()
     {
@@ -77,6 +92,7 @@ public partial class W050900Settings : UserControl
         
         string _absoluteFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor");
         _httpSaveImage = Path.Combine(_absoluteFilePath, "_Log", "01_Img", "ProfilePic.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(_brokerListFile)!);
     }
 
     private void InitializeComponent()

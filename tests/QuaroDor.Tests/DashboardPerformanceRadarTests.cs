@@ -6,6 +6,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Avalonia;
+using LiveChartsCore.SkiaSharpView.Drawing.Geometries;
+using LiveChartsCore.SkiaSharpView.Painting;
 using QuaroDor._01_Classes;
 using QuaroDor._02_Views;
 using Xunit;
@@ -113,6 +115,27 @@ public class DashboardPerformanceRadarTests
         Assert.Equal("Gate", Text(view, "Label54"));
         Assert.Equal("3.00%", Text(view, "Label55"));               // (0.04 + 0.02 + 0.03) / 3
         Assert.Equal("-2.00%", Text(view, "Label56"));              // (-0.01 - 0.03) / 2
+
+        main.Close();
+        ClearTables();
+    }
+
+    [AvaloniaFact]
+    public async Task DashboardBarsAreShadedByTheirShareOfTheLargestProfitOrLoss()
+    {
+        ClearTables();
+        Ui.Sql("INSERT INTO BrokerIND (Name, Capital) VALUES ('Zerodha', 100000)");
+        foreach (var (day, profit) in new[] { (1, 900.0), (2, 400.0), (3, 100.0), (4, -300.0), (5, -150.0) })
+            Account($"{day:00}-Jan-26", "Zerodha", 100000, profit);
+
+        var (main, view) = await OpenDashboardAsync();
+        var chart = Find<CartesianChart>(view, "BarChartView");
+        (byte, byte, byte)?[] Shades() => chart.Series.Single().Fetch(chart.CoreChart).Take(5)
+            .Select(point => (point.Context.Visual as RoundedRectangleGeometry)?.Fill is SolidColorPaint paint
+                ? (paint.Color.Red, paint.Color.Green, paint.Color.Blue) : ((byte, byte, byte)?)null).ToArray();
+        await Ui.Until(() => Shades().All(shade => shade != null));
+        Assert.Equal(new[] { "HaritaGhana", "Harita", "HaritaManda", "RaktaGhana", "Rakta" }
+            .Select(key => ((ISolidColorBrush)Brush(key)).Color).Select(c => ((byte, byte, byte)?)(c.R, c.G, c.B)), Shades());
 
         main.Close();
         ClearTables();

@@ -84,6 +84,22 @@ public class IndianOptionPricingTests
         Clear();
     }
 
+    [AvaloniaFact]
+    public async Task TheStatusLineShowsTheChosenIndexsTrendAndSentiment()
+    {
+        Clear();
+        Underlying("NIFTY 50", 24137.6, 1.8, 0.54, "Bullish", 24000, 24200);
+        Underlying("BANKNIFTY", 52345.7, 2.45, 0.43, "Strong Bearish", 52000, 52500);
+        (App.GlobalVariables.NiftySentiment, App.GlobalVariables.BankniftySentiment) = ("Bullish", "Neutral");
+        var main = await Ui.OpenMainAsync();
+        var view = main.FindControl<W050400Indian>("IndianView")!;
+        await main.ShowOnly(view);
+        Ui.Press(view.FindControl<Label>("Label19")!);
+        Assert.Equal(["Trend: Strong Bearish", "Sentiment: Neutral"], new[] { "Label28", "Label29" }.Select(name => view.FindControl<Label>(name)!.Content?.ToString()));
+        Ui.CloseAll();
+        Clear();
+    }
+
     private static LiveChartsCore.SkiaSharpView.Avalonia.CartesianChart Chart(Control view, string name) =>
         view.FindControl<LiveChartsCore.SkiaSharpView.Avalonia.CartesianChart>(name)!;
 

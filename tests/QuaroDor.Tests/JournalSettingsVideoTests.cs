@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.FFmpegVideoPlayer;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -207,6 +208,43 @@ public class JournalSettingsVideoTests
     }
 
     [AvaloniaFact]
+    public async Task TheCapitalJournalAndOptionPriceBoxesRefuseATypedLetter()
+    {
+        var (main, journal) = await OpenJournalAsync();
+        var pricing = main.FindControl<W050500OptionPricing>("OptionPricingView")!;
+        var setup = new W030000Setup();
+        setup.Show();
+        var broker = setup.FindControl<W030400Broker>("BrokerView")!;
+        foreach (var (window, view, box) in new (Window, Control, string)[]
+                 { (main, journal, "TextBox08"), (main, pricing, "TextBox05"), (setup, broker, "TextBox02") })
+        {
+            if (view is W030400Broker) setup.ShowOnly(broker);
+            else await main.ShowOnly((UserControl)view);
+            var textBox = Find<TextBox>(view, box);
+            textBox.Text = "";
+            window.UpdateLayout();
+            textBox.Focus();
+            foreach (var shown in TestApp.OpenWindows.OfType<W060000MessageBox>().ToList()) shown.Close();
+            window.KeyTextInput("a");
+            await Ui.Until(() => Ui.LastMessage() == "Only numbers and a decimal point are allowed.");
+            Assert.Equal("", textBox.Text);
+        }
+        Ui.CloseAll();
+    }
+
+    [AvaloniaFact]
+    public async Task SettingsShowsTheStoredProfileTheMembershipDateAndTheVersion()
+    {
+        App.GlobalVariables.MembershipDate = new DateTime(2027, 3, 31);
+        var (main, settings) = await OpenSettingsAsync();
+        await Ui.Until(() => Find<Label>(settings, "Label08").Content != null);
+        Assert.Equal(["Asha Rao", "MX1001", "31-March-2027", "Version: 1.0.0"],
+            new[] { "Label02", "Label03", "Label04", "Label08" }.Select(name => Find<Label>(settings, name).Content?.ToString()));
+        App.GlobalVariables.MembershipDate = null;
+        main.Close();
+    }
+
+    [AvaloniaFact]
     public async Task RenewShowsTheLoginCodeAndRedeemMasksByTheSwitch()
     {
         Ui.Sql("INSERT INTO Tbl_16_License (TraderCode) VALUES ('TC-4471')");
@@ -230,20 +268,20 @@ public class JournalSettingsVideoTests
     public async Task ListAddAndDeleteWorkOnTheBrokerListAndDeleteOpensTheDeleteBrokerWindow()
     {
         var file = Path.Combine("_Log", "02_Misc", "List_Brokers.txt");
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllLines(file, ["Zerodha", "Upstox"]);
+        if (Directory.Exists("_Log")) Directory.Delete("_Log", true);
         try
         {
             var (main, settings) = await OpenSettingsAsync();
             var list = Find<ListBox>(settings, "ListBox_Brokers");
-            Ui.Click(Find<Button>(settings, "Button03"));
-            Assert.Equal(["Zerodha", "Upstox"], list.Items.Cast<string>());
-            Assert.Equal("Zerodha", Find<TextBox>(settings, "TxtB_MongoBrokers").Text);
-
-            Find<TextBox>(settings, "TxtB_MongoBrokers").Text = "Angel One";
             Find<ComboBox>(settings, "ComboBox01").SelectedIndex = 0;
-            Ui.Click(Find<Button>(settings, "Button04"));
-            Assert.Equal(["Zerodha", "Upstox", "Angel One"], File.ReadAllLines(file));
+            foreach (var broker in new[] { "Zerodha", "Upstox", "Angel One" })
+            {
+                Find<TextBox>(settings, "TxtB_MongoBrokers").Text = broker;
+                Ui.Click(Find<Button>(settings, "Button04"));
+            }
+            Ui.Click(Find<Button>(settings, "Button03"));
+            Assert.Equal(["Zerodha", "Upstox", "Angel One"], list.Items.Cast<string>());
+            Assert.Equal("Zerodha", Find<TextBox>(settings, "TxtB_MongoBrokers").Text);
 
             list.SelectedIndex = 1;
             Find<ComboBox>(settings, "ComboBox01").SelectedIndex = 1;

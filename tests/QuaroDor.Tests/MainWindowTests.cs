@@ -43,7 +43,7 @@ public class MainWindowTests
         TestApp.HoldOptionChainRefresh(false);
         try
         {
-            await Ui.OpenMainAsync();
+            await App.OpenMainWindowAsync();
             await Ui.Until(() => cycles == 1, 20000);
             Assert.Equal(expiry.ToString("dd-MMM-yy", CultureInfo.InvariantCulture), App.GlobalVariables.Niftyexpiry);
             Assert.Equal(24137.6, Ui.Sql("SELECT Value FROM Underlying WHERE \"Index\" = 'NIFTY 50'"));

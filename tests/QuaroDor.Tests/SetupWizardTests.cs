@@ -57,8 +57,19 @@ public class SetupWizardTests
         await Ui.Until(() => broker.IsVisible);
         setup.ShowOnly(another);
         Ui.Click(another.FindControl<Button>("Button02")!);
+        await Ui.Until(() => TestApp.OpenWindows.OfType<W050000Main>().Any());
         var main = Ui.Open<W050000Main>();
         await Ui.Until(() => main.FindControl<W050100Dashboard>("DashboardView")!.IsVisible && !setup.IsVisible);
+        Ui.CloseAll();
+    }
+
+    [AvaloniaFact]
+    public void AWizardLeftBeforeItsSecurityQuestionOpensAgainInsteadOfTheLogin()
+    {
+        Ui.ClearUser();
+        Ui.Sql("INSERT INTO SetUp (FullName, MimenexID) VALUES ('Asha Rao', 'MX1001')");
+        Ui.Sql("INSERT INTO LoginID (Login, Password) VALUES ('asha', 'abcd')");
+        Assert.IsType<W030000Setup>(App.OpenFirstWindow());
         Ui.CloseAll();
     }
 

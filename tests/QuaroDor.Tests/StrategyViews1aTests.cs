@@ -179,6 +179,38 @@ public class StrategyViews1aTests
     }
 
     [AvaloniaFact]
+    public async Task HighwayBoundaryAndHindsightShowTheExpiryWeekLoadedAtLogin()
+    {
+        var expiries = GlobalDatabase.MongoDatabase2!.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        expiries.DeleteMany(new BsonDocument());
+        expiries.InsertMany([new BsonDocument { { "name", "NIFTY" }, { "expiry", "24-Dec-26" } }, new BsonDocument { { "name", "BANKNIFTY" }, { "expiry", "30-Dec-26" } }]);
+        App.GlobalVariables.Niftyexpirytext = App.GlobalVariables.Bankniftyexpirytext = string.Empty;
+        using var day = new Day("Open",
+            Doc("Highway", ("callOption", "48500 CE"), ("callOpen", 380.0), ("callHigh", 412.5), ("callLow", 350.0), ("callClose", 398.25),
+                ("putOption", "48000 PE"), ("putOpen", 300.0), ("putHigh", 320.0), ("putLow", 260.0), ("putClose", 275.5)),
+            Doc("Boundary", ("open", 48120.0), ("high", 48400.0), ("low", 47900.0), ("close", 48310.0)),
+            Doc("Hindsight", ("915open", 24100.0), ("915high", 24180.0), ("915low", 24050.0), ("915close", 24150.0), ("930open", 24150.0),
+                ("930high", 24220.0), ("930low", 24120.0), ("930close", 24200.0), ("1515open", 24190.0), ("1515high", 24260.0), ("1515low", 24170.0), ("1515close", 24240.0)));
+        try
+        {
+            Ui.StoreUser();
+            var login = Assert.IsType<W040000Login>(App.OpenFirstWindow());
+            await Ui.Until(() => login.FindControl<Label>("Label01")!.Content?.ToString()?.StartsWith("Hello") == true);
+            login.FindControl<TextBox>("TextBox01")!.Text = "asha";
+            login.FindControl<TextBox>("TextBox02")!.Text = "pass1";
+            Ui.Click(login.FindControl<Button>("Button01")!);
+            await Ui.Until(() => TestApp.OpenWindows.OfType<W050000Main>().Any(m => m.IsLoaded));
+            var main = Ui.Open<W050000Main>();
+            Assert.Equal(["Expiry Week: 30-Dec-26", "Expiry Week: 30-Dec-26", "Expiry Week: 24-Dec-26"],
+                [L(await Show(main, "Highway"), 30).Content, L(await Show(main, "Boundary"), 25).Content, L(await Show(main, "Hindsight"), 35).Content]);
+        }
+        finally
+        {
+            expiries.DeleteMany(new BsonDocument());
+        }
+    }
+
+    [AvaloniaFact]
     public async Task WithoutItsDocumentEachViewWaitsAndHidesItsLevels()
     {
         using var day = new Day("Open");
