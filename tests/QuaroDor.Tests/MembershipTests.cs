@@ -44,7 +44,7 @@ public class MembershipTests
         {
             var expire = Ui.Open<W060200Expire>();
             Ui.Click(expire.FindControl<Button>("Button01")!);
-            await Ui.Until(() => File.Exists(Path.Combine(browser, "opened")));
+            await Ui.Until(() => File.Exists(Path.Combine(browser, "opened")) && File.ReadAllText(Path.Combine(browser, "opened")).EndsWith('\n'));
             Assert.Equal("https://renewals.example/product/mimenex/", File.ReadAllText(Path.Combine(browser, "opened")).Trim());
             Assert.DoesNotContain(expire, TestApp.OpenWindows);
         }
