@@ -8,14 +8,14 @@ namespace QuaroDor.Tests;
 
 public class LoginTests
 {
-    private static async Task<W040000Login> OpenLoginAsync()
+    internal static async Task<W040000Login> OpenLoginAsync()
     {
         var login = Assert.IsType<W040000Login>(App.OpenFirstWindow());
         await Ui.Until(() => login.FindControl<Label>("Label01")!.Content?.ToString()?.StartsWith("Hello") == true);
         return login;
     }
 
-    private static void LogIn(W040000Login login, string user, string password)
+    internal static void LogIn(W040000Login login, string user, string password)
     {
         login.FindControl<TextBox>("TextBox01")!.Text = user;
         login.FindControl<TextBox>("TextBox02")!.Text = password;

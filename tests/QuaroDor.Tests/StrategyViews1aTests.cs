@@ -52,6 +52,16 @@ public class StrategyViews1aTests
         return doc;
     }
 
+    private static BsonDocument HighwayDoc => Doc("Highway", ("callOption", "48500 CE"), ("callOpen", 380.0), ("callHigh", 412.5), ("callLow", 350.0),
+        ("callClose", 398.25), ("putOption", "48000 PE"), ("putOpen", 300.0), ("putHigh", 320.0), ("putLow", 260.0), ("putClose", 275.5));
+
+    private static BsonDocument BoundaryDoc => Doc("Boundary", ("open", 48120.0), ("high", 48400.0), ("low", 47900.0), ("close", 48310.0));
+
+    /// <summary>The 09:15, 09:30 and 15:15 candles of a Hindsight day.</summary>
+    private static (string, BsonValue)[] HindsightCandles() => [("915open", 24100.0), ("915high", 24180.0), ("915low", 24050.0), ("915close", 24150.0),
+        ("930open", 24150.0), ("930high", 24220.0), ("930low", 24120.0), ("930close", 24200.0),
+        ("1515open", 24190.0), ("1515high", 24260.0), ("1515low", 24170.0), ("1515close", 24240.0)];
+
     private static void Set(string name, params (string Field, BsonValue Value)[] fields) =>
         Hints.UpdateOne(new BsonDocument("name", name), new BsonDocument("$set", Doc(name, fields)), new UpdateOptions { IsUpsert = true });
 
@@ -69,8 +79,7 @@ public class StrategyViews1aTests
     [AvaloniaFact]
     public async Task HighwayShowsYesterdaysOptionCandlesAndTheirEntryTargetAndStopLoss()
     {
-        using var day = new Day("Open", Doc("Highway", ("callOption", "48500 CE"), ("callOpen", 380.0), ("callHigh", 412.5), ("callLow", 350.0), ("callClose", 398.25),
-            ("putOption", "48000 PE"), ("putOpen", 300.0), ("putHigh", 320.0), ("putLow", 260.0), ("putClose", 275.5)));
+        using var day = new Day("Open", HighwayDoc);
         var view = await Show(await Ui.OpenMainAsync(), "Highway");
 
         Assert.Equal(["48500 CE", "380", "412.5", "350", "398.25", "48000 PE", "300", "320", "260", "275.5"], Texts(view, 20, 21, 22, 23, 24, 25, 26, 27, 28, 29));
@@ -84,7 +93,7 @@ public class StrategyViews1aTests
     [AvaloniaFact]
     public async Task BoundaryShowsItsRetracementLevelsFromYesterdaysRange()
     {
-        using var day = new Day("Open", Doc("Boundary", ("open", 48120.0), ("high", 48400.0), ("low", 47900.0), ("close", 48310.0)));
+        using var day = new Day("Open", BoundaryDoc);
         var view = await Show(await Ui.OpenMainAsync(), "Boundary");
 
         Assert.Equal(["48120", "48400", "48310"], Texts(view, 21, 22, 24));
@@ -133,9 +142,7 @@ public class StrategyViews1aTests
     public async Task HindsightShowsItsHoldOrShapeLayoutBeforeAndAfterTheLaterCandles()
     {
         // band of the 09:15 and 09:30 candles: 24050..24220; the 15:15 candle 24170..24260 crosses its top: Hold
-        (string, BsonValue)[] candles = [("915open", 24100.0), ("915high", 24180.0), ("915low", 24050.0), ("915close", 24150.0),
-            ("930open", 24150.0), ("930high", 24220.0), ("930low", 24120.0), ("930close", 24200.0),
-            ("1515open", 24190.0), ("1515high", 24260.0), ("1515low", 24170.0), ("1515close", 24240.0)];
+        var candles = HindsightCandles();
         using (new Day("Open", Doc("Hindsight", candles)))
         {
             var main = await Ui.OpenMainAsync();
@@ -185,20 +192,11 @@ public class StrategyViews1aTests
         expiries.DeleteMany(new BsonDocument());
         expiries.InsertMany([new BsonDocument { { "name", "NIFTY" }, { "expiry", "24-Dec-26" } }, new BsonDocument { { "name", "BANKNIFTY" }, { "expiry", "30-Dec-26" } }]);
         App.GlobalVariables.Niftyexpirytext = App.GlobalVariables.Bankniftyexpirytext = string.Empty;
-        using var day = new Day("Open",
-            Doc("Highway", ("callOption", "48500 CE"), ("callOpen", 380.0), ("callHigh", 412.5), ("callLow", 350.0), ("callClose", 398.25),
-                ("putOption", "48000 PE"), ("putOpen", 300.0), ("putHigh", 320.0), ("putLow", 260.0), ("putClose", 275.5)),
-            Doc("Boundary", ("open", 48120.0), ("high", 48400.0), ("low", 47900.0), ("close", 48310.0)),
-            Doc("Hindsight", ("915open", 24100.0), ("915high", 24180.0), ("915low", 24050.0), ("915close", 24150.0), ("930open", 24150.0),
-                ("930high", 24220.0), ("930low", 24120.0), ("930close", 24200.0), ("1515open", 24190.0), ("1515high", 24260.0), ("1515low", 24170.0), ("1515close", 24240.0)));
+        using var day = new Day("Open", HighwayDoc, BoundaryDoc, Doc("Hindsight", HindsightCandles()));
         try
         {
             Ui.StoreUser();
-            var login = Assert.IsType<W040000Login>(App.OpenFirstWindow());
-            await Ui.Until(() => login.FindControl<Label>("Label01")!.Content?.ToString()?.StartsWith("Hello") == true);
-            login.FindControl<TextBox>("TextBox01")!.Text = "asha";
-            login.FindControl<TextBox>("TextBox02")!.Text = "pass1";
-            Ui.Click(login.FindControl<Button>("Button01")!);
+            LoginTests.LogIn(await LoginTests.OpenLoginAsync(), "asha", "pass1");
             await Ui.Until(() => TestApp.OpenWindows.OfType<W050000Main>().Any(m => m.IsLoaded));
             var main = Ui.Open<W050000Main>();
             Assert.Equal(["Expiry Week: 30-Dec-26", "Expiry Week: 30-Dec-26", "Expiry Week: 24-Dec-26"],
