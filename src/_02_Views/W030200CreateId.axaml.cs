@@ -172,7 +172,7 @@ public partial class W030200CreateId : UserControl
                                          insertSql, connection, transaction))
                         {
                             deleteCmd.Parameters.AddWithValue("@Login", login);
-                            deleteCmd.Parameters.AddWithValue("@Password", password);
+                            deleteCmd.Parameters.AddWithValue("@Password", PasswordHash.Hash(password));
                             await deleteCmd.ExecuteNonQueryAsync();
                         }
 

@@ -162,6 +162,7 @@ public partial class W030300Security : UserControl
             {
                 AppLogger.LogError("Error:", ex);
                 MessageBoxHelper.Show("An error occurred: " + ex.Message, isOkOnly: false);
+                return;
             }
 
             // showcase

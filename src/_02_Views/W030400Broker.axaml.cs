@@ -149,7 +149,7 @@ public partial class W030400Broker : UserControl
                      "INSERT INTO AccountIND (Date, Name, Capital, NetProfit) VALUES (@Date, @Name, @Capital, @NetProfit)",
                      connection))
         {
-            command.Parameters.AddWithValue("@Date", DateTime.Now.ToString("dd-MMM-yy"));
+            command.Parameters.AddWithValue("@Date", DateTime.Now.ToString("dd-MMM-yy", CultureInfo.InvariantCulture));
             command.Parameters.AddWithValue("@Name", TextBox01.Text);
             command.Parameters.AddWithValue("@Capital", capital);
             command.Parameters.AddWithValue("@NetProfit", 0);
@@ -191,7 +191,11 @@ public partial class W030400Broker : UserControl
                 if (e.Text == "." && currentText.Contains("."))
                 {
                     e.Handled = true;
-                    MessageBoxHelper.Show("Only one decimal point is allowed.", false);
+                    // The point the formatted amount already shows: typing it before there moves to the decimals.
+                    if (textBox.CaretIndex <= currentText.IndexOf('.'))
+                        textBox.CaretIndex = currentText.IndexOf('.') + 1;
+                    else
+                        MessageBoxHelper.Show("Only one decimal point is allowed.", false);
                 }
             }
         }

@@ -19,6 +19,8 @@ namespace QuaroDor._02_Views;
 public partial class W040000Login : Window
 {
     private bool _isMembershipChecked = false;
+    // The stored password that Remember Me put into the password box, which logs in as it is.
+    private string? _rememberedPassword;
 
     public W040000Login()
     {
@@ -136,7 +138,7 @@ public partial class W040000Login : Window
             if (reader.Read())
             {
                 TextBox01.Text = reader["Login"].ToString() ?? string.Empty;
-                TextBox02.Text = reader["Password"].ToString() ?? string.Empty;
+                TextBox02.Text = _rememberedPassword = reader["Password"].ToString() ?? string.Empty;
             }
         }
 
@@ -272,13 +274,22 @@ public partial class W040000Login : Window
                 var password = TextBox02.Text ?? "";
 
                 await using var cmd = connection.CreateCommand();
-                cmd.CommandText = "SELECT COUNT(*) FROM LoginID WHERE Login = @login AND Password = @password";
+                cmd.CommandText = "SELECT Password FROM LoginID WHERE Login = @login";
                 cmd.Parameters.AddWithValue("@login", loginId);
-                cmd.Parameters.AddWithValue("@password", password);
 
-                var result = await cmd.ExecuteScalarAsync();
-                if (Convert.ToInt32(result) > 0)
+                if (await cmd.ExecuteScalarAsync() is string stored &&
+                    (password == stored && password == _rememberedPassword || PasswordHash.Verify(password, stored)))
                 {
+                    // A password stored before passwords were hashed is kept hashed from now on.
+                    if (!PasswordHash.IsHashed(stored))
+                    {
+                        await using var rehash = connection.CreateCommand();
+                        rehash.CommandText = "UPDATE LoginID SET Password = @password WHERE Login = @login";
+                        rehash.Parameters.AddWithValue("@password", PasswordHash.Hash(password));
+                        rehash.Parameters.AddWithValue("@login", loginId);
+                        await rehash.ExecuteNonQueryAsync();
+                    }
+
                     string rememberMeStatus = CheckBox01.IsChecked == true ? "Yes" : "No";
 
                     // Upsert Remember Login

@@ -191,7 +191,7 @@ public partial class W040100Reset : Window
                     var password = TextBox03.Text;
 
                     command.Parameters.AddWithValue("@Login", login);
-                    command.Parameters.AddWithValue("@Password", password);
+                    command.Parameters.AddWithValue("@Password", PasswordHash.Hash(password));
 
                     await command.ExecuteNonQueryAsync();
                 }

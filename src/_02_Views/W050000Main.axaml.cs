@@ -320,7 +320,8 @@ public partial class W050000Main : Window
         }
         finally
         {
-            _activeToastStrategy = null;
+            // A newer toast that came while this one loaded keeps its strategy for its own View.
+            if (_activeToastStrategy == strategyName) _activeToastStrategy = null;
         }
     }
 

@@ -216,10 +216,8 @@ public partial class W050100Dashboard : UserControl
                     reader["TotalPnL"] != DBNull.Value)
                 {
                     var truncatedDate = exitDate.Date; // Strip time from ExitDate
-                    // This assigns rather than adds. If two ExitDate strings fall on the same
-                    // date, for example with different times, the last one read replaces the
-                    // others.
-                    pnlByDate[truncatedDate] = Convert.ToDouble(reader["TotalPnL"]);
+                    // Two ExitDate strings on the same date, for example with different times, add up.
+                    pnlByDate[truncatedDate] = pnlByDate.GetValueOrDefault(truncatedDate) + Convert.ToDouble(reader["TotalPnL"]);
                 }
             }
         }
@@ -247,7 +245,7 @@ public partial class W050100Dashboard : UserControl
     {
         try
         {
-            var connection = GlobalDatabase.GetSqLiteConnection();
+            using var connection = GlobalDatabase.GetSqLiteConnection();
             connection.Open();
             const string sqlComm = "SELECT COUNT(*) FROM Journal";
             using var command = new SqliteCommand(sqlComm, connection);

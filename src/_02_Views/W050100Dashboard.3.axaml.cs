@@ -16,6 +16,9 @@ namespace QuaroDor._02_Views;
 
 public partial class W050100Dashboard : UserControl
 {
+	// An AccountIND date such as "05-Jan-24" as "240105", which sorts in date order as the text itself does not.
+	private const string DateOrder = "substr({0}, 8, 2) || printf('%02d', instr('JanFebMarAprMayJunJulAugSepOctNovDec', substr({0}, 4, 3))) || substr({0}, 1, 2)";
+
 	private async Task ComboBox01_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
 	{
 		try
@@ -54,7 +57,8 @@ public partial class W050100Dashboard : UserControl
 
 					// Capital = SUM of latest capital across all accounts (last record per account)
 					var capitalCmd = new SqliteCommand(
-						"SELECT SUM(Capital) FROM (SELECT Name, Capital FROM AccountIND WHERE Date = (SELECT MAX(Date) FROM AccountIND ai WHERE ai.Name = AccountIND.Name) GROUP BY Name)",
+						string.Format("SELECT SUM(Capital) FROM (SELECT Name, Capital FROM AccountIND WHERE {0} = (SELECT MAX({1}) FROM AccountIND ai WHERE ai.Name = AccountIND.Name) GROUP BY Name)",
+							string.Format(DateOrder, "Date"), string.Format(DateOrder, "ai.Date")),
 						connection);
 					var capitalResult = capitalCmd.ExecuteScalar();
 					decimal capital = capitalResult != null && capitalResult != DBNull.Value
@@ -103,7 +107,7 @@ public partial class W050100Dashboard : UserControl
 
 					// Capital — latest capital value
 					var capitalCmd = new SqliteCommand(
-						"SELECT Capital FROM AccountIND WHERE Name = @selectedAccount ORDER BY Date DESC LIMIT 1",
+						$"SELECT Capital FROM AccountIND WHERE Name = @selectedAccount ORDER BY {string.Format(DateOrder, "Date")} DESC, ROWID DESC LIMIT 1",
 						connection);
 					capitalCmd.Parameters.AddWithValue("@selectedAccount", selectedAccount);
 					var capitalResult = capitalCmd.ExecuteScalar();

@@ -245,13 +245,14 @@ public partial class W050300Radar : UserControl
 
     private Image AddMenuImage(Grid grid, NameScope nameScope, string name, int row, string fileName, bool clickable)
     {
+        using var stream = AssetLoader.Open(new Uri(ViewUri, "../00_Assets/Images/" + fileName));
         var image = new Image
         {
             Name = name,
             Cursor = new Cursor(clickable ? StandardCursorType.Hand : StandardCursorType.No),
             Height = 40,
             Width = 40,
-            Source = new Bitmap(AssetLoader.Open(new Uri(ViewUri, "../00_Assets/Images/" + fileName)))
+            Source = new Bitmap(stream)
         };
         Grid.SetRow(image, row);
         if (clickable)

@@ -212,7 +212,11 @@ namespace QuaroDor._02_Views
             if (sender is TextBox textBox && e.Text == "." && (textBox.Text ?? "").Contains('.'))
             {
                 e.Handled = true;
-                QuaroDor._01_Classes.MessageBoxHelper.Show("Only one decimal point is allowed.");
+                // The point the formatted amount already shows: typing it before there moves to the decimals.
+                if (textBox.CaretIndex <= textBox.Text!.IndexOf('.'))
+                    textBox.CaretIndex = textBox.Text.IndexOf('.') + 1;
+                else
+                    QuaroDor._01_Classes.MessageBoxHelper.Show("Only one decimal point is allowed.");
             }
         }
 
@@ -250,7 +254,7 @@ namespace QuaroDor._02_Views
 
             var numericText = numericBuilder.ToString();
 
-            if (!decimal.TryParse(numericText, out var amount))
+            if (!decimal.TryParse(numericText, NumberStyles.Number, CultureInfo.InvariantCulture, out var amount))
             {
                 _isFormatting = false;
                 return;

@@ -140,11 +140,13 @@ namespace QuaroDor._02_Views
                 catch (Exception ex)
                 {
                     AppLogger.LogError("Database Journal: ", ex);
+                    MessageBoxHelper.Show("An error occurred: " + ex.Message);
                 }
             }
             catch (Exception ex)
             {
                 AppLogger.LogError("Error Journal: ", ex);
+                MessageBoxHelper.Show("An error occurred: " + ex.Message);
             }
         }
     }

@@ -66,6 +66,7 @@ namespace QuaroDor._02_Views
             catch (Exception ex)
             {
                 AppLogger.LogError("Error Reconciliation: ", ex);
+                MessageBoxHelper.Show("An error occurred: " + ex.Message);
             }
         }
      }

@@ -183,7 +183,11 @@ public partial class W050600Journal : UserControl
             if (e.Text == "." && currentText.Contains("."))
             {
                 e.Handled = true;
-                MessageBoxHelper.Show("Only one decimal point is allowed.");
+                // The point the formatted amount already shows: typing it before there moves to the decimals.
+                if (textBox.CaretIndex <= currentText.IndexOf('.'))
+                    textBox.CaretIndex = currentText.IndexOf('.') + 1;
+                else
+                    MessageBoxHelper.Show("Only one decimal point is allowed.");
             }
         }
     }
@@ -217,7 +221,7 @@ public partial class W050600Journal : UserControl
             }
         }
 
-        if (!decimal.TryParse(validNumberStr, out decimal value))
+        if (!decimal.TryParse(validNumberStr, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal value))
         {
             _isFormatting = false;
             return;

@@ -742,9 +742,9 @@ public partial class W050900Settings : UserControl
 
     private void Button03_OnClick(object? sender, RoutedEventArgs e)
     {
-        ListBox_Brokers.ItemsSource = File.ReadAllLines(_brokerListFile);
+        ListBox_Brokers.ItemsSource = File.Exists(_brokerListFile) ? File.ReadAllLines(_brokerListFile) : [];
 
-        TxtB_MongoBrokers.Text = ((string[])ListBox_Brokers.ItemsSource!)[0];
+        TxtB_MongoBrokers.Text = ((string[])ListBox_Brokers.ItemsSource!).FirstOrDefault();
     }
     
     private void Button04_OnClick(object? sender, RoutedEventArgs e)
@@ -772,8 +772,10 @@ public partial class W050900Settings : UserControl
                     break;
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            AppLogger.LogError("Error Broker List: ", ex);
+            MessageBoxHelper.Show("An error occurred: " + ex.Message);
         }
     }
 

@@ -218,6 +218,27 @@ public class DashboardPerformanceRadarTests
     }
 
     [AvaloniaFact]
+    public async Task DashboardCapitalIsTheLatestRecordByDateNotByItsText()
+    {
+        ClearTables();
+        // As text "28-Jan-26" sorts after "15-Mar-26", which is the later day.
+        Account("28-Jan-26", "Zerodha", 100000, 0);
+        Account("15-Mar-26", "Zerodha", 120000, 20000);
+
+        var (main, view) = await OpenDashboardAsync();
+        var accounts = Find<ComboBox>(view, "ComboBox01");
+        foreach (var account in new[] { "Zerodha", "All Accounts" })
+        {
+            accounts.SelectedItem = account;
+            await Ui.Until(() => Text(view, "Label204") == account);
+            Assert.Equal(["₹ 1,20,000.00", "20.00%"], new[] { "Label207", "Label208" }.Select(n => Text(view, n)));
+        }
+
+        main.Close();
+        ClearTables();
+    }
+
+    [AvaloniaFact]
     public async Task DashboardAllTradesIsRefusedWithoutTradesElseListsTheJournal()
     {
         ClearTables();

@@ -165,6 +165,24 @@ public class JournalSettingsVideoTests
         var quantity = Find<TextBox>(j, "TextBox06");
         quantity.Text = "100000";
         await Ui.Until(() => quantity.Text == "1,00,000");
+
+        // A machine whose culture groups thousands with a point still reads the typed point as the decimal point.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var amount = Find<TextBox>(main.FindControl<W050500OptionPricing>("OptionPricingView")!, "TextBox05");
+            foreach (var box in new[] { price, amount })
+            {
+                box.Text = "1234.5";
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                Assert.Equal("₹ 1,234.50", box.Text);
+            }
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
         main.Close();
     }
 
@@ -208,7 +226,7 @@ public class JournalSettingsVideoTests
     }
 
     [AvaloniaFact]
-    public async Task TheCapitalJournalAndOptionPriceBoxesRefuseATypedLetter()
+    public async Task TheCapitalJournalAndOptionPriceBoxesRefuseATypedLetterAndTakeTypedDecimals()
     {
         var (main, journal) = await OpenJournalAsync();
         var pricing = main.FindControl<W050500OptionPricing>("OptionPricingView")!;
@@ -228,6 +246,12 @@ public class JournalSettingsVideoTests
             window.KeyTextInput("a");
             await Ui.Until(() => Ui.LastMessage() == "Only numbers and a decimal point are allowed.");
             Assert.Equal("", textBox.Text);
+
+            // After "25" the box shows "₹ 25.00"; the typed point moves to the decimals.
+            foreach (var shown in TestApp.OpenWindows.OfType<W060000MessageBox>().ToList()) shown.Close();
+            textBox.Focus();
+            foreach (var key in new[] { "2", "5", ".", "5" }) window.KeyTextInput(key);
+            Assert.Equal("₹ 25.50", textBox.Text);
         }
         Ui.CloseAll();
     }
@@ -273,6 +297,9 @@ public class JournalSettingsVideoTests
         {
             var (main, settings) = await OpenSettingsAsync();
             var list = Find<ListBox>(settings, "ListBox_Brokers");
+            // List before any Add: no file yet, an empty list.
+            Ui.Click(Find<Button>(settings, "Button03"));
+            Assert.Empty(list.Items);
             Find<ComboBox>(settings, "ComboBox01").SelectedIndex = 0;
             foreach (var broker in new[] { "Zerodha", "Upstox", "Angel One" })
             {

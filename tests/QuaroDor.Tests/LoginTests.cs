@@ -45,10 +45,14 @@ public class LoginTests
         LogIn(login, "asha", "pass1");
         await Ui.Until(() => TestApp.OpenWindows.OfType<W050000Main>().Any() && !login.IsVisible);
         Ui.CloseAll();
+        // The password stored before passwords were hashed is hashed once it logged in.
+        Assert.NotEqual("pass1", Ui.Sql("SELECT Password FROM LoginID WHERE Login = 'asha'"));
 
         var again = await OpenLoginAsync();
         await Ui.Until(() => again.FindControl<TextBox>("TextBox01")!.Text == "asha");
-        Assert.Equal("pass1", again.FindControl<TextBox>("TextBox02")!.Text);
+        Assert.NotEqual("pass1", again.FindControl<TextBox>("TextBox02")!.Text);
+        Ui.Click(again.FindControl<Button>("Button01")!);
+        await Ui.Until(() => TestApp.OpenWindows.OfType<W050000Main>().Any() && !again.IsVisible);
         Ui.CloseAll();
     }
 
@@ -72,6 +76,7 @@ public class LoginTests
         reset.FindControl<TextBox>("TextBox03")!.Text = "newpass";
         Ui.Click(reset.FindControl<Button>("Button01")!);
         await Ui.Until(() => TestApp.OpenWindows.OfType<W040000Login>().Any(w => w != login));
+        Assert.NotEqual("newpass", Ui.Sql("SELECT Password FROM LoginID WHERE Login = 'asha2'"));
 
         var next = Ui.Open<W040000Login>();
         await Ui.Until(() => next.FindControl<Label>("Label01")!.Content?.ToString()?.StartsWith("Hello") == true);

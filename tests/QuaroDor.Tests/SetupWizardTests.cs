@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
+using QuaroDor._01_Classes;
 using QuaroDor._02_Views;
 using Xunit;
 
@@ -33,7 +34,9 @@ public class SetupWizardTests
         Ui.Click(createId.FindControl<Button>("Button01")!);
         var security = setup.FindControl<W030300Security>("SecurityView")!;
         await Ui.Until(() => security.IsVisible);
-        Assert.Equal(1L, Ui.Sql("SELECT COUNT(*) FROM LoginID WHERE Login = 'asha' AND Password = 'abcd'"));
+        var stored = (string)Ui.Sql("SELECT Password FROM LoginID WHERE Login = 'asha'")!;
+        Assert.NotEqual("abcd", stored);
+        Assert.True(PasswordHash.Verify("abcd", stored));
 
         security.FindControl<ComboBox>("ComboBox01")!.SelectedIndex = 2;
         security.FindControl<TextBox>("TextBox01")!.Text = "Bruno";
@@ -70,6 +73,32 @@ public class SetupWizardTests
         Ui.Sql("INSERT INTO SetUp (FullName, MimenexID) VALUES ('Asha Rao', 'MX1001')");
         Ui.Sql("INSERT INTO LoginID (Login, Password) VALUES ('asha', 'abcd')");
         Assert.IsType<W030000Setup>(App.OpenFirstWindow());
+        Ui.CloseAll();
+    }
+
+    [AvaloniaFact]
+    public async Task TheSecurityStepStaysWhenItsAnswerCannotBeSaved()
+    {
+        Ui.ClearUser();
+        var setup = new W030000Setup();
+        setup.Show();
+        var security = setup.FindControl<W030300Security>("SecurityView")!;
+        setup.ShowOnly(security);
+        security.FindControl<ComboBox>("ComboBox01")!.SelectedIndex = 2;
+        security.FindControl<TextBox>("TextBox01")!.Text = "Bruno";
+        Ui.Sql("CREATE TRIGGER SecurityFails BEFORE INSERT ON Security BEGIN SELECT RAISE(ABORT, 'disk I/O error'); END");
+        try
+        {
+            Ui.Click(security.FindControl<Button>("Button01")!);
+            await Ui.Until(() => Ui.LastMessage()?.StartsWith("An error occurred: ") == true);
+            await Task.Delay(1500);
+            Assert.True(security.IsVisible);
+            Assert.False(setup.FindControl<W030400Broker>("BrokerView")!.IsVisible);
+        }
+        finally
+        {
+            Ui.Sql("DROP TRIGGER SecurityFails");
+        }
         Ui.CloseAll();
     }
 
