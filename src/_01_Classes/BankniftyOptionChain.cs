@@ -128,7 +128,7 @@ namespace QuaroDor._01_Classes
                     {
                         throw new Exception("No option chain data found");
                     }
-                    if (!DateTime.TryParse(App.GlobalVariables.Bankniftyexpiry, out DateTime selectedExpiry))
+                    if (!DateTime.TryParse(App.GlobalVariables.Bankniftyexpiry, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime selectedExpiry))
                     {
                         throw new Exception("Invalid Banknifty expiry value.");
                     }
@@ -209,7 +209,7 @@ namespace QuaroDor._01_Classes
                     }
 
                     DateTime expiryDate;
-                    if (!DateTime.TryParse(dayjs, out expiryDate))
+                    if (!DateTime.TryParse(dayjs, CultureInfo.InvariantCulture, DateTimeStyles.None, out expiryDate))
                     {
                         continue;
                     }
@@ -460,7 +460,7 @@ namespace QuaroDor._01_Classes
         {
             var indiaTimeZone = TimeZoneInfo.FindSystemTimeZoneById("India Standard Time");
             var indiaTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, indiaTimeZone);
-            var indiaTimeOnly = indiaTime.ToString("HH:mm");
+            var indiaTimeOnly = indiaTime.ToString("HH:mm", CultureInfo.InvariantCulture);
 
             var totalCeChangeOi = boundedItems.Sum(o => (double)o.Ce.ChangeInOpenInterest);
             var totalPeChangeOi = boundedItems.Sum(o => (double)o.Pe.ChangeInOpenInterest);

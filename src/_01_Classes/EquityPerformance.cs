@@ -85,6 +85,10 @@ namespace QuaroDor._01_Classes
                             throw new Exception("Empty response.");
                         }
 
+                        // A body that is not JSON (an error or block page) fails here, like a failed
+                        // download, before the file below is truncated.
+                        JsonDocument.Parse(json).Dispose();
+
                         lock (responseLock)
                         {
                             responses[endpoint.Key] = json;

@@ -104,7 +104,7 @@ namespace QuaroDor._01_Classes
                     throw new Exception("No option chain data found");
                 }
 
-                if (!DateTime.TryParse(App.GlobalVariables.Finniftyexpiry, out DateTime selectedExpiry))
+                if (!DateTime.TryParse(App.GlobalVariables.Finniftyexpiry, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime selectedExpiry))
                 {
                     throw new Exception("Invalid Finnifty expiry value.");
                 }
@@ -169,7 +169,7 @@ namespace QuaroDor._01_Classes
                     }
 
                     string expiryDate = expiryDatesProp.GetString();
-                    if (!DateTime.TryParse(expiryDate, out DateTime parsedDate))
+                    if (!DateTime.TryParse(expiryDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedDate))
                         continue;
                     if (parsedDate.Date != selectedExpiry.Date)
                         continue;
@@ -384,7 +384,7 @@ namespace QuaroDor._01_Classes
         {
             var istZone = TimeZoneInfo.FindSystemTimeZoneById("India Standard Time");
             DateTime currentIST = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, istZone);
-            string currentTimeIST = currentIST.ToString("HH:mm");
+            string currentTimeIST = currentIST.ToString("HH:mm", CultureInfo.InvariantCulture);
 
             double finalCallOI_Bounded = boundedItems.Sum(o => o.Ce.ChangeInOpenInterest);
             double finalPutOI_Bounded  = boundedItems.Sum(o => o.Pe.ChangeInOpenInterest);

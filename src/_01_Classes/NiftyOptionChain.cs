@@ -135,9 +135,9 @@ public class NiftyOptionChain : IOptionChainLoader, IDisposable
                     throw new Exception("No option chain data found");
                 }
 
-                // This parses with the current culture, separately from the exact parse above; a
+                // This parses with the invariant culture, separately from the exact parse above; a
                 // failure here is logged by the catch below rather than escaping.
-                if (!DateTime.TryParse(App.GlobalVariables.Niftyexpiry, out expiryDate))
+                if (!DateTime.TryParse(App.GlobalVariables.Niftyexpiry, CultureInfo.InvariantCulture, DateTimeStyles.None, out expiryDate))
                 {
                     throw new Exception("Invalid Nifty expiry value.");
                 }
@@ -212,7 +212,7 @@ public class NiftyOptionChain : IOptionChainLoader, IDisposable
                 }
 
                 string expiryDateRaw = niftyexpiryDate.GetString()!;
-                if (!DateTime.TryParse(expiryDateRaw, out DateTime niftycurrentRecordDate))
+                if (!DateTime.TryParse(expiryDateRaw, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime niftycurrentRecordDate))
                 {
                     continue;
                 }
@@ -552,7 +552,7 @@ public class NiftyOptionChain : IOptionChainLoader, IDisposable
         // only appended, so two refreshes in the same minute give two rows with the same Time.
         TimeZoneInfo istZone = TimeZoneInfo.FindSystemTimeZoneById("India Standard Time");
         DateTime istNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, istZone);
-        string timeString = istNow.ToString("HH:mm");
+        string timeString = istNow.ToString("HH:mm", CultureInfo.InvariantCulture);
 
         // Sums cover only the bounded window, unlike the all-strike totals used for the intraday
         // ratio.

@@ -90,11 +90,12 @@ public sealed class OptionChainScheduler : IDisposable
             // Loaders run concurrently; RunLoaderSafelyAsync swallows per-loader failures so one
             // bad symbol never faults WhenAll.
             await Task.WhenAll(_loaders.Select(RunLoaderSafelyAsync));
-            CycleCompleted?.Invoke(this, EventArgs.Empty);
+            if (!_disposed) CycleCompleted?.Invoke(this, EventArgs.Empty);
         }
         finally
         {
-            _tickLock.Release();
+            // Dispose may have run while the loaders did; the disposed lock is not released.
+            if (!_disposed) _tickLock.Release();
         }
     }
 
@@ -137,11 +138,11 @@ public sealed class OptionChainScheduler : IDisposable
                 await Task.WhenAll(_loaders.Select(RunLoaderSafelyAsync));
 
                 // On timer ticks this is raised on a thread-pool thread, not the UI thread.
-                CycleCompleted?.Invoke(this, EventArgs.Empty);
+                if (!_disposed) CycleCompleted?.Invoke(this, EventArgs.Empty);
             }
             finally
             {
-                _tickLock.Release();
+                if (!_disposed) _tickLock.Release();
             }
         }
         finally

@@ -29,7 +29,7 @@ namespace QuaroDor._01_Classes
 
         public async Task StartListeningAsync(string collectionName, CancellationToken cancellationToken = default)
         {
-            // Reconnects until cancelled; cancellation during the 5 s backoff throws
+            // Reconnects until cancelled; cancellation during a watch or the 5 s backoff throws
             // OperationCanceledException out of this method.
             while (!cancellationToken.IsCancellationRequested)
             {
@@ -65,9 +65,12 @@ namespace QuaroDor._01_Classes
                         });
                     }, cancellationToken);
                 }
-                catch (Exception)
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
-                    // Handle connection errors with backoff
+                    // Handle connection errors with backoff. A token the server refuses (one past its
+                    // change history) is dropped, so the next watch starts from now.
+                    AppLogger.LogError("TradingChangeListener: watch failed, retrying in 5 s", ex);
+                    if (ex is MongoCommandException) _resumeToken = null;
                     await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
                 }
             }

@@ -13,11 +13,13 @@ namespace QuaroDor._01_Classes
             image.RenderTransform = transform;
             image.RenderTransformOrigin = new Avalonia.RelativePoint(0.5, 0.5, Avalonia.RelativeUnit.Relative); // center scale
 
-            image.PointerEntered += (_, _) => StartZoomAnimation(transform, zoomScale, durationMs);
-            image.PointerExited += (_, _) => StartZoomAnimation(transform, 1.0, durationMs);
+            // The running animation is stopped before the next one starts, so they never fight.
+            DispatcherTimer? running = null;
+            image.PointerEntered += (_, _) => { running?.Stop(); running = StartZoomAnimation(transform, zoomScale, durationMs); };
+            image.PointerExited += (_, _) => { running?.Stop(); running = StartZoomAnimation(transform, 1.0, durationMs); };
         }
 
-        private static void StartZoomAnimation(ScaleTransform transform, double target, int durationMs)
+        private static DispatcherTimer StartZoomAnimation(ScaleTransform transform, double target, int durationMs)
         {
             double startX = transform.ScaleX;
             double delta = target - startX;
@@ -38,6 +40,7 @@ namespace QuaroDor._01_Classes
                     timer.Stop();
             };
             timer.Start();
+            return timer;
         }
 
         private static double EaseOutCubic(double t) => 1 - Math.Pow(1 - t, 3);

@@ -57,6 +57,17 @@ public class NotificationTests
     }
 
     [AvaloniaFact]
+    public async Task ALostMongoConnectionIsLoggedByTheHintsListener()
+    {
+        var log = Path.Combine(TestApp.Home, "config", "Vendor Apps", "QuaroDor", "Logs", $"{DateTime.Today:dd-MMM-yy}.log");
+        var seen = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+        var main = await Ui.OpenMainAsync();
+        using (TestApp.MongoDown())
+            await Ui.Until(() => File.Exists(log) && File.ReadAllText(log)[seen..].Contains("TradingChangeListener: watch failed"), 15000);
+        main.Close();
+    }
+
+    [AvaloniaFact]
     public async Task EachStrategyViewsBellCountsBlinksAndItsPanelOpensTheNotifiedStrategy()
     {
         ReadAll();

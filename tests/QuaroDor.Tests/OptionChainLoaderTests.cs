@@ -64,7 +64,8 @@ public class OptionChainLoaderTests
         Serve("FINNIFTY",
             Record(23400, Side(fin, 4000, 900, 20000, 13, 150, 12), Side(fin, 6000, 2500, 25000, 14, 80, -9)),
             Record(23500, Side(fin, 7000, 600, 30000, 12.5, 90, -8), Side(fin, 3000, -200, 10000, 13.5, 130, 6)),
-            Record(25000, Side(fin, 10000, 150, 0, 0, 1, 0), Side(fin, 50, 0, 0, 0, 1540, 0)));
+            Record(25000, Side(fin, 10000, 150, 0, 0, 1, 0), Side(fin, 50, 0, 0, 0, 1540, 0)),
+            Record(23600, null, Side(fin, 0, 0, 0, 0, 75, 0)));
         Ui.Sql("DELETE FROM NiftyChangeOI");
 
         await new NiftyOptionChain().LoadDataAsync();
@@ -91,6 +92,38 @@ public class OptionChainLoaderTests
         Assert.Equal(new object?[] { 23456.8, 1.39, 0.43, 800.0, "Bullish", 23400.0, 23500.0 },
             Row("SELECT Value, IntradayPCR, TotalPCR, Parameter, Trend, Support, Resistance FROM Underlying WHERE \"Index\" = 'FINNIFTY'"));
         Assert.Equal(new object?[] { 93.2, 86.8 }, Row("SELECT CETimeValue, (SELECT PETimeValue FROM FinniftyOptionChain WHERE Strike = 23500) FROM FinniftyOptionChain WHERE Strike = 23400"));
+        Assert.Equal(75.0, Ui.Sql("SELECT PELTP FROM FinniftyOptionChain WHERE Strike = 23600"));
+    }
+
+    [AvaloniaTheory]
+    [InlineData("th-TH")]
+    [InlineData("as-IN")]
+    public async Task UnderANonEnglishMachineCultureEachIndexStillStoresItsExpiryAndHHmmTimes(string culture)
+    {
+        App.GlobalVariables.Niftyexpiry = App.GlobalVariables.Bankniftyexpiry = App.GlobalVariables.Finniftyexpiry =
+            Expiry.ToString("dd-MMM-yy", CultureInfo.InvariantCulture);
+        ServeNifty();
+        Serve("BANKNIFTY", Record(52000, Side(52345.7, 30000, 8000, 100000, 14, 600, 45), null));
+        Serve("FINNIFTY", Record(23400, Side(23456.8, 4000, 900, 20000, 13, 150, 12), null));
+        foreach (var table in new[] { "NiftyOptionChain", "BankniftyOptionChain", "FinniftyOptionChain", "NiftyChangeOI", "BankniftyChangeOI", "FinniftyChangeOI" })
+            Ui.Sql($"DELETE FROM {table}");
+        var before = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(culture);
+        try
+        {
+            await new NiftyOptionChain().LoadDataAsync();
+            await new BankniftyOptionChain().LoadDataAsync();
+            await new FinniftyOptionChain().LoadDataAsync();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = before;
+        }
+
+        Assert.Equal(new object?[] { 3L, 1L, 1L }, Row("SELECT (SELECT COUNT(*) FROM NiftyOptionChain), " +
+            "(SELECT COUNT(*) FROM BankniftyOptionChain), (SELECT COUNT(*) FROM FinniftyOptionChain)"));
+        Assert.Equal(3L, Ui.Sql("SELECT COUNT(*) FROM (SELECT Time FROM NiftyChangeOI UNION ALL SELECT Time FROM BankniftyChangeOI " +
+            "UNION ALL SELECT Time FROM FinniftyChangeOI) WHERE Time GLOB '[0-2][0-9]:[0-5][0-9]'"));
     }
 
     [AvaloniaFact]
@@ -128,5 +161,18 @@ public class OptionChainLoaderTests
         using var json = JsonDocument.Parse(File.ReadAllText(file));
         Assert.Equal(["AUTO", "NIFTY50"], json.RootElement.EnumerateObject().Select(p => p.Name).Order());
         Assert.Equal(-1.2, json.RootElement.GetProperty("AUTO").GetProperty("data")[0].GetProperty("pChange").GetDouble());
+    }
+
+    [AvaloniaFact]
+    public async Task SectorDownloadLeavesOutAnIndexThatAnswersAnErrorPage()
+    {
+        File.WriteAllText(Path.Combine(TestApp.NseData, "indices", "NIFTY 50.json"), "{\"data\": [{\"pChange\": 0.8}]}");
+        File.WriteAllText(Path.Combine(TestApp.NseData, "indices", "NIFTY AUTO.json"), "<html><body>Access Denied</body></html>");
+
+        await new EquityPerformance().LoadDataAsync();
+
+        var file = Path.Combine(TestApp.Home, "config", "QuataVel", "Mimenex", "JSON", "equityperformance.json");
+        using var json = JsonDocument.Parse(File.ReadAllText(file));
+        Assert.Equal(["NIFTY50"], json.RootElement.EnumerateObject().Select(p => p.Name));
     }
 }
