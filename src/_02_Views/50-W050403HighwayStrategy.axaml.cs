@@ -207,7 +207,18 @@ public partial class W050403HighwayStrategy : UserControl
         if (label.FindResource("Vana") is IBrush brush) label.Background = brush;
     }
 
-    private void Label_OnPointerPressed(object? sender, PointerPressedEventArgs e) => HandleLabelPointerPressedAsync(sender, e);
+    private async void Label_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        try
+        {
+            await HandleLabelPointerPressedAsync(sender, e);
+        }
+        catch (Exception ex)
+        {
+            AppLogger.LogError("Error switching view: ", ex);
+            MessageBoxHelper.Show("Could not open the page. Please try again.");
+        }
+    }
 
     private async Task HandleLabelPointerPressedAsync(object? sender, PointerPressedEventArgs c)
     {
@@ -263,7 +274,18 @@ public partial class W050403HighwayStrategy : UserControl
         }
     }
 
-    private void Image_OnPointerPressed(object? sender, PointerPressedEventArgs e) => HandleImagePointerPressedAsync(sender);
+    private async void Image_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        try
+        {
+            await HandleImagePointerPressedAsync(sender);
+        }
+        catch (Exception ex)
+        {
+            AppLogger.LogError("Error switching view: ", ex);
+            MessageBoxHelper.Show("Could not open the page. Please try again.");
+        }
+    }
 
     private async Task HandleImagePointerPressedAsync(object? sender)
     {

@@ -316,7 +316,7 @@ public partial class W050408BoxStrategy : UserControl
             AppLogger.LogError("Error: ", ex);
         }
 
-        VisibilityToggler.ToggleControlsVisibility(this, "Label", 18, 41, true);
+        VisibilityToggler.ToggleControlsVisibility(this, "Label", 18, 23, true);
     }
 
     private void Label_OnPointerEntered(object? sender, PointerEventArgs e)

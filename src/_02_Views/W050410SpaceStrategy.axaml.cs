@@ -82,6 +82,12 @@ public partial class W050410SpaceStrategy : UserControl
                 Label19.Content = $"BANKNIFTY - CANDLESTICK - 05 MINS";
                 Label23.Content = $"{App.GlobalVariables.SpacePe.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("en-IN"))} PE";
             }
+            else
+            {
+                Label19.Content = "This strategy is not activated today!";
+                VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 30 ,false);
+                return;
+            }
             
             Label21.Content = App.GlobalVariables.SpaceMark;
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 30 ,true);

@@ -47,6 +47,8 @@ namespace QuaroDor._02_Views
                 if (!File.Exists(filePath))
                 {
                     AppLogger.Log("NIFTY JSON file not found.");
+                    MessageBoxHelper.Show("NIFTY option chain not found. Please try again after it refreshes.");
+                    Dispatcher.UIThread.Post(() => { Label32.Content = "Not available"; });
                     return;
                 }
 
@@ -134,8 +136,8 @@ namespace QuaroDor._02_Views
                             StrikePrice = strike,
                             ExpiryDate = recordExpiry,
                             UnderlyingValue = finalUnderlyingValue,
-                            Ce = hasCE ? new OptionDetails { LastPrice = ceElement.GetProperty("lastPrice").GetDouble() } : new OptionDetails(),
-                            Pe = hasPE ? new OptionDetails { LastPrice = peElement.GetProperty("lastPrice").GetDouble() } : new OptionDetails()
+                            Ce = hasCE && ceElement.TryGetProperty("lastPrice", out JsonElement ceLast) ? new OptionDetails { LastPrice = ceLast.GetDouble() } : new OptionDetails(),
+                            Pe = hasPE && peElement.TryGetProperty("lastPrice", out JsonElement peLast) ? new OptionDetails { LastPrice = peLast.GetDouble() } : new OptionDetails()
                         };
                     }
                 }
@@ -155,6 +157,8 @@ namespace QuaroDor._02_Views
             catch (Exception ex)
             {
                 AppLogger.LogError("NIFTY Error", ex);
+                MessageBoxHelper.Show("Could not read the NIFTY option chain.");
+                Dispatcher.UIThread.Post(() => { Label32.Content = "Not available"; });
             }
             finally
             {
@@ -187,6 +191,8 @@ namespace QuaroDor._02_Views
                 if (!File.Exists(filePath))
                 {
                     AppLogger.Log("BANKNIFTY JSON file not found.");
+                    MessageBoxHelper.Show("BANKNIFTY option chain not found. Please try again after it refreshes.");
+                    Dispatcher.UIThread.Post(() => { Label33.Content = "Not available"; });
                     return;
                 }
 
@@ -274,8 +280,8 @@ namespace QuaroDor._02_Views
                             StrikePrice = strike,
                             ExpiryDate = recordExpiry,
                             UnderlyingValue = finalUnderlyingValue,
-                            Ce = hasCE ? new OptionDetails { LastPrice = ceElement.GetProperty("lastPrice").GetDouble() } : new OptionDetails(),
-                            Pe = hasPE ? new OptionDetails { LastPrice = peElement.GetProperty("lastPrice").GetDouble() } : new OptionDetails()
+                            Ce = hasCE && ceElement.TryGetProperty("lastPrice", out JsonElement ceLast) ? new OptionDetails { LastPrice = ceLast.GetDouble() } : new OptionDetails(),
+                            Pe = hasPE && peElement.TryGetProperty("lastPrice", out JsonElement peLast) ? new OptionDetails { LastPrice = peLast.GetDouble() } : new OptionDetails()
                         };
                     }
                 }
@@ -295,6 +301,8 @@ namespace QuaroDor._02_Views
             catch (Exception ex)
             {
                 AppLogger.LogError("BANKNIFTY Error", ex);
+                MessageBoxHelper.Show("Could not read the BANKNIFTY option chain.");
+                Dispatcher.UIThread.Post(() => { Label33.Content = "Not available"; });
             }
             finally
             {

@@ -116,6 +116,8 @@ public partial class W050416ResurrectStrategy : UserControl
             if (!File.Exists(path))
             {
                 AppLogger.Log("NIFTY JSON file not found.");
+                MessageBoxHelper.Show("NIFTY option chain not found. Please try again after it refreshes.");
+                Dispatcher.UIThread.Post(() => { Label24.Content = Label25.Content = "Not available"; });
                 return;
             }
 
@@ -128,6 +130,8 @@ public partial class W050416ResurrectStrategy : UserControl
                     "dd-MMM-yy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiryDate))
             {
                 AppLogger.Log("Invalid Nifty expiry format.");
+                Dispatcher.UIThread.Post(() => { Label24.Content = Label25.Content = "Not available"; });
+                return;
             }
 
             var expiryStr = expiryDate.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture);
@@ -174,6 +178,8 @@ public partial class W050416ResurrectStrategy : UserControl
         catch (Exception ex)
         {
             AppLogger.LogError("NIFTY Error: ", ex);
+            MessageBoxHelper.Show("Could not read the NIFTY option chain.");
+            Dispatcher.UIThread.Post(() => { Label24.Content = Label25.Content = "Not available"; });
         }
         finally
         {
