@@ -49,7 +49,7 @@ public partial class App : Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
-        Styles.Add(CompiledAvaloniaXaml.XamlIlPopulateOverride.LoadAppStyles());
+        Styles.Add(AppStyles.Load());
     }
 
     public override void OnFrameworkInitializationCompleted()

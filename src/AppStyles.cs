@@ -12,14 +12,11 @@ using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Styling;
 
-#pragma warning disable 1591
-
-namespace CompiledAvaloniaXaml
+namespace QuaroDor
 {
-    [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-    public partial class XamlIlPopulateOverride
+    public partial class AppStyles
     {
-        public static void PopulateAppStyles(IServiceProvider serviceProvider, Styles styles)
+        public static void Populate(IServiceProvider serviceProvider, Styles styles)
         {
             styles.Add(new Style
             {
@@ -160,7 +157,7 @@ namespace CompiledAvaloniaXaml
                             new Setter(TemplatedControl.PaddingProperty, new Thickness(4, 0, 4, 0)),
                             new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
                             {
-                                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(XamlClosure_1.Build_1, serviceProvider)
+                                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(Templates.DataGridColumnHeader, serviceProvider)
                             })
                         }
                     }
@@ -338,7 +335,7 @@ namespace CompiledAvaloniaXaml
                     new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
                     {
                         TargetType = typeof(TabItem),
-                        Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(XamlClosure_1.Build_2, serviceProvider)
+                        Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(Templates.TabItem, serviceProvider)
                     })
                 }
             });
@@ -384,5 +381,3 @@ namespace CompiledAvaloniaXaml
         }
     }
 }
-
-#pragma warning restore 1591

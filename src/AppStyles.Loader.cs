@@ -8,21 +8,21 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Styling;
 
-namespace CompiledAvaloniaXaml
+namespace QuaroDor
 {
-    public partial class XamlIlPopulateOverride
+    public partial class AppStyles
     {
         /// <summary>
         /// The program's styles (AppStyles), populated outside a XAML loader.
         /// </summary>
-        public static Styles LoadAppStyles()
+        public static Styles Load()
         {
             var styles = new Styles();
-            PopulateAppStyles(new StylesServiceProvider(styles, XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null)), styles);
+            Populate(new StylesServiceProvider(styles, XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null)), styles);
             return styles;
         }
 
-        // What a XAML loader would hand PopulateAppStyles: the root object, the rest from the runtime.
+        // What a XAML loader would hand Populate: the root object, the rest from the runtime.
         private sealed class StylesServiceProvider(Styles root, IServiceProvider runtime) : IServiceProvider, IRootObjectProvider
         {
             public object RootObject => root;
@@ -31,12 +31,12 @@ namespace CompiledAvaloniaXaml
         }
 
         /// <summary>
-        /// The two control templates that PopulateAppStyles defers to.
+        /// The two control templates that Populate defers to.
         /// </summary>
-        private static class XamlClosure_1
+        private static class Templates
         {
             // DataGridColumnHeader: the header text centred on the header's own background.
-            public static object Build_1(IServiceProvider serviceProvider) => new Border
+            public static object DataGridColumnHeader(IServiceProvider serviceProvider) => new Border
             {
                 [!Border.BackgroundProperty] = new TemplateBinding(TemplatedControl.BackgroundProperty),
                 Child = new ContentPresenter
@@ -51,7 +51,7 @@ namespace CompiledAvaloniaXaml
             };
 
             // TabItem: the header in a rounded border that takes the item's brushes.
-            public static object Build_2(IServiceProvider serviceProvider) => new ContentPresenter
+            public static object TabItem(IServiceProvider serviceProvider) => new ContentPresenter
             {
                 Name = "PART_ContentPresenter",
                 HorizontalContentAlignment = HorizontalAlignment.Center,
