@@ -183,14 +183,14 @@ namespace QuaroDor._01_Classes
 
             double totalCallOi = 0;
             double totalPutOi = 0;
-            double totalCallOiInRange = 0;
-            double totalPutOiInRange = 0;
-            double totalCallVolume = 0;
-            double totalPutVolume = 0;
+            double boundedCallChangeOi = 0;
+            double boundedPutChangeOi = 0;
+            double totalCallChangeOi = 0;
+            double totalPutChangeOi = 0;
             int strongSupportStrike = 0;
             int strongResistanceStrike = 0;
-            int strikeWithMaxPutOi = 0;
-            int strikeWithMaxCallOi = 0;
+            int maxPutOi = 0;
+            int maxCallOi = 0;
 
             var items = new List<OptionData>();
 
@@ -202,14 +202,14 @@ namespace QuaroDor._01_Classes
                     {
                         continue;
                     }
-                    var dayjs = expiryElem.GetString();
-                    if (string.IsNullOrEmpty(dayjs))
+                    var expiryText = expiryElem.GetString();
+                    if (string.IsNullOrEmpty(expiryText))
                     {
                         continue;
                     }
 
                     DateTime expiryDate;
-                    if (!DateTime.TryParse(dayjs, CultureInfo.InvariantCulture, DateTimeStyles.None, out expiryDate))
+                    if (!DateTime.TryParse(expiryText, CultureInfo.InvariantCulture, DateTimeStyles.None, out expiryDate))
                     {
                         continue;
                     }
@@ -219,7 +219,7 @@ namespace QuaroDor._01_Classes
                         continue;
                     }
 
-                    if (!record.TryGetProperty("strikePrice", out var strikeElem) || !strikeElem.TryGetInt32(out var dynamicStrickPrice))
+                    if (!record.TryGetProperty("strikePrice", out var strikeElem) || !strikeElem.TryGetInt32(out var strikePrice))
                         continue;
 
                     var ce = record.TryGetProperty("CE", out var ceProp) ? ceProp : EmptyJson;
@@ -244,33 +244,33 @@ namespace QuaroDor._01_Classes
 
                     totalPutOi += putOi;
                     totalCallOi += callOi;
-                    totalPutVolume += putChangeOi;
-                    totalCallVolume += callChangeOi;
+                    totalPutChangeOi += putChangeOi;
+                    totalCallChangeOi += callChangeOi;
 
-                    if (dynamicStrickPrice >= lowerBound && dynamicStrickPrice <= upperBound)
+                    if (strikePrice >= lowerBound && strikePrice <= upperBound)
                     {
-                        totalPutOiInRange += putChangeOi;
-                        totalCallOiInRange += callChangeOi;
+                        boundedPutChangeOi += putChangeOi;
+                        boundedCallChangeOi += callChangeOi;
 
-                        if (putOi > strikeWithMaxPutOi)
+                        if (putOi > maxPutOi)
                         {
-                            strikeWithMaxPutOi = putOi;
-                            strongSupportStrike = dynamicStrickPrice;
+                            maxPutOi = putOi;
+                            strongSupportStrike = strikePrice;
                         }
-                        if (callOi > strikeWithMaxCallOi)
+                        if (callOi > maxCallOi)
                         {
-                            strikeWithMaxCallOi = callOi;
-                            strongResistanceStrike = dynamicStrickPrice;
+                            maxCallOi = callOi;
+                            strongResistanceStrike = strikePrice;
                         }
                     }
 
-                    var ceGreeks = CalculateOptionGreeks(underlyingValue, dynamicStrickPrice, callIv, selectedExpiry, true);
-                    var peGreeks = CalculateOptionGreeks(underlyingValue, dynamicStrickPrice, putIv, selectedExpiry, false);
+                    var ceGreeks = CalculateOptionGreeks(underlyingValue, strikePrice, callIv, selectedExpiry, true);
+                    var peGreeks = CalculateOptionGreeks(underlyingValue, strikePrice, putIv, selectedExpiry, false);
 
                     items.Add(new OptionData
                     {
-                        StrikePrice = dynamicStrickPrice,
-                        ExpiryDate = dayjs,
+                        StrikePrice = strikePrice,
+                        ExpiryDate = expiryText,
                         UnderlyingValue = underlyingValue,
                         Ce = ceProp.ValueKind == JsonValueKind.Undefined ? new OptionDetails() : new OptionDetails
                         {
@@ -307,8 +307,8 @@ namespace QuaroDor._01_Classes
             }
 
             var totalPcr = totalCallOi > 0 ? Math.Round(totalPutOi / totalCallOi, 2) : 0.0;
-            var intradayPcr = totalCallVolume != 0 ? Math.Round(totalPutVolume / totalCallVolume, 2) : 0.0;
-            var parameter = totalPutOiInRange - totalCallOiInRange;
+            var intradayPcr = totalCallChangeOi != 0 ? Math.Round(totalPutChangeOi / totalCallChangeOi, 2) : 0.0;
+            var parameter = boundedPutChangeOi - boundedCallChangeOi;
             var trend = parameter switch
             {
                 > 40000 => "Strong Bullish",

@@ -149,10 +149,10 @@ namespace QuaroDor._01_Classes
             int upperBound = (int)Floor(underlyingValue / 50) * 50 + 1000;
 
             // --- Aggregated metrics ---
-            double totalCallOI = 0, totalPutOI = 0, totalCallOI_BankNifty = 0, totalPutOI_BankNifty = 0;
-            double callOI_Bounded = 0, putOI_Bounded = 0;
-            double strongResistanceStrike_BankNifty = 0, strongSupportStrike_BankNifty = 0;
-            double maxCallOI_BankNifty = 0, maxPutOI_BankNifty = 0;
+            double totalCallOI = 0, totalPutOI = 0, totalCallChangeOI = 0, totalPutChangeOI = 0;
+            double boundedPutChangeOI = 0, boundedCallChangeOI = 0;
+            double strongResistanceStrike = 0, strongSupportStrike = 0;
+            double maxPutOI = 0, maxCallOI = 0;
 
             // --- Bounded data used by persistence stage ---
             var items = new List<OptionData>();
@@ -228,24 +228,24 @@ namespace QuaroDor._01_Classes
                     // --- Aggregates (full-expiry) ---
                     totalCallOI += callOI;
                     totalPutOI  += putOI;
-                    totalPutOI_BankNifty  += putChangeOI;
-                    totalCallOI_BankNifty += callChangeOI;
+                    totalPutChangeOI  += putChangeOI;
+                    totalCallChangeOI += callChangeOI;
 
                     // --- Aggregates (±1000 window) for parameter calculation ---
                     if (currentStrikePrice >= lowerBound && currentStrikePrice <= upperBound)
                     {
-                        callOI_Bounded += putChangeOI;
-                        putOI_Bounded  += callChangeOI;
+                        boundedPutChangeOI += putChangeOI;
+                        boundedCallChangeOI += callChangeOI;
 
-                        if (callOI > maxPutOI_BankNifty)
+                        if (callOI > maxCallOI)
                         {
-                            maxPutOI_BankNifty = callOI;
-                            strongResistanceStrike_BankNifty = currentStrikePrice;
+                            maxCallOI = callOI;
+                            strongResistanceStrike = currentStrikePrice;
                         }
-                        if (putOI > maxCallOI_BankNifty)
+                        if (putOI > maxPutOI)
                         {
-                            maxCallOI_BankNifty = putOI;
-                            strongSupportStrike_BankNifty = currentStrikePrice;
+                            maxPutOI = putOI;
+                            strongSupportStrike = currentStrikePrice;
                         }
                     }
 
@@ -294,8 +294,8 @@ namespace QuaroDor._01_Classes
 
             // --- Derived ratios & parameter heuristic ---
             double totalPcr = totalCallOI > 0 ? Round(totalPutOI / totalCallOI, 2) : 0;
-            double intradayPcr = totalCallOI_BankNifty != 0 ? Round(totalPutOI_BankNifty / totalCallOI_BankNifty, 2) : 0;
-            double parameter = callOI_Bounded - putOI_Bounded;
+            double intradayPcr = totalCallChangeOI != 0 ? Round(totalPutChangeOI / totalCallChangeOI, 2) : 0;
+            double parameter = boundedPutChangeOI - boundedCallChangeOI;
 
             string trend =
                 parameter > 1000  ? "Strong Bullish"  :
@@ -313,8 +313,8 @@ namespace QuaroDor._01_Classes
                 IntradayPcr     = intradayPcr,
                 Parameter       = parameter,
                 Trend           = trend,
-                StrongSupportStrike   = (int)strongSupportStrike_BankNifty,
-                StrongResistanceStrike = (int)strongResistanceStrike_BankNifty
+                StrongSupportStrike   = (int)strongSupportStrike,
+                StrongResistanceStrike = (int)strongResistanceStrike
             };
         }
 
