@@ -2,11 +2,9 @@ using System;
 using Avalonia;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
-using QuaroDor._01_Classes;
 
 namespace QuaroDor._01_Classes
 {
-    #region Conditional Trading Button
     public class AtmBrushConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -18,5 +16,4 @@ namespace QuaroDor._01_Classes
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         => throw new NotSupportedException();
     }
-    #endregion
 }

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
-using QuaroDor._01_Classes;
 
 namespace QuaroDor._01_Classes;
 
