@@ -35,7 +35,7 @@ public class NiftyOptionChain : IOptionChainLoader, IDisposable
     /// <c>LoadDataAsync</c>; we simply forward to <see cref="LoadNiftyData"/>.
     /// </summary>
     /// <returns>A task that completes once the Nifty data fetch and persist cycle ends.</returns>
-    public System.Threading.Tasks.Task LoadDataAsync() => LoadNiftyData();
+    public Task LoadDataAsync() => LoadNiftyData();
 
 #pragma warning disable CA1416 // Validate platform compatibility
     /// <summary>

@@ -12,8 +12,8 @@ namespace QuaroDor._01_Classes
     {
         public static async Task<bool> Validate(Control control)
         {
-            var defaultColor = (ISolidColorBrush)Application.Current!.Resources["Rakta"]!;
-            var animatedBrush = new SolidColorBrush(defaultColor.Color, 1);
+            var errorColor = (ISolidColorBrush)Application.Current!.Resources["Rakta"]!;
+            var animatedBrush = new SolidColorBrush(errorColor.Color, 1);
 
             ISolidColorBrush OriginalBrush;
             switch (control)
@@ -53,7 +53,7 @@ namespace QuaroDor._01_Classes
             for (int i = 0; i <= steps; i++)
             {
                 float t = (float)i / steps;
-                animatedBrush.Color = LerpColor(defaultColor.Color, OriginalBrush.Color, t);
+                animatedBrush.Color = LerpColor(errorColor.Color, OriginalBrush.Color, t);
                 await Task.Delay(delayMs);
             }
 
