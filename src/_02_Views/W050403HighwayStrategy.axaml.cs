@@ -1,142 +1,325 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
-using Avalonia.Layout;
+using Avalonia.Interactivity;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using System.Globalization;
 using Avalonia.Media;
 using Avalonia.Threading;
 using QuaroDor._01_Classes;
-using System;
-using System.Threading.Tasks;
-using Avalonia;
-using Avalonia.Data;
-using Avalonia.Interactivity;
-using Avalonia.Platform;
-using Avalonia.VisualTree;
-using Avalonia.Styling;
-using Avalonia.Media.Imaging;
 
-using LiveChartsCore;
-using LiveChartsCore.SkiaSharpView;
-using LiveChartsCore.SkiaSharpView.Painting;
+namespace QuaroDor._02_Views;
 
-namespace QuaroDor._02_Views
+public partial class W050403HighwayStrategy : UserControl
 {
-    public partial class W050403HighwayStrategy : UserControl
+    private W050000Main? _host;
+
+    private readonly IMongoDatabase? _database = GlobalDatabase.MongoDatabase3;
+    private string? _callOption, _callOpen, _callHigh, _callLow, _callClose;
+    private string? _putOption, _putOpen, _putHigh, _putLow, _putClose;
+    private readonly DispatcherTimer _notificationBlinkTimer = new DispatcherTimer();
+    private bool _notificationBellVisible = true;
+    private int _lastUnreadCount;
+    public void SetHost(W050000Main host) => _host = host;
+    public W050403HighwayStrategy()
     {
-        private async Task HandleNotificationAsync(_01_Classes.AppNotification notification)
+        InitializeComponent();
+        App.NotificationService.NotificationsChanged += NotificationService_NotificationsChanged;
+        NotificationService_NotificationsChanged(null, EventArgs.Empty);
+        NotificationItems.ItemsSource = App.NotificationService.Notifications;
+        NotificationItems.ItemTemplate = new FuncDataTemplate<AppNotification>((_, _) => BuildNotificationItem());
+
+        _notificationBlinkTimer.Interval = TimeSpan.FromMilliseconds(500);
+        _notificationBlinkTimer.Tick += NotificationBlinkTimer_Tick;
+        Label17.IsVisible = DateTime.Now.DayOfWeek == DayOfWeek.Friday;
+
+        // Apply zoom effect to all Image controls
+        ZoomHelper.AttachZoomEffect(Image01, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image02, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image03, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image04, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image05, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image06, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image07, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image08, 1.2, 150);
+        ZoomHelper.AttachZoomEffect(Image09, 1.2, 150);
+    }
+
+    private void Control_OnLoaded(object sender, RoutedEventArgs e)
+    {
+        Label01.Content = App.GlobalVariables.Todaydate.ToString("dd-MMMM-yy");
+        Label18.Content = App.GlobalVariables.Yesterdaydate.ToString("dd-MMM");
+        FetchHighway();
+    }
+
+    private void FetchHighway()
+    {
+        var documentName = "Highway";
+        var collection = _database?.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        var filter = Builders<BsonDocument>.Filter.Eq("name", documentName);
+        var result = collection?.Find(filter).FirstOrDefault();
+
+        if (App.GlobalVariables.Market == "Closed")
         {
-            try
-            {
-                var strategyName = notification.StrategyName;
-                NotificationPanel.IsVisible = false;
-                NotificationOverlay.IsVisible = false;
-                if (_host == null) return;
+            // If market is closed
+            Label18.Content = "Market is closed today. Enjoy!";
+            Grid.SetColumnSpan(Label18, 2);
 
-                switch (strategyName)
-                {
-                    case "Perimeter":
-                        await _host.ShowOnly(_host.PerimeterView);
-                        await _host.PerimeterView.TriggerDataLoadAsync();
-                        break;
+            // Hide Label19 through Label43
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 43, false);
+        }
+        else if (result == null)
+        {
+            Label19.Content = "Waiting for update!";
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 43, false);
+            return;
+        }
+        else
+        {
+            Label19.Content = $"BNF STRIKE - CANDLESTICK - DAILY";
+            VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 43, true);
+            Label30.Content = App.GlobalVariables.Bankniftyexpirytext;
 
-                    case "Portal":
-                        await _host.ShowOnly(_host.PortalView);
-                        await _host.PortalView.TriggerDataLoadAsync();
-                        break;
+            _callOption = result?.GetValue("callOption").ToString();
+            _callOpen = result?.GetValue("callOpen").ToString();
+            _callHigh = result?.GetValue("callHigh").ToString();
+            _callLow = result?.GetValue("callLow").ToString();
+            _callClose = result?.GetValue("callClose").ToString();
+            _putOption = result?.GetValue("putOption").ToString();
+            _putOpen = result?.GetValue("putOpen").ToString();
+            _putHigh = result?.GetValue("putHigh").ToString();
+            _putLow = result?.GetValue("putLow").ToString();
+            _putClose = result?.GetValue("putClose").ToString();
 
-                    case "Box":
-                        await _host.ShowOnly(_host.BoxView);
-                        await _host.BoxView.TriggerDataLoadAsync();
-                        break;
-
-                    case "Insider":
-                        await _host.ShowOnly(_host.InsiderView);
-                        await _host.InsiderView.TriggerDataLoadAsync();
-                        break;
-
-                    case "Gate":
-                        await _host.ShowOnly(_host.GateView);
-                        await _host.GateView.TriggerDataLoadAsync();
-                        break;
-
-                    case "Border":
-                        await _host.ShowOnly(_host.BorderView);
-                        await _host.BorderView.TriggerDataLoadAsync();
-                        break;
-
-                    case "Limit":
-                        await _host.ShowOnly(_host.LimitView);
-                        await _host.LimitView.TriggerDataLoadAsync();
-                        break;
-
-                    case "Slope":
-                        await _host.ShowOnly(_host.SlopeView);
-                        await _host.SlopeView.TriggerDataLoadAsync();
-                        break;
-
-                    case "Hereafter":
-                        await _host.ShowOnly(_host.HereafterView);
-                        await _host.HereafterView.TriggerDataLoadAsync();
-                        break;
-
-                    case "Hindsight":
-                        await _host.ShowOnly(_host.HindsightView);
-                        await _host.HindsightView.TriggerDataLoadAsync();
-                        break;
-
-                    default:
-                        return;
-                }
-
-                // Mark the strategy as read after navigation
-                App.NotificationService.MarkStrategyAsRead(strategyName);
-            }
-            catch (Exception ex)
-            {
-                AppLogger.LogError($"Error opening notification strategy: {notification.StrategyName}", ex);
-            }
+            App.GlobalVariables.HghceHigh = NumberUtils.ParseOrZero(_callHigh);
+            App.GlobalVariables.HghpeHigh = NumberUtils.ParseOrZero(_putHigh);
         }
 
-        private Border BuildNotificationItem()
+        Label20.Content = _callOption;
+        Label21.Content = _callOpen;
+        Label22.Content = _callHigh;
+        Label23.Content = _callLow;
+        Label24.Content = _callClose;
+
+        Label25.Content = _putOption;
+        Label26.Content = _putOpen;
+        Label27.Content = _putHigh;
+        Label28.Content = _putLow;
+        Label29.Content = _putClose;
+
+        Label33.Content = _callOption;
+        Label34.Content = _putOption;
+
+        App.GlobalVariables.HghceEntry = App.GlobalVariables.HghceHigh * 1.1;
+        App.GlobalVariables.HghceTarget = App.GlobalVariables.HghceEntry * 1.5;
+        App.GlobalVariables.HghceSl = App.GlobalVariables.HghceEntry * 0.65;
+        Label36.Content = Math.Round(App.GlobalVariables.HghceEntry).ToString("N0", new CultureInfo("en-IN"));
+        Label39.Content = Math.Round(App.GlobalVariables.HghceTarget).ToString("N0", new CultureInfo("en-IN"));
+        Label42.Content = Math.Round(App.GlobalVariables.HghceSl).ToString("N0", new CultureInfo("en-IN"));
+
+        App.GlobalVariables.HghpeEntry = App.GlobalVariables.HghpeHigh * 1.1;
+        App.GlobalVariables.HghpeTarget = App.GlobalVariables.HghpeEntry * 1.5;
+        App.GlobalVariables.HghpeSl = App.GlobalVariables.HghpeEntry * 0.65;
+        Label37.Content = Math.Round(App.GlobalVariables.HghpeEntry).ToString("N0", new CultureInfo("en-IN"));
+        Label40.Content = Math.Round(App.GlobalVariables.HghpeTarget).ToString("N0", new CultureInfo("en-IN"));
+        Label43.Content = Math.Round(App.GlobalVariables.HghpeSl).ToString("N0", new CultureInfo("en-IN"));
+    }
+
+    private void NotificationLabel_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        StopNotificationBlink();
+        var isVisible = !NotificationPanel.IsVisible;
+        NotificationPanel.IsVisible = isVisible;
+        NotificationOverlay.IsVisible = isVisible;
+        e.Handled = true;
+    }
+
+    private void NotificationOverlay_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        NotificationPanel.IsVisible = false;
+        NotificationOverlay.IsVisible = false;
+        e.Handled = true;
+    }
+
+    private void CloseNotificationPanel_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        NotificationPanel.IsVisible = false;
+        NotificationOverlay.IsVisible = false;
+        e.Handled = true;
+    }
+
+    private void Notification_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is not Border { DataContext: AppNotification notification })
+            return;
+
+        e.Handled = true;
+        HandleNotificationAsync(notification);
+    }
+
+    private void NotificationService_NotificationsChanged(object? sender, EventArgs e)
+    {
+        var unreadCount = App.NotificationService.UnreadCount;
+        NotificationLabel.Content = unreadCount == 0 ? "🔔" : $"🔔 {unreadCount}";
+
+        if (unreadCount > _lastUnreadCount)
+            StartNotificationBlink();
+        else if (unreadCount == 0)
+            StopNotificationBlink();
+
+        _lastUnreadCount = unreadCount;
+    }
+
+    private void StartNotificationBlink()
+    {
+        if (NotificationPanel.IsVisible)
+            return;
+
+        _notificationBlinkTimer.Start();
+    }
+
+    private void StopNotificationBlink()
+    {
+        _notificationBlinkTimer.Stop();
+        _notificationBellVisible = true;
+        NotificationLabel.Opacity = 1.0;
+    }
+
+    private void NotificationBlinkTimer_Tick(object? sender, EventArgs e)
+    {
+        _notificationBellVisible = !_notificationBellVisible;
+        NotificationLabel.Opacity = _notificationBellVisible ? 1.0 : 0.35;
+    }
+
+    private void Label_OnPointerEntered(object? sender, PointerEventArgs e)
+    {
+        if (sender is not Label label) return;
+        if (label.FindResource("Vatika") is IBrush brush) label.Background = brush;
+    }
+
+    private void Label_OnPointerExited(object? sender, PointerEventArgs e)
+    {
+        if (sender is not Label label) return;
+        if (label.FindResource("Vana") is IBrush brush) label.Background = brush;
+    }
+
+    private async void Label_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        try
         {
-            var border = new Border
-            {
-                BorderBrush = new SolidColorBrush(Color.FromUInt32(0xFF40505A)),
-                BorderThickness = new Thickness(0, 0, 0, 1),
-                Cursor = new Cursor(StandardCursorType.Hand),
-                Height = 55,
-                Padding = new Thickness(15, 0, 15, 0)
-            };
-            border.AddHandler(PointerPressedEvent, Notification_OnPointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+            await HandleLabelPointerPressedAsync(sender, e);
+        }
+        catch (Exception ex)
+        {
+            AppLogger.LogError("Error switching view: ", ex);
+            MessageBoxHelper.Show("Could not open the page. Please try again.");
+        }
+    }
 
-            var grid = new Grid
-            {
-                ColumnDefinitions = new ColumnDefinitions("65,*")
-            };
-            border.Child = grid;
+    private async Task HandleLabelPointerPressedAsync(object? sender, PointerPressedEventArgs c)
+    {
+        if (_host is null || sender is not Label label) return;
 
-            var timeText = new TextBlock
-            {
-                FontFamily = new FontFamily("Verdana"),
-                FontSize = 12,
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            timeText.Bind(TextBlock.ForegroundProperty, timeText.GetResourceObservable("Dhumra"));
-            Grid.SetColumn(timeText, 0);
-            timeText.Bind(TextBlock.TextProperty, new Binding("Timestamp") { StringFormat = "{0:HH:mm}" });
-            grid.Children.Add(timeText);
+        switch (label.Name)
+        {
+            case "Label02":
+                await _host.ShowOnly(_host.HintsView);
+                break;
+            case "Label03":
+                await _host.ShowOnly(_host.PurviewView);
+                break;
+            case "Label05":
+                await _host.ShowOnly(_host.PerimeterView);
+                break;
+            case "Label06":
+                await _host.ShowOnly(_host.BoundaryView);
+                break;
+            case "Label07":
+                await _host.ShowOnly(_host.HindsightView);
+                break;
+            case "Label08":
+                await _host.ShowOnly(_host.PortalView);
+                break;
+            case "Label09":
+                await _host.ShowOnly(_host.BoxView);
+                break;
+            case "Label10":
+                await _host.ShowOnly(_host.InsiderView);
+                break;
+            case "Label11":
+                await _host.ShowOnly(_host.SpaceView);
+                break;
+            case "Label12":
+                await _host.ShowOnly(_host.GateView);
+                break;
+            case "Label13":
+                await _host.ShowOnly(_host.BorderView);
+                break;
+            case "Label14":
+                await _host.ShowOnly(_host.LimitView);
+                break;
+            case "Label15":
+                await _host.ShowOnly(_host.SlopeView);
+                break;
+            case "Label16":
+                await _host.ShowOnly(_host.HereafterView);
+                break;
+            case "Label17":
+                await _host.ShowOnly(_host.ResurrectView);
+                break;
+        }
+    }
 
-            var messageText = new TextBlock
-            {
-                FontFamily = new FontFamily("Verdana"),
-                FontSize = 14,
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            messageText.Bind(TextBlock.ForegroundProperty, messageText.GetResourceObservable("Dhumra"));
-            Grid.SetColumn(messageText, 1);
-            messageText.Bind(TextBlock.TextProperty, new Binding("Message"));
-            grid.Children.Add(messageText);
+    private async void Image_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        try
+        {
+            await HandleImagePointerPressedAsync(sender);
+        }
+        catch (Exception ex)
+        {
+            AppLogger.LogError("Error switching view: ", ex);
+            MessageBoxHelper.Show("Could not open the page. Please try again.");
+        }
+    }
 
-            return border;
+    private async Task HandleImagePointerPressedAsync(object? sender)
+    {
+        if (_host is null || sender is not Image image) return;
+
+        switch (image.Name)
+        {
+            case "Image01":
+                await _host.ShowOnly(_host.DashboardView);
+                break;
+            case "Image02":
+                await _host.ShowOnly(_host.PerformanceView);
+                break;
+            case "Image03":
+                await _host.ShowOnly(_host.RadarView);
+                break;
+            case "Image04":
+                await _host.ShowOnly(_host.IndianView);
+                break;
+            case "Image05":
+                await _host.ShowOnly(_host.JournalView);
+                break;
+            case "Image06":
+                await _host.ShowOnly(_host.StrategiesView);
+                break;
+            case "Image07":
+                await _host.ShowOnly(_host.OptionPricingView);
+                break;
+            case "Image08":
+                await _host.ShowOnly(_host.GurukulView);
+                break;
+            case "Image09":
+                await _host.ShowOnly(_host.SettingsView);
+                break;
         }
     }
 }

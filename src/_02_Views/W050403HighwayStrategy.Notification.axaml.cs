@@ -1,0 +1,142 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using QuaroDor._01_Classes;
+using System;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Platform;
+using Avalonia.VisualTree;
+using Avalonia.Styling;
+using Avalonia.Media.Imaging;
+
+using LiveChartsCore;
+using LiveChartsCore.SkiaSharpView;
+using LiveChartsCore.SkiaSharpView.Painting;
+
+namespace QuaroDor._02_Views
+{
+    public partial class W050403HighwayStrategy : UserControl
+    {
+        private async Task HandleNotificationAsync(_01_Classes.AppNotification notification)
+        {
+            try
+            {
+                var strategyName = notification.StrategyName;
+                NotificationPanel.IsVisible = false;
+                NotificationOverlay.IsVisible = false;
+                if (_host == null) return;
+
+                switch (strategyName)
+                {
+                    case "Perimeter":
+                        await _host.ShowOnly(_host.PerimeterView);
+                        await _host.PerimeterView.TriggerDataLoadAsync();
+                        break;
+
+                    case "Portal":
+                        await _host.ShowOnly(_host.PortalView);
+                        await _host.PortalView.TriggerDataLoadAsync();
+                        break;
+
+                    case "Box":
+                        await _host.ShowOnly(_host.BoxView);
+                        await _host.BoxView.TriggerDataLoadAsync();
+                        break;
+
+                    case "Insider":
+                        await _host.ShowOnly(_host.InsiderView);
+                        await _host.InsiderView.TriggerDataLoadAsync();
+                        break;
+
+                    case "Gate":
+                        await _host.ShowOnly(_host.GateView);
+                        await _host.GateView.TriggerDataLoadAsync();
+                        break;
+
+                    case "Border":
+                        await _host.ShowOnly(_host.BorderView);
+                        await _host.BorderView.TriggerDataLoadAsync();
+                        break;
+
+                    case "Limit":
+                        await _host.ShowOnly(_host.LimitView);
+                        await _host.LimitView.TriggerDataLoadAsync();
+                        break;
+
+                    case "Slope":
+                        await _host.ShowOnly(_host.SlopeView);
+                        await _host.SlopeView.TriggerDataLoadAsync();
+                        break;
+
+                    case "Hereafter":
+                        await _host.ShowOnly(_host.HereafterView);
+                        await _host.HereafterView.TriggerDataLoadAsync();
+                        break;
+
+                    case "Hindsight":
+                        await _host.ShowOnly(_host.HindsightView);
+                        await _host.HindsightView.TriggerDataLoadAsync();
+                        break;
+
+                    default:
+                        return;
+                }
+
+                // Mark the strategy as read after navigation
+                App.NotificationService.MarkStrategyAsRead(strategyName);
+            }
+            catch (Exception ex)
+            {
+                AppLogger.LogError($"Error opening notification strategy: {notification.StrategyName}", ex);
+            }
+        }
+
+        private Border BuildNotificationItem()
+        {
+            var border = new Border
+            {
+                BorderBrush = new SolidColorBrush(Color.FromUInt32(0xFF40505A)),
+                BorderThickness = new Thickness(0, 0, 0, 1),
+                Cursor = new Cursor(StandardCursorType.Hand),
+                Height = 55,
+                Padding = new Thickness(15, 0, 15, 0)
+            };
+            border.AddHandler(PointerPressedEvent, Notification_OnPointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+
+            var grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("65,*")
+            };
+            border.Child = grid;
+
+            var timeText = new TextBlock
+            {
+                FontFamily = new FontFamily("Verdana"),
+                FontSize = 12,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            timeText.Bind(TextBlock.ForegroundProperty, timeText.GetResourceObservable("Dhumra"));
+            Grid.SetColumn(timeText, 0);
+            timeText.Bind(TextBlock.TextProperty, new Binding("Timestamp") { StringFormat = "{0:HH:mm}" });
+            grid.Children.Add(timeText);
+
+            var messageText = new TextBlock
+            {
+                FontFamily = new FontFamily("Verdana"),
+                FontSize = 14,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            messageText.Bind(TextBlock.ForegroundProperty, messageText.GetResourceObservable("Dhumra"));
+            Grid.SetColumn(messageText, 1);
+            messageText.Bind(TextBlock.TextProperty, new Binding("Message"));
+            grid.Children.Add(messageText);
+
+            return border;
+        }
+    }
+}
