@@ -1,112 +1,442 @@
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
-using App = QuaroDor.App;
-using Avalonia;
+using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Media.Imaging;
-using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
-using Avalonia.Threading;
-using System.Collections.Generic;
-using System.ComponentModel.Design;
-using System.Diagnostics.Tracing;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using Avalonia.Data;
+using Avalonia.VisualTree;
 using LiveChartsCore;
+using LiveChartsCore.Kernel.Sketches;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Avalonia;
 using LiveChartsCore.SkiaSharpView.Painting;
 using Microsoft.Data.Sqlite;
-using MongoDB.Driver;
-using QuaroDor._01_Classes;
 using SkiaSharp;
+using QuaroDor._01_Classes;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Timers;
+using Avalonia.Controls;
+using System.Threading.Tasks;
+using Avalonia.Threading;
 
-namespace QuaroDor._02_Views
+
+namespace QuaroDor._02_Views;
+
+public partial class W050400Indian : UserControl
 {
-    public partial class W050400Indian : UserControl
+    private W050000Main? _host;
+
+    public void SetHost(W050000Main host) => _host = host;
+
+    public W050400Indian()
     {
-         private void Update_BarChart()
+        InitializeComponent();
+    }
+
+    private void Control_OnLoaded(object? sender, RoutedEventArgs e)
+    {
+        Label01.Content = App.GlobalVariables.Todaydate.ToString("dd-MMMM-yy");
+        App.OptionChainCycleCompleted += OnOptionChainCycleCompleted;
+    }
+
+    private void Control_OnUnloaded(object? sender, RoutedEventArgs e)
+    {
+        App.OptionChainCycleCompleted -= OnOptionChainCycleCompleted;
+    }
+
+    public Task TriggerDataLoadAsync()
+    {
+        UpdateCharts();
+        return Task.CompletedTask;
+    }
+
+    private void OnOptionChainCycleCompleted(object? sender, EventArgs e)
+    {
+        Dispatcher.UIThread.Post(UpdateCharts);
+    }
+
+    private void UpdateCharts()
+    {
+        try
         {
-            List<string> strikes = new List<string>();
-            List<double> putOI = new List<double>();
-            List<double> callOI = new List<double>();
+            Update_BarChart();
+            Update_LineChart();
+            Update_Summary();
+        }
+        catch (Exception ex)
+        {
+            AppLogger.LogError("Error updating Indian charts: ", ex);
+        }
+    }
 
-            string currentTable = App.GlobalVariables.OiTable switch
+    // Index values of all three indices, and support, PCRs, resistance and trend of the chosen one, as the
+    // option-chain loaders leave them in Underlying; the chosen one's sentiment as its loader set it.
+    private void Update_Summary()
+    {
+        var enIn = System.Globalization.CultureInfo.GetCultureInfo("en-IN");
+        string selected = App.GlobalVariables.OiTable switch
+        {
+            2 => "BANKNIFTY",
+            3 => "FINNIFTY",
+            _ => "NIFTY 50"
+        };
+        foreach (var label in new[] { Label24, Label25, Label26, Label27 })
+            label.Content = "-";
+        Label28.Content = null;
+        Label29.Content = "Sentiment: " + selected switch
+        {
+            "BANKNIFTY" => App.GlobalVariables.BankniftySentiment,
+            "FINNIFTY" => App.GlobalVariables.FinniftySentiment,
+            _ => App.GlobalVariables.NiftySentiment
+        };
+
+        using var cn = GlobalDatabase.GetSqLiteConnection();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "SELECT \"Index\", Value, IntradayPCR, TotalPCR, Support, Resistance, Trend FROM Underlying";
+        using var reader = cmd.ExecuteReader();
+        while (reader.Read())
+        {
+            string index = reader["Index"].ToString() ?? "";
+            Label? valueLabel = index switch
             {
-                1 => "NiftyBarChart",
-                2 => "BankniftyBarChart",
-                3 => "FinniftyBarChart",
-                _ => "NiftyBarChart"
+                "NIFTY 50" => Label21,
+                "BANKNIFTY" => Label22,
+                "FINNIFTY" => Label23,
+                _ => null
             };
+            if (valueLabel is null) continue;
+            valueLabel.Content = Convert.ToDouble(reader["Value"]).ToString("N2", enIn);
+            if (index != selected) continue;
 
-            using (var connection = GlobalDatabase.GetSqLiteConnection())
+            Label24.Content = Convert.ToDouble(reader["Support"]).ToString("N0", enIn);
+            Label25.Content = Convert.ToDouble(reader["TotalPCR"]).ToString("N2", enIn);
+            Label26.Content = Convert.ToDouble(reader["IntradayPCR"]).ToString("N2", enIn);
+            Label27.Content = Convert.ToDouble(reader["Resistance"]).ToString("N0", enIn);
+            Label28.Content = "Trend: " + reader["Trend"];
+        }
+    }
+
+    private void Nifty_OnPointerPressed(object? sender, PointerPressedEventArgs e) => SelectIndex(1);
+
+    private void Banknifty_OnPointerPressed(object? sender, PointerPressedEventArgs e) => SelectIndex(2);
+
+    private void Finnifty_OnPointerPressed(object? sender, PointerPressedEventArgs e) => SelectIndex(3);
+
+    private void SelectIndex(int oiTable)
+    {
+        App.GlobalVariables.OiTable = oiTable;
+        UpdateCharts();
+    }
+  
+    // ========================================================================
+    // LINE CHART UPDATE
+    // ========================================================================
+
+
+    private void Update_LineChart()
+    {
+
+        List<string> timeLabels = [];
+        List<double?> ndData = [];
+        List<double?> bndData = [];
+
+        TimeSpan startTime = TimeSpan.Parse("09:15");
+        TimeSpan endTime = TimeSpan.Parse("15:30");
+
+        // --- Prepare 1-minute time slots ---
+        for (TimeSpan now = startTime; now <= endTime; now = now.Add(TimeSpan.FromMinutes(1)))
+        {
+            timeLabels.Add(now.ToString(@"hh\:mm"));
+            ndData.Add(null);
+            bndData.Add(null);
+        }
+
+
+        // --- Determine Table ---
+        string tableName = App.GlobalVariables.OiTable switch
+        {
+            1 => "NiftyChangeOI",
+            2 => "BankniftyChangeOI",
+            3 => "FinniftyChangeOI",
+            _ => "NiftyChangeOI"
+        };
+
+
+        using var cn = GlobalDatabase.GetSqLiteConnection();
+        try
+        {
+
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+
+            cmd.CommandText = $"SELECT Time, CEChangeOI, PEChangeOI FROM {tableName} WHERE Time >= '09:15' AND Time <= '15:30' ORDER BY Time";
             {
-                connection.Open();
-                using (var command = connection.CreateCommand())
+                using var reader = cmd.ExecuteReader();
+                while (reader.Read())
                 {
-                    command.CommandText =
-                        $"SELECT Strike, PutOI, CallOI FROM {currentTable} ORDER BY Strike";
-                    using (var reader = command.ExecuteReader())
+                    string timeStr = reader["Time"].ToString() ?? "";
+                    if (!TimeSpan.TryParse(timeStr, out var t)) continue;
+
+                    int index = (int)(t - startTime).TotalMinutes;
+                    if (index < 0 || index >= ndData.Count) continue;
+
+                    ndData[index] = double.TryParse(reader["CEChangeOI"].ToString(), out var nd) ? nd : 0;
+                    bndData[index] = double.TryParse(reader["PEChangeOI"].ToString(), out var bnd) ? bnd : 0;
+
+                }
+                // --- Continuity logic (carry forward last value) ---
+                int lastNDIndex = ndData.FindLastIndex(v => v.HasValue);
+                int lastBNDIndex = bndData.FindLastIndex(v => v.HasValue);
+
+                var ndClean = new List<double?>(ndData);
+                var bndClean = new List<double?>(bndData);
+                var ndFuture = new List<double?>(new double?[ndData.Count]);
+                var bndFuture = new List<double?>(new double?[bndData.Count]);
+
+                // --- Continuity logic ---
+                if (lastNDIndex >= 0)
+                {
+                    double lastND = ndData[lastNDIndex]!.Value;
+                    for (int i = lastNDIndex + 1; i < ndData.Count; i++)
                     {
-                        while (reader.Read())
-                        {
-                            var strike = reader["Strike"].ToString() ?? "NA";
-                            strikes.Add(strike);
-
-                            var putVal = double.TryParse(reader["PutOI"].ToString(), out var put) ? put : 0;
-                            putOI.Add(putVal);
-
-                            var callVal = double.TryParse(reader["CallOI"].ToString(), out var call) ? call : 0;
-                            callOI.Add(callVal);
-                        }
+                        ndClean[i] = null;
+                        ndFuture[i] = lastND;
                     }
                 }
+
+                if (lastBNDIndex >= 0)
+                {
+                    double lastBND = bndData[lastBNDIndex]!.Value;
+                    for (int i = lastBNDIndex + 1; i < bndData.Count; i++)
+                    {
+                        bndClean[i] = null;
+                        bndFuture[i] = lastBND;
+                    }
+                }
+
+                var dashedPaint = new SolidColorPaint(SKColor.Parse("#162D2D")) { StrokeThickness = 2 };
+
+
+                // --- Chart Configuration ---
+                LineChart.Series = new ISeries[]
+                {
+                    // Real CE line
+                    new LineSeries<double?>
+                    {
+                        Values = ndClean,
+                        Name = "CE Change OI",
+                        Stroke = new SolidColorPaint(SKColors.DarkGreen) { StrokeThickness = 2 },
+                        Fill = null,
+                        GeometrySize = 0,
+                        GeometryStroke = null
+                    },
+
+                    // Real PE line
+                    new LineSeries<double?>
+                    {
+                        Values = bndClean,
+                        Name = "PE Change OI",
+                        Stroke = new SolidColorPaint(SKColors.DarkRed) { StrokeThickness = 2 },
+                        Fill = null,
+                        GeometrySize = 0,
+                        GeometryStroke = null
+                    },
+
+                    // CE continuation line
+                    new LineSeries<double?>
+                    {
+                        Values = ndFuture,
+                        Name = "CE Change OI (future)",
+                        Stroke = dashedPaint,
+                        Fill = null,
+                        GeometrySize = 0,
+                        GeometryStroke = null,
+                        IsHoverable = false,
+                        IsVisibleAtLegend = false
+                    },
+
+                    // PE continuation line
+                    new LineSeries<double?>
+                    {
+                        Values = bndFuture,
+                        Name = "PE Change OI (future)",
+                        Stroke = dashedPaint,
+                        Fill = null,
+                        GeometrySize = 0,
+                        GeometryStroke = null,
+                        IsHoverable = false,
+                        IsVisibleAtLegend = false
+                    }
+                };
+
+
+
             }
+        }
+        finally
+        {
+            cn.Dispose();
+        }
 
-            // ✅ assign only after all data processed
-            BarChart.Series = new ISeries[]
-            {
-                new ColumnSeries<double>
-                {
-                    Values = putOI,
-                    Name = "Put OI",
-                    Fill = new SolidColorPaint(SKColors.DarkGreen),
-                    Padding = 0.5
-                },
-                new ColumnSeries<double>
-                {
-                    Values = callOI,
-                    Name = "Call OI",
-                    Fill = new SolidColorPaint(SKColors.DarkRed),
-                    Padding = 0.5
-                }
-            };
 
-            BarChart.XAxes = new Axis[]
+        // --- X-Axis setup ---
+        LineChart.XAxes = new[]
+        {
+            new Axis
             {
-                new Axis
-                {
-                    Labels = strikes,
-                    LabelsRotation = 0,
-                    LabelsPaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
-                    NamePaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
-                    TextSize = 12,
-                    SeparatorsPaint = null
-                }
-            };
-            BarChart.YAxes = new Axis[]
-            {
-                new Axis
-                {
-                    LabelsPaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
-                    NamePaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
-                    TextSize = 12,
-                    SeparatorsPaint = null
-                }
-            };
+                Labels = timeLabels,
+                LabelsRotation = 45,
+                LabelsPaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
+                NamePaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
+                TextSize = 12,
+                SeparatorsPaint = null
+            }
+        };
 
-            BarChart.ZoomMode = LiveChartsCore.Measure.ZoomAndPanMode.PanX | LiveChartsCore.Measure.ZoomAndPanMode.PanY;
+        LineChart.YAxes = new[]
+        {
+            new Axis
+            {
+                LabelsPaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
+                NamePaint = new SolidColorPaint(SKColor.Parse("#D9D9D9")),
+                TextSize = 12,
+                SeparatorsPaint = null
+            }
+        };
+
+        LineChart.ZoomMode = LiveChartsCore.Measure.ZoomAndPanMode.PanX | LiveChartsCore.Measure.ZoomAndPanMode.PanY;
+
+
+
+
+
+    }
+
+    private void LabelValue_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is not Label label) return;
+        var tag = label.Tag as string;
+        if (tag == null) return;
+        if (!int.TryParse(tag, out int tableNumber)) return;
+
+        App.GlobalVariables.OiTable = tableNumber;   // tell the subpage
+        new W050417OiTable().Show();                 // show it (stays open)
+    }
+
+    private void Label_OnPointerEntered(object? sender, PointerEventArgs e)
+    {
+        if (sender is not Label label) return;
+
+        // Resolve the brush from the label's own resources / the nearest
+        // scoped resource in the logical tree (local styles count too).
+        if (label.FindResource("Vatika") is IBrush brush)
+            label.Background = brush;                 // set the Label's own property
+    }
+
+    private void Label_OnPointerExited(object? sender, PointerEventArgs e)
+    {
+        if (sender is not Label label) return;
+
+        // Setting the control's own Background property always wins over
+        // any style/template underneath it - even when the new brush comes
+        // from ResourceDictionary.MergedDictionaries.
+        if (label.FindResource("Vana") is IBrush brush)
+            label.Background = brush;
+    }
+
+
+    private void Label_OnPointerPressed(object? sender, PointerPressedEventArgs e) => HandleLabelPointerPressedAsync(sender, e);
+    private async Task HandleLabelPointerPressedAsync(object? sender, PointerPressedEventArgs c)
+    {
+        if (_host is not null && sender is Label wLabel)
+        {
+            switch (wLabel.Name)
+            {
+                case "Label02":
+                    await _host.ShowOnly(_host.HintsView);
+                    break;
+                case "Label03":
+                    await _host.ShowOnly(_host.PurviewView);
+                    break;
+                case "Label04":
+                    await _host.ShowOnly(_host.HighwayView);
+                    break;
+                case "Label05":
+                    await _host.ShowOnly(_host.PerimeterView);
+                    break;
+                case "Label06":
+                    await _host.ShowOnly(_host.BoundaryView);
+                    break;
+                case "Label07":
+                    await _host.ShowOnly(_host.HindsightView);
+                    break;
+                case "Label08":
+                    await _host.ShowOnly(_host.PortalView);
+                    break;
+                case "Label09":
+                    await _host.ShowOnly(_host.BoxView);
+                    break;
+                case "Label10":
+                    await _host.ShowOnly(_host.InsiderView);
+                    break;
+                case "Label11":
+                    await _host.ShowOnly(_host.SpaceView);
+                    break;
+                case "Label12":
+                    await _host.ShowOnly(_host.GateView);
+                    break;
+                case "Label13":
+                    await _host.ShowOnly(_host.BorderView);
+                    break;
+                case "Label14":
+                    await _host.ShowOnly(_host.LimitView);
+                    break;
+                case "Label15":
+                    await _host.ShowOnly(_host.SlopeView);
+                    break;
+                case "Label16":
+                    await _host.ShowOnly(_host.HereafterView);
+                    break;
+                case "Label17":
+                    await _host.ShowOnly(_host.ResurrectView);
+                    break;
+            }
+        }
+    }
+    private void Image_OnPointerPressed(object? sender, PointerPressedEventArgs e) => HandleImagePointerPressedAsync(sender);
+    private async Task HandleImagePointerPressedAsync(object? sender)
+    {
+        if (_host is not null && sender is Image wImage)
+        {
+            switch (wImage.Name)
+            {
+                case "Image01":
+                    await _host.ShowOnly(_host.DashboardView);
+                    break;
+                case "Image02":
+                    await _host.ShowOnly(_host.PerformanceView);
+                    break;
+                case "Image03":
+                    await _host.ShowOnly(_host.RadarView);
+                    break;
+                case "Image05":
+                    await _host.ShowOnly(_host.JournalView);
+                    break;
+                case "Image06":
+                    await _host.ShowOnly(_host.StrategiesView);
+                    break;
+                case "Image07":
+                    await _host.ShowOnly(_host.OptionPricingView);
+                    break;
+                case "Image08":
+                    await _host.ShowOnly(_host.GurukulView);
+                    break;
+                case "Image09":
+                    await _host.ShowOnly(_host.SettingsView);
+                    break;
+            }
         }
     }
 }
