@@ -162,17 +162,3 @@ public partial class W050414SlopeStrategy : UserControl
         }
     }
 }
-
-public class OptionData
-{
-    public int StrikePrice { get; init; }
-    public required string ExpiryDate { get; init; }
-    public double UnderlyingValue { get; init; }
-    public required OptionDetails Ce { get; init; }
-    public required OptionDetails Pe { get; init; }
-}
-
-public class OptionDetails
-{
-    public double LastPrice { get; init; }
-}
