@@ -67,18 +67,18 @@ public partial class W050410SpaceStrategy : UserControl
         }
         else if (App.GlobalVariables.PortalStatus == "Ascending" || App.GlobalVariables.PortalStatus=="Descending")
         {
-            if (Convert.ToDouble(App.GlobalVariables.Insider915Open) > Convert.ToDouble(App.GlobalVariables.Insider915Close))
+            if (App.GlobalVariables.Insider915Open > App.GlobalVariables.Insider915Close)
             {
                 App.GlobalVariables.SpaceMark = App.GlobalVariables.Insider915High;
-                App.GlobalVariables.SpaceCe = Math.Floor(Convert.ToDouble(App.GlobalVariables.Insider915High) / 100.0) * 100+100;
+                App.GlobalVariables.SpaceCe = Math.Floor(App.GlobalVariables.Insider915High / 100.0) * 100+100;
                 Label19.Content = $"BANKNIFTY - CANDLESTICK - 05 MINS";
                 Label23.Content = $"{App.GlobalVariables.SpaceCe.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("en-IN"))} CE";
 
             }
-            else if (Convert.ToDouble(App.GlobalVariables.Insider915Open) < Convert.ToDouble(App.GlobalVariables.Insider915Close))
+            else if (App.GlobalVariables.Insider915Open < App.GlobalVariables.Insider915Close)
             {
                 App.GlobalVariables.SpaceMark = App.GlobalVariables.Insider915Low;
-                App.GlobalVariables.SpacePe = Math.Floor(Convert.ToDouble(App.GlobalVariables.Insider915Low) / 100.0) * 100-100;
+                App.GlobalVariables.SpacePe = Math.Floor(App.GlobalVariables.Insider915Low / 100.0) * 100-100;
                 Label19.Content = $"BANKNIFTY - CANDLESTICK - 05 MINS";
                 Label23.Content = $"{App.GlobalVariables.SpacePe.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("en-IN"))} PE";
             }
