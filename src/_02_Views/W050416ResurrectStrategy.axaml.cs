@@ -103,7 +103,7 @@ public partial class W050416ResurrectStrategy : UserControl
         {
             Dispatcher.UIThread.Post(() =>
             {
-                ((TopLevel)TopLevel.GetTopLevel(this)!).Cursor =
+                TopLevel.GetTopLevel(this)!.Cursor =
                     new Cursor(StandardCursorType.Wait);
                 Label24.Content = "Loading...";
                 Label25.Content = "Loading...";
@@ -185,7 +185,7 @@ public partial class W050416ResurrectStrategy : UserControl
         {
             Dispatcher.UIThread.Post(() =>
             {
-                ((TopLevel)TopLevel.GetTopLevel(this)!).Cursor = null;
+                TopLevel.GetTopLevel(this)!.Cursor = null;
             });
         }
     }
