@@ -70,7 +70,7 @@ public partial class W050405BoundaryStrategy : UserControl
         var collection = _database?.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
 
         var filter = Builders<BsonDocument>.Filter.Eq("name", name);
-        var sqliteData = collection?.Find(filter).FirstOrDefault();
+        var document = collection?.Find(filter).FirstOrDefault();
 
         if (App.GlobalVariables.Market == "Closed")
         {
@@ -78,7 +78,7 @@ public partial class W050405BoundaryStrategy : UserControl
             Grid.SetColumnSpan(Label18, 2);
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 19, 41, false);
         }
-        else if (sqliteData == null)
+        else if (document == null)
         {
             Label19.Content = "Waiting for update!";
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 41, false);
@@ -87,10 +87,10 @@ public partial class W050405BoundaryStrategy : UserControl
         else
         {
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 41, true);
-            _boundaryOpen = sqliteData?.GetValue("open").ToString()!;
-            _boundaryHigh = sqliteData?.GetValue("high").ToString()!;
-            _boundaryLow = sqliteData?.GetValue("low").ToString()!;
-            _boundaryClose = sqliteData?.GetValue("close").ToString()!;
+            _boundaryOpen = document?.GetValue("open").ToString()!;
+            _boundaryHigh = document?.GetValue("high").ToString()!;
+            _boundaryLow = document?.GetValue("low").ToString()!;
+            _boundaryClose = document?.GetValue("close").ToString()!;
             App.GlobalVariables.BoundaryYesOpen = NumberUtils.ParseOrZero(_boundaryOpen);
             App.GlobalVariables.BoundaryYesHigh = NumberUtils.ParseOrZero(_boundaryHigh);
             App.GlobalVariables.BoundaryYesLow = NumberUtils.ParseOrZero(_boundaryLow);
