@@ -85,10 +85,10 @@ public partial class W050408BoxStrategy : UserControl
 
     private void FetchBox()
     {
-        var stock = "Box";
+        var strategyName = "Box";
 
         var collection = _database?.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
-        var filter = Builders<BsonDocument>.Filter.Eq("name", stock);
+        var filter = Builders<BsonDocument>.Filter.Eq("name", strategyName);
         var doc = collection?.Find(filter).FirstOrDefault();
 
         if (App.GlobalVariables.Market == "Closed")
