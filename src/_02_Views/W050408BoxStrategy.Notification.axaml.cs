@@ -25,7 +25,7 @@ public partial class W050408BoxStrategy : UserControl
             Padding = new Thickness(15, 0, 15, 0)
         };
         border.AddHandler(PointerPressedEvent,
-            new EventHandler<PointerPressedEventArgs>(Notification_OnPointerPressed),
+            Notification_OnPointerPressed,
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         var grid = new Grid
