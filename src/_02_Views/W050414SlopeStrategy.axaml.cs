@@ -71,9 +71,9 @@ public partial class W050414SlopeStrategy : UserControl
     private void FetchSlope()
     {
 
-        var collectionName = "Slope";
+        var strategyName = "Slope";
         var hintsCollection = _database?.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
-        var hintFilter = Builders<BsonDocument>.Filter.Eq("name", collectionName);
+        var hintFilter = Builders<BsonDocument>.Filter.Eq("name", strategyName);
         var doc = hintsCollection?.Find(hintFilter).FirstOrDefault();
 
         if (App.GlobalVariables.Market == "Closed")
