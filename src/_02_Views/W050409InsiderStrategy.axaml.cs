@@ -68,10 +68,10 @@ namespace QuaroDor._02_Views
 
         private void FetchUpdatedInsider()
         {
-            string varName = "Insider";
+            string strategyName = "Insider";
             // Fetch updated data from MongoDB
             var collection = _database?.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
-            var filter = Builders<BsonDocument>.Filter.Eq("name", varName);
+            var filter = Builders<BsonDocument>.Filter.Eq("name", strategyName);
             var data = collection?.Find(filter).FirstOrDefault();
 
             if (App.GlobalVariables.Market == "Closed")
