@@ -158,16 +158,16 @@ public partial class W050406HindsightStrategy : UserControl
 		App.GlobalVariables.Hindsight1515Close = NumberUtils.ParseOrZero(_hindsight1515Close);
 
 		// Compute once, reuse
-		var high = Math.Min(App.GlobalVariables.Hindsight915Low, App.GlobalVariables.Hindsight930Low);
-		var low  = Math.Max(App.GlobalVariables.Hindsight915High, App.GlobalVariables.Hindsight930High);
+		var lowestLow = Math.Min(App.GlobalVariables.Hindsight915Low, App.GlobalVariables.Hindsight930Low);
+		var highestHigh = Math.Max(App.GlobalVariables.Hindsight915High, App.GlobalVariables.Hindsight930High);
 
 		// Conditions
 		bool[] conditions =
 		[
-			App.GlobalVariables.Hindsight1515High > high && App.GlobalVariables.Hindsight1515Low < high,
-			App.GlobalVariables.Hindsight1515Low < low && App.GlobalVariables.Hindsight1515High > low,
-			App.GlobalVariables.Hindsight1515High < low && App.GlobalVariables.Hindsight1515Low > high,
-			App.GlobalVariables.Hindsight1515High > low && App.GlobalVariables.Hindsight1515Low < high
+			App.GlobalVariables.Hindsight1515High > lowestLow && App.GlobalVariables.Hindsight1515Low < lowestLow,
+			App.GlobalVariables.Hindsight1515Low < highestHigh && App.GlobalVariables.Hindsight1515High > highestHigh,
+			App.GlobalVariables.Hindsight1515High < highestHigh && App.GlobalVariables.Hindsight1515Low > lowestLow,
+			App.GlobalVariables.Hindsight1515High > highestHigh && App.GlobalVariables.Hindsight1515Low < lowestLow
 		];
 
 		var met = conditions.Count(c => c) >= 1 ? "YES" : "NO";
