@@ -25,14 +25,14 @@ public partial class W050415HereafterStrategy : UserControl
 
     }
 
-    private void ShowLoadingMyXmls()
+    private void ShowLoadingBanknifty()
     {
         TopLevel.GetTopLevel(this).Cursor =
             new Cursor(StandardCursorType.Wait);
         Label33.Content = "Loading...";
     }
 
-    private void HideLoadingMyXmls()
+    private void HideLoadingBanknifty()
     {
         TopLevel.GetTopLevel(this).Cursor = null;
 
