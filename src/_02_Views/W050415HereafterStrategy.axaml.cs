@@ -58,13 +58,6 @@ public partial class W050415HereafterStrategy : UserControl
     
     private void Control_OnLoaded(object sender, RoutedEventArgs e)
     {
-        var optionData = new OptionData
-        {
-            ExpiryDate = string.Empty,
-            UnderlyingValue = 0,
-            Ce = new OptionDetails { LastPrice = 0 },
-            Pe = new OptionDetails { LastPrice = 0 }
-        };
         Label01.Content = App.GlobalVariables.Todaydate.ToString("dd-MMMM-yy");
         Label18.Content = App.GlobalVariables.Todaydate.ToString("dd-MMM");
     }
