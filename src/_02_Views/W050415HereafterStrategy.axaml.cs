@@ -74,7 +74,7 @@ public partial class W050415HereafterStrategy : UserControl
         
         var dataCollection = _database?.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
         var filter = Builders<BsonDocument>.Filter.Eq("name", strategyToShow);
-        var documents = dataCollection?.Find(filter).FirstOrDefault();
+        var document = dataCollection?.Find(filter).FirstOrDefault();
 
         if (App.GlobalVariables.Market == "Closed")
         {
@@ -84,18 +84,18 @@ public partial class W050415HereafterStrategy : UserControl
             return;
         }
         
-        if (documents == null)
+        if (document == null)
         {
             Label19.Content = "Waiting for update!";
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 33, false);
             return;
         }
         
-        _normal = documents.GetValue("normal").ToString();
-        _heikinashi = documents.GetValue("heikinashi").ToString();
-        _signal = documents.GetValue("signal").ToString();
-        _oiprice = documents.GetValue("oiprice").ToString();
-        _pcr = documents.GetValue("pcr").ToString();
+        _normal = document.GetValue("normal").ToString();
+        _heikinashi = document.GetValue("heikinashi").ToString();
+        _signal = document.GetValue("signal").ToString();
+        _oiprice = document.GetValue("oiprice").ToString();
+        _pcr = document.GetValue("pcr").ToString();
 
         App.GlobalVariables.HereafterNormal = NumberUtils.ParseOrZero(_normal);
         App.GlobalVariables.HereafterHa = NumberUtils.ParseOrZero(_heikinashi);
