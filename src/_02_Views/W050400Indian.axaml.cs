@@ -139,8 +139,8 @@ public partial class W050400Indian : UserControl
     {
 
         List<string> timeLabels = [];
-        List<double?> ndData = [];
-        List<double?> bndData = [];
+        List<double?> ceData = [];
+        List<double?> peData = [];
 
         TimeSpan startTime = TimeSpan.Parse("09:15");
         TimeSpan endTime = TimeSpan.Parse("15:30");
@@ -149,8 +149,8 @@ public partial class W050400Indian : UserControl
         for (TimeSpan now = startTime; now <= endTime; now = now.Add(TimeSpan.FromMinutes(1)))
         {
             timeLabels.Add(now.ToString(@"hh\:mm"));
-            ndData.Add(null);
-            bndData.Add(null);
+            ceData.Add(null);
+            peData.Add(null);
         }
 
 
@@ -180,39 +180,39 @@ public partial class W050400Indian : UserControl
                     if (!TimeSpan.TryParse(timeStr, out var t)) continue;
 
                     int index = (int)(t - startTime).TotalMinutes;
-                    if (index < 0 || index >= ndData.Count) continue;
+                    if (index < 0 || index >= ceData.Count) continue;
 
-                    ndData[index] = double.TryParse(reader["CEChangeOI"].ToString(), out var nd) ? nd : 0;
-                    bndData[index] = double.TryParse(reader["PEChangeOI"].ToString(), out var bnd) ? bnd : 0;
+                    ceData[index] = double.TryParse(reader["CEChangeOI"].ToString(), out var ce) ? ce : 0;
+                    peData[index] = double.TryParse(reader["PEChangeOI"].ToString(), out var pe) ? pe : 0;
 
                 }
                 // --- Continuity logic (carry forward last value) ---
-                int lastNDIndex = ndData.FindLastIndex(v => v.HasValue);
-                int lastBNDIndex = bndData.FindLastIndex(v => v.HasValue);
+                int lastCeIndex = ceData.FindLastIndex(v => v.HasValue);
+                int lastPeIndex = peData.FindLastIndex(v => v.HasValue);
 
-                var ndClean = new List<double?>(ndData);
-                var bndClean = new List<double?>(bndData);
-                var ndFuture = new List<double?>(new double?[ndData.Count]);
-                var bndFuture = new List<double?>(new double?[bndData.Count]);
+                var ceClean = new List<double?>(ceData);
+                var peClean = new List<double?>(peData);
+                var ceFuture = new List<double?>(new double?[ceData.Count]);
+                var peFuture = new List<double?>(new double?[peData.Count]);
 
                 // --- Continuity logic ---
-                if (lastNDIndex >= 0)
+                if (lastCeIndex >= 0)
                 {
-                    double lastND = ndData[lastNDIndex]!.Value;
-                    for (int i = lastNDIndex + 1; i < ndData.Count; i++)
+                    double lastCe = ceData[lastCeIndex]!.Value;
+                    for (int i = lastCeIndex + 1; i < ceData.Count; i++)
                     {
-                        ndClean[i] = null;
-                        ndFuture[i] = lastND;
+                        ceClean[i] = null;
+                        ceFuture[i] = lastCe;
                     }
                 }
 
-                if (lastBNDIndex >= 0)
+                if (lastPeIndex >= 0)
                 {
-                    double lastBND = bndData[lastBNDIndex]!.Value;
-                    for (int i = lastBNDIndex + 1; i < bndData.Count; i++)
+                    double lastPe = peData[lastPeIndex]!.Value;
+                    for (int i = lastPeIndex + 1; i < peData.Count; i++)
                     {
-                        bndClean[i] = null;
-                        bndFuture[i] = lastBND;
+                        peClean[i] = null;
+                        peFuture[i] = lastPe;
                     }
                 }
 
@@ -225,7 +225,7 @@ public partial class W050400Indian : UserControl
                     // Real CE line
                     new LineSeries<double?>
                     {
-                        Values = ndClean,
+                        Values = ceClean,
                         Name = "CE Change OI",
                         Stroke = new SolidColorPaint(SKColors.DarkGreen) { StrokeThickness = 2 },
                         Fill = null,
@@ -236,7 +236,7 @@ public partial class W050400Indian : UserControl
                     // Real PE line
                     new LineSeries<double?>
                     {
-                        Values = bndClean,
+                        Values = peClean,
                         Name = "PE Change OI",
                         Stroke = new SolidColorPaint(SKColors.DarkRed) { StrokeThickness = 2 },
                         Fill = null,
@@ -247,7 +247,7 @@ public partial class W050400Indian : UserControl
                     // CE continuation line
                     new LineSeries<double?>
                     {
-                        Values = ndFuture,
+                        Values = ceFuture,
                         Name = "CE Change OI (future)",
                         Stroke = dashedPaint,
                         Fill = null,
@@ -260,7 +260,7 @@ public partial class W050400Indian : UserControl
                     // PE continuation line
                     new LineSeries<double?>
                     {
-                        Values = bndFuture,
+                        Values = peFuture,
                         Name = "PE Change OI (future)",
                         Stroke = dashedPaint,
                         Fill = null,
