@@ -17,10 +17,10 @@ namespace QuaroDor._02_Views;
 public partial class W050407PortalStrategy : UserControl
 {
     private W050000Main? _host;                                                       // Main host reference
-    private string? _windowyesOpen;
-    private string? _windowyesHigh;
-    private string? _windowyesLow;
-    private string? _windowyesClose;
+    private string? _portalYesOpen;
+    private string? _portalYesHigh;
+    private string? _portalYesLow;
+    private string? _portalYesClose;
     private string? _preOpen;
     private int _lastUnreadCount;
 
@@ -63,17 +63,17 @@ public partial class W050407PortalStrategy : UserControl
 
         VisibilityToggler.ToggleControlsVisibility(this, "Label", 28, 35, false);   // Hide last 8 blocks by default
 
-        FetchWindow(); 
+        FetchPortal(); 
     }
 
     public async Task TriggerDataLoadAsync()
     {
-        FetchWindow();                                                                  // Yesterday's candle may have come after Loaded
-        FetchUpdatedWindow();
+        FetchPortal();                                                                  // Yesterday's candle may have come after Loaded
+        FetchUpdatedPortal();
         await Task.CompletedTask;
     }
 
-    private void FetchWindow()
+    private void FetchPortal()
     {
         string name = "Portal"; 
         var collection = _database?.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);  // Get collection
@@ -90,31 +90,31 @@ public partial class W050407PortalStrategy : UserControl
 
         VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 27, true);     // Show labels 20 to 27
 
-        _windowyesOpen  = yesDayDoc?.GetValue("open").ToString(); // Get Yesterday’s Open
-        _windowyesHigh  = yesDayDoc?.GetValue("high").ToString(); // Get Yesterday’s High
-        _windowyesLow   = yesDayDoc?.GetValue("low").ToString();  // Get Yesterday’s Low
-        _windowyesClose = yesDayDoc?.GetValue("close").ToString();// Get Yesterday’s Close
+        _portalYesOpen  = yesDayDoc?.GetValue("open").ToString(); // Get Yesterday’s Open
+        _portalYesHigh  = yesDayDoc?.GetValue("high").ToString(); // Get Yesterday’s High
+        _portalYesLow   = yesDayDoc?.GetValue("low").ToString();  // Get Yesterday’s Low
+        _portalYesClose = yesDayDoc?.GetValue("close").ToString();// Get Yesterday’s Close
         
-        App.GlobalVariables.PortalYesOpen = NumberUtils.ParseOrZero(_windowyesOpen);
-        App.GlobalVariables.PortalYesHigh = NumberUtils.ParseOrZero(_windowyesHigh);
-        App.GlobalVariables.PortalYesLow = NumberUtils.ParseOrZero(_windowyesLow);
-        App.GlobalVariables.PortalYesClose = NumberUtils.ParseOrZero(_windowyesClose);
+        App.GlobalVariables.PortalYesOpen = NumberUtils.ParseOrZero(_portalYesOpen);
+        App.GlobalVariables.PortalYesHigh = NumberUtils.ParseOrZero(_portalYesHigh);
+        App.GlobalVariables.PortalYesLow = NumberUtils.ParseOrZero(_portalYesLow);
+        App.GlobalVariables.PortalYesClose = NumberUtils.ParseOrZero(_portalYesClose);
         
-        Label21.Content = _windowyesOpen;  // Show them
-        Label22.Content = _windowyesHigh;
-        Label23.Content = _windowyesLow;
-        Label24.Content = _windowyesClose;
+        Label21.Content = _portalYesOpen;  // Show them
+        Label22.Content = _portalYesHigh;
+        Label23.Content = _portalYesLow;
+        Label24.Content = _portalYesClose;
         
         TypingAnimator.Animate(Label27, "Waiting..", 150, true);
     }
 
-    private void FetchUpdatedWindow()
+    private void FetchUpdatedPortal()
     {
         string name = "Portal"; 
         var collection = _database?.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);  // Get collection
         var filter = Builders<BsonDocument>.Filter.Eq("name", name);                        // Filter by strategy name
         var doc = collection?.Find(filter).FirstOrDefault();                              // Find strategy document
-        if (doc != null && doc.Contains("preopen") && App.GlobalVariables.Market != "Closed")  // If exists, update the windows
+        if (doc != null && doc.Contains("preopen") && App.GlobalVariables.Market != "Closed")  // If exists, update the portal
         {
             _preOpen  = doc.GetValue("preopen").ToString();
             TypingAnimator.Stop(Label27);
