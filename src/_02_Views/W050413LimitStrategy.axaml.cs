@@ -191,12 +191,12 @@ public partial class W050413LimitStrategy : UserControl
         }
     }
 
-    // ──────────── Top-bar ladder — Image01..Image09 navigation ────────────
+    // ──────────── Sidebar — Image01..Image09 navigation ────────────
 
     private void Image_OnPointerPressed(object? sender, PointerPressedEventArgs e) => _ = HandleImagePointerPressedAsync(sender);
 
     /// <summary>
-    /// Opens a main area for the clicked top-bar icon, keyed on the Image's Name, so these strings
+    /// Opens a main area for the clicked sidebar icon, keyed on the Image's Name, so these strings
     /// must match the XAML.
     /// </summary>
     private async Task HandleImagePointerPressedAsync(object? sender)
