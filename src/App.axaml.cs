@@ -107,7 +107,7 @@ public partial class App : Application
         public static decimal Gross;
         public static DateTime WeekCommencingDate;
         // Highway strategy
-        public static double HghceEntry, HghceHigh, HghceSl, HghceTarget, HghpeEntry, HghpeHigh, HghpeSl, HghpeTarget;
+        public static double HighwayCeEntry, HighwayCeHigh, HighwayCeSl, HighwayCeTarget, HighwayPeEntry, HighwayPeHigh, HighwayPeSl, HighwayPeTarget;
         // Perimeter strategy
         public static string PerimeterDirection = string.Empty, PerimeterTrade = string.Empty;
         public static double PerimeterStrike, PerimeterYesClose, PerimeterYesHigh, PerimeterYesLow, PerimeterYesOpen;
@@ -135,7 +135,7 @@ public partial class App : Application
         public static double Border3CeStrike, Border3PeStrike, Border9158Ema, Border915Close, Border915High, Border915Low, Border915Open, Border9308Ema, Border930Close, Border930High, Border930Low, Border930Open, BorderStrike, BorderTrade;
         public static string BorderCondition = string.Empty;
         // Slope strategy
-        public static double Entry, LowestLow, Slope100, SlopeHigh, Strike, Target1, Target2;
+        public static double LowestLow, Slope100, SlopeEntry, SlopeHigh, SlopeStrike, SlopeTarget1, SlopeTarget2;
         // Hereafter strategy
         public static string? HereafterDirection, HereafterOi, HereafterPcr, HereafterSignal;
         public static double HereafterHa, HereafterNormal;

@@ -29,7 +29,7 @@ namespace QuaroDor._01_Classes
                 return;
             }
 
-            var collection = GlobalDatabase.MongoDatabase2?.GetCollection<MongoDB.Bson.BsonDocument>(App.GlobalVariables.HintsCollectionName);
+            var collection = GlobalDatabase.ExpiryDatabase?.GetCollection<MongoDB.Bson.BsonDocument>(App.GlobalVariables.HintsCollectionName);
             if (collection is null)
             {
                 AppLogger.Log($"Expiry fetch skipped for {searchName}: Mongo Hints collection unavailable.");

@@ -22,8 +22,8 @@ public static class GlobalDatabase
         Environment.GetEnvironmentVariable("QUARODOR_MONGO") is { Length: > 0 } uri ? uri : "mongodb://localhost:27017");
 
     public static IMongoDatabase? MongoDatabase1 { get; } = MongoClient.GetDatabase("Membership");
-    public static IMongoDatabase? MongoDatabase2 { get; } = MongoClient.GetDatabase("Expiry");
-    public static IMongoDatabase MongoDatabase3 { get; } = MongoClient.GetDatabase("Hints");
+    public static IMongoDatabase? ExpiryDatabase { get; } = MongoClient.GetDatabase("Expiry");
+    public static IMongoDatabase HintsDatabase { get; } = MongoClient.GetDatabase("Hints");
     public static string? MongoCollectionName { get; set; }
 
     public static IMongoCollection<BsonDocument> GetCollection(string name) =>

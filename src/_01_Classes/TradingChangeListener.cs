@@ -35,7 +35,7 @@ namespace QuaroDor._01_Classes
             {
                 try
                 {
-                    var collection = GlobalDatabase.MongoDatabase3.GetCollection<BsonDocument>(collectionName);
+                    var collection = GlobalDatabase.HintsDatabase.GetCollection<BsonDocument>(collectionName);
                     var pipeline = new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>>()
                         .Match(new BsonDocument
                         {

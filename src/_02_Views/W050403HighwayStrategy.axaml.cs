@@ -18,7 +18,7 @@ public partial class W050403HighwayStrategy : UserControl
 {
     private W050000Main? _host;
 
-    private readonly IMongoDatabase? _database = GlobalDatabase.MongoDatabase3;
+    private readonly IMongoDatabase? _database = GlobalDatabase.HintsDatabase;
     private string? _callOption, _callOpen, _callHigh, _callLow, _callClose;
     private string? _putOption, _putOpen, _putHigh, _putLow, _putClose;
     private readonly DispatcherTimer _notificationBlinkTimer = new DispatcherTimer();
@@ -95,8 +95,8 @@ public partial class W050403HighwayStrategy : UserControl
             _putLow = result?.GetValue("putLow").ToString();
             _putClose = result?.GetValue("putClose").ToString();
 
-            App.GlobalVariables.HghceHigh = NumberUtils.ParseOrZero(_callHigh);
-            App.GlobalVariables.HghpeHigh = NumberUtils.ParseOrZero(_putHigh);
+            App.GlobalVariables.HighwayCeHigh = NumberUtils.ParseOrZero(_callHigh);
+            App.GlobalVariables.HighwayPeHigh = NumberUtils.ParseOrZero(_putHigh);
         }
 
         Label20.Content = _callOption;
@@ -114,19 +114,19 @@ public partial class W050403HighwayStrategy : UserControl
         Label33.Content = _callOption;
         Label34.Content = _putOption;
 
-        App.GlobalVariables.HghceEntry = App.GlobalVariables.HghceHigh * 1.1;
-        App.GlobalVariables.HghceTarget = App.GlobalVariables.HghceEntry * 1.5;
-        App.GlobalVariables.HghceSl = App.GlobalVariables.HghceEntry * 0.65;
-        Label36.Content = Math.Round(App.GlobalVariables.HghceEntry).ToString("N0", new CultureInfo("en-IN"));
-        Label39.Content = Math.Round(App.GlobalVariables.HghceTarget).ToString("N0", new CultureInfo("en-IN"));
-        Label42.Content = Math.Round(App.GlobalVariables.HghceSl).ToString("N0", new CultureInfo("en-IN"));
+        App.GlobalVariables.HighwayCeEntry = App.GlobalVariables.HighwayCeHigh * 1.1;
+        App.GlobalVariables.HighwayCeTarget = App.GlobalVariables.HighwayCeEntry * 1.5;
+        App.GlobalVariables.HighwayCeSl = App.GlobalVariables.HighwayCeEntry * 0.65;
+        Label36.Content = Math.Round(App.GlobalVariables.HighwayCeEntry).ToString("N0", new CultureInfo("en-IN"));
+        Label39.Content = Math.Round(App.GlobalVariables.HighwayCeTarget).ToString("N0", new CultureInfo("en-IN"));
+        Label42.Content = Math.Round(App.GlobalVariables.HighwayCeSl).ToString("N0", new CultureInfo("en-IN"));
 
-        App.GlobalVariables.HghpeEntry = App.GlobalVariables.HghpeHigh * 1.1;
-        App.GlobalVariables.HghpeTarget = App.GlobalVariables.HghpeEntry * 1.5;
-        App.GlobalVariables.HghpeSl = App.GlobalVariables.HghpeEntry * 0.65;
-        Label37.Content = Math.Round(App.GlobalVariables.HghpeEntry).ToString("N0", new CultureInfo("en-IN"));
-        Label40.Content = Math.Round(App.GlobalVariables.HghpeTarget).ToString("N0", new CultureInfo("en-IN"));
-        Label43.Content = Math.Round(App.GlobalVariables.HghpeSl).ToString("N0", new CultureInfo("en-IN"));
+        App.GlobalVariables.HighwayPeEntry = App.GlobalVariables.HighwayPeHigh * 1.1;
+        App.GlobalVariables.HighwayPeTarget = App.GlobalVariables.HighwayPeEntry * 1.5;
+        App.GlobalVariables.HighwayPeSl = App.GlobalVariables.HighwayPeEntry * 0.65;
+        Label37.Content = Math.Round(App.GlobalVariables.HighwayPeEntry).ToString("N0", new CultureInfo("en-IN"));
+        Label40.Content = Math.Round(App.GlobalVariables.HighwayPeTarget).ToString("N0", new CultureInfo("en-IN"));
+        Label43.Content = Math.Round(App.GlobalVariables.HighwayPeSl).ToString("N0", new CultureInfo("en-IN"));
     }
 
     private void NotificationLabel_OnPointerPressed(object? sender, PointerPressedEventArgs e)

@@ -22,7 +22,7 @@ public partial class W050404PerimeterStrategy : UserControl
     }
 
     // ── data fields ───────────────────────────────────────────────────────────
-    private readonly IMongoDatabase? _database = GlobalDatabase.MongoDatabase3;
+    private readonly IMongoDatabase? _database = GlobalDatabase.HintsDatabase;
 
     private string? _perimeterOpen;
     private string? _perimeterHigh;

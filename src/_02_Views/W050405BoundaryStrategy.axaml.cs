@@ -20,7 +20,7 @@ public partial class W050405BoundaryStrategy : UserControl
 
     public void SetHost(W050000Main host) => _host = host;
 
-    private readonly IMongoDatabase? _database = GlobalDatabase.MongoDatabase3;
+    private readonly IMongoDatabase? _database = GlobalDatabase.HintsDatabase;
     private string? _boundaryOpen;
     private string? _boundaryHigh;
     private string? _boundaryLow;

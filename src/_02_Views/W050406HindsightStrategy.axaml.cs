@@ -13,7 +13,7 @@ namespace QuaroDor._02_Views;
 public partial class W050406HindsightStrategy : UserControl
 {
 	//Mongo Declarations
-	private readonly IMongoDatabase _database = GlobalDatabase.MongoDatabase3;
+	private readonly IMongoDatabase _database = GlobalDatabase.HintsDatabase;
 	
 	// hindsight value variables
 	private string _hindsight915Open;

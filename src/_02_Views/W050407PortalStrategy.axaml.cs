@@ -29,7 +29,7 @@ public partial class W050407PortalStrategy : UserControl
         _host = host;                                                                 // Assign the main host reference
     }
 
-    private readonly IMongoDatabase? _database = GlobalDatabase.MongoDatabase3;          // Database reference
+    private readonly IMongoDatabase? _database = GlobalDatabase.HintsDatabase;          // Database reference
     private readonly DispatcherTimer _notificationBlinkTimer = new DispatcherTimer();
     private bool _notificationBellVisible = true;
     

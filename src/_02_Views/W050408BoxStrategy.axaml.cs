@@ -20,7 +20,7 @@ public partial class W050408BoxStrategy : UserControl
 {
     private W050000Main? _host;
 
-    private readonly IMongoDatabase _database = GlobalDatabase.MongoDatabase3;
+    private readonly IMongoDatabase _database = GlobalDatabase.HintsDatabase;
 
     private string? _boxStock;
 

@@ -12,7 +12,7 @@ namespace QuaroDor._02_Views
     public partial class W050409InsiderStrategy : UserControl
     {
         private W050000Main _host;
-        private readonly IMongoDatabase? _database = GlobalDatabase.MongoDatabase3;
+        private readonly IMongoDatabase? _database = GlobalDatabase.HintsDatabase;
         
         private string? _insider915Open,  _insider915High, _insider915Low, _insider915Close;
         private string? _insider920Open,  _insider920High, _insider920Low, _insider920Close;

@@ -18,7 +18,7 @@ namespace QuaroDor._02_Views
         private W050000Main _host;
         public void SetHost(W050000Main host) { _host = host; }
 
-        private readonly IMongoDatabase _database = GlobalDatabase.MongoDatabase3;
+        private readonly IMongoDatabase _database = GlobalDatabase.HintsDatabase;
         private readonly DispatcherTimer _notificationBlinkTimer = new DispatcherTimer();
         private bool _notificationBellVisible = true;
         private string _gateOpen, _gateHigh, _gateLow, _gateClose,

@@ -33,7 +33,7 @@ public partial class W050412BorderStrategy : UserControl
         _host = host;
     }
 
-    private readonly IMongoDatabase _database = GlobalDatabase.MongoDatabase3;
+    private readonly IMongoDatabase _database = GlobalDatabase.HintsDatabase;
     private readonly DispatcherTimer _notificationBlinkTimer = new DispatcherTimer();
     private bool _notificationBellVisible = true;
 

@@ -15,7 +15,7 @@ public partial class W050414SlopeStrategy : UserControl
 {
     private W050000Main? _host;
 
-    private readonly IMongoDatabase? _database = GlobalDatabase.MongoDatabase3;
+    private readonly IMongoDatabase? _database = GlobalDatabase.HintsDatabase;
     private string? _iniOpen, _iniHigh, _iniLow, _iniClose;
     private string? _stratOpen, _stratHigh, _stratLow, _stratClose;
     private readonly DispatcherTimer _notificationBlinkTimer = new();
@@ -107,10 +107,10 @@ public partial class W050414SlopeStrategy : UserControl
             App.GlobalVariables.SlopeHigh = NumberUtils.ParseOrZero(_iniHigh);
             App.GlobalVariables.LowestLow = NumberUtils.ParseOrZero(_stratLow);
             App.GlobalVariables.Slope100 = App.GlobalVariables.SlopeHigh - 100;
-            App.GlobalVariables.Entry = App.GlobalVariables.LowestLow + (App.GlobalVariables.LowestLow * 0.0013557621156984300);   
-            App.GlobalVariables.Target1 = App.GlobalVariables.LowestLow + (App.GlobalVariables.LowestLow * 0.0027103768714508100);
-            App.GlobalVariables.Target2 = App.GlobalVariables.LowestLow + (App.GlobalVariables.LowestLow * 0.0047329088700369700);
-            App.GlobalVariables.Strike = (Math.Floor(App.GlobalVariables.Entry / 100) * 100) + 100; 
+            App.GlobalVariables.SlopeEntry = App.GlobalVariables.LowestLow + (App.GlobalVariables.LowestLow * 0.0013557621156984300);   
+            App.GlobalVariables.SlopeTarget1 = App.GlobalVariables.LowestLow + (App.GlobalVariables.LowestLow * 0.0027103768714508100);
+            App.GlobalVariables.SlopeTarget2 = App.GlobalVariables.LowestLow + (App.GlobalVariables.LowestLow * 0.0047329088700369700);
+            App.GlobalVariables.SlopeStrike = (Math.Floor(App.GlobalVariables.SlopeEntry / 100) * 100) + 100; 
 
             VisibilityToggler.ToggleControlsVisibility(this, "Label", 20, 42, true);
 
@@ -131,10 +131,10 @@ public partial class W050414SlopeStrategy : UserControl
             TypingAnimator.Stop(Label32);
             Label32.Content = _stratClose;
 
-            Label34.Content = App.GlobalVariables.Strike.ToString("N0", CultureInfo.GetCultureInfo("en-IN")) + " CE";
-            Label36.Content = App.GlobalVariables.Entry.ToString("N0", CultureInfo.GetCultureInfo("en-IN"));
-            Label38.Content = App.GlobalVariables.Target1.ToString("N0", CultureInfo.GetCultureInfo("en-IN"));
-            Label40.Content = App.GlobalVariables.Target2.ToString("N0", CultureInfo.GetCultureInfo("en-IN"));
+            Label34.Content = App.GlobalVariables.SlopeStrike.ToString("N0", CultureInfo.GetCultureInfo("en-IN")) + " CE";
+            Label36.Content = App.GlobalVariables.SlopeEntry.ToString("N0", CultureInfo.GetCultureInfo("en-IN"));
+            Label38.Content = App.GlobalVariables.SlopeTarget1.ToString("N0", CultureInfo.GetCultureInfo("en-IN"));
+            Label40.Content = App.GlobalVariables.SlopeTarget2.ToString("N0", CultureInfo.GetCultureInfo("en-IN"));
             Label42.Content = App.GlobalVariables.LowestLow.ToString("N0", CultureInfo.GetCultureInfo("en-IN"));
             return;
         }

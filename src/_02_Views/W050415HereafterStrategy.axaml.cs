@@ -26,7 +26,7 @@ public partial class W050415HereafterStrategy : UserControl
     private W050000Main? _host;
     public void SetHost(W050000Main host) => _host = host;
     
-    private readonly IMongoDatabase? _database = GlobalDatabase.MongoDatabase3;
+    private readonly IMongoDatabase? _database = GlobalDatabase.HintsDatabase;
     
     private string? _normal, _heikinashi, _signal, _oiprice, _pcr;
     private readonly DispatcherTimer _notificationBlinkTimer = new();

@@ -31,7 +31,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public async Task OpeningTheMainWindowLoadsTheExpiryDatesThenRefreshesTheChainsOnce()
     {
-        var hints = GlobalDatabase.MongoDatabase2!.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        var hints = GlobalDatabase.ExpiryDatabase!.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
         hints.DeleteMany(new BsonDocument());
         var expiry = DateTime.Today.AddDays(20);
         hints.InsertOne(new BsonDocument { { "name", "NIFTY" }, { "expiry", expiry.ToString("dd-MMM-yy", CultureInfo.InvariantCulture) } });

@@ -120,7 +120,7 @@ public class MembershipTests
     [AvaloniaFact]
     public async Task ExpiryDatesComeFromTheHintsDocumentsAndAMissingOneClosesTheMarket()
     {
-        var hints = GlobalDatabase.MongoDatabase2!.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        var hints = GlobalDatabase.ExpiryDatabase!.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
         hints.DeleteMany(new BsonDocument());
         hints.InsertOne(new BsonDocument { { "name", "NIFTY" }, { "expiry", "29-Dec-26" } });
         hints.InsertOne(new BsonDocument { { "name", "BANKNIFTY" }, { "expiry", "30-Dec-26" } });

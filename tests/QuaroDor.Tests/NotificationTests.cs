@@ -15,7 +15,7 @@ public class NotificationTests
         ["Highway", "Perimeter", "Boundary", "Hindsight", "Portal", "Box", "Insider", "Space", "Gate", "Border", "Limit", "Slope", "Hereafter", "Resurrect"];
 
     private static IMongoCollection<BsonDocument> Hints =>
-        GlobalDatabase.MongoDatabase3.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        GlobalDatabase.HintsDatabase.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
 
     private static void ReadAll()
     {

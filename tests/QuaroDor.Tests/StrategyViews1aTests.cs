@@ -14,7 +14,7 @@ public class StrategyViews1aTests
     private static readonly string[] Names = ["Highway", "Perimeter", "Boundary", "Hindsight", "Border"];
 
     private static IMongoCollection<BsonDocument> Hints =>
-        GlobalDatabase.MongoDatabase3!.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        GlobalDatabase.HintsDatabase!.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
 
     /// <summary>Puts the documents (none: removes ours), sets Market and Border's globals; Dispose undoes all.</summary>
     private sealed class Day : IDisposable
@@ -86,7 +86,7 @@ public class StrategyViews1aTests
         // CE: entry 412.5*1.1 = 453.75 -> 454; target 453.75*1.5 = 680.625 -> 681; SL 453.75*0.65 = 294.94 -> 295
         // PE: entry 320*1.1 = 352; target 352*1.5 = 528; SL 352*0.65 = 228.8 -> 229
         Assert.Equal(["48500 CE", "48000 PE", "454", "352", "681", "528", "295", "229"], Texts(view, 33, 34, 36, 37, 39, 40, 42, 43));
-        Assert.Equal(453.75, App.GlobalVariables.HghceEntry, 6);
+        Assert.Equal(453.75, App.GlobalVariables.HighwayCeEntry, 6);
         Assert.True(L(view, 43).IsVisible);
     }
 
@@ -188,7 +188,7 @@ public class StrategyViews1aTests
     [AvaloniaFact]
     public async Task HighwayBoundaryAndHindsightShowTheExpiryWeekLoadedAtLogin()
     {
-        var expiries = GlobalDatabase.MongoDatabase2!.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        var expiries = GlobalDatabase.ExpiryDatabase!.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
         expiries.DeleteMany(new BsonDocument());
         expiries.InsertMany([new BsonDocument { { "name", "NIFTY" }, { "expiry", "24-Dec-26" } }, new BsonDocument { { "name", "BANKNIFTY" }, { "expiry", "30-Dec-26" } }]);
         App.GlobalVariables.Niftyexpirytext = App.GlobalVariables.Bankniftyexpirytext = string.Empty;

@@ -12,7 +12,7 @@ namespace QuaroDor.Tests;
 public class StrategyViews1bTests
 {
     private static IMongoCollection<BsonDocument> Hints =>
-        GlobalDatabase.MongoDatabase3.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        GlobalDatabase.HintsDatabase.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
 
     private static void Put(BsonDocument doc) =>
         Hints.ReplaceOne(new BsonDocument("name", doc["name"]), doc, new ReplaceOptions { IsUpsert = true });

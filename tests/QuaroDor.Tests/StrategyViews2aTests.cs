@@ -12,7 +12,7 @@ namespace QuaroDor.Tests;
 public class StrategyViews2aTests
 {
     private static IMongoCollection<BsonDocument> Hints =>
-        GlobalDatabase.MongoDatabase3.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        GlobalDatabase.HintsDatabase.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
 
     /// <summary>Replaces the strategy's hints document (null: removes it) and reloads the view as the program does.</summary>
     private static async Task Put(string name, Func<Task> load, BsonDocument? fields)

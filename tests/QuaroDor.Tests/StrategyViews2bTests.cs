@@ -16,7 +16,7 @@ public class StrategyViews2bTests
     private static readonly DateTime Expiry = DateTime.Today.AddDays(20);
 
     private static IMongoCollection<BsonDocument> Hints =>
-        GlobalDatabase.MongoDatabase3.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
+        GlobalDatabase.HintsDatabase.GetCollection<BsonDocument>(App.GlobalVariables.HintsCollectionName);
 
     private static void Put(string name, BsonDocument? fields)
     {
@@ -88,8 +88,8 @@ public class StrategyViews2bTests
         Assert.Equal(new object?[] { "24,100 CE", "24,083", "24,115", "24,164", "24,050" },
             new[] { "Label34", "Label36", "Label38", "Label40", "Label42" }.Select(l => Text(view, l)));
         Assert.True(new[] { "Label22", "Label27", "Label34", "Label42" }.All(l => Shown(view, l)));
-        Assert.Equal((24100.0, 24050.0, 24112.35), (App.GlobalVariables.Strike, App.GlobalVariables.LowestLow, App.GlobalVariables.Slope100));
-        Assert.Equal(24082.606, App.GlobalVariables.Entry, 3);
+        Assert.Equal((24100.0, 24050.0, 24112.35), (App.GlobalVariables.SlopeStrike, App.GlobalVariables.LowestLow, App.GlobalVariables.Slope100));
+        Assert.Equal(24082.606, App.GlobalVariables.SlopeEntry, 3);
 
         // Only the swing-high candle: its values, the level to watch, the breakdown row waiting, no strike.
         Put("Slope", null);
