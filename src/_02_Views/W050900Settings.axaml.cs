@@ -22,7 +22,7 @@ public partial class W050900Settings : UserControl
 {
     private static readonly Uri AssetBase = new("avares://QuaroDor/02_Views/W050900Settings.axaml");
 
-    private readonly string _httpSaveImage ;
+    private readonly string _profilePicFile ;
     private readonly string _brokerListFile = Path.Combine("_Log", "02_Misc", "List_Brokers.txt");
 
     private Image Image01;
@@ -90,8 +90,8 @@ public partial class W050900Settings : UserControl
     {
         InitializeComponent();
         
-        string _absoluteFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor");
-        _httpSaveImage = Path.Combine(_absoluteFilePath, "_Log", "01_Img", "ProfilePic.png");
+        string quaroDorFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor");
+        _profilePicFile = Path.Combine(quaroDorFolder, "_Log", "01_Img", "ProfilePic.png");
         Directory.CreateDirectory(Path.GetDirectoryName(_brokerListFile)!);
     }
 
@@ -585,7 +585,7 @@ public partial class W050900Settings : UserControl
     private void Control_OnLoaded(object? sender, RoutedEventArgs e)
     {
         Label01.Content = App.GlobalVariables.Todaydate.ToString("dd-MMMM-yy");
-        W0509ProfilePic("");
+        ShowProfilePic("");
     }
     
     private async void ProfilePic_OnPointerPressed(object? sender, PointerPressedEventArgs e)
@@ -606,7 +606,7 @@ public partial class W050900Settings : UserControl
         if (profilePic.Tag != null && !string.IsNullOrEmpty(profilePic.Tag.ToString()))
         {
             string imageType = profilePic.Tag.ToString() ?? "";
-            W0509ProfilePic(imageType);
+            ShowProfilePic(imageType);
         }
     }
     
@@ -669,9 +669,9 @@ public partial class W050900Settings : UserControl
         });
     }
 
-    private void W0509ProfilePic(string imageType)
+    private void ShowProfilePic(string imageType)
     {
-        DateTime createdDate = File.GetCreationTime(_httpSaveImage);
+        DateTime createdDate = File.GetCreationTime(_profilePicFile);
 
         string imageFile;
         
@@ -691,7 +691,7 @@ public partial class W050900Settings : UserControl
             
             default:
                 
-                if (!File.Exists(_httpSaveImage))
+                if (!File.Exists(_profilePicFile))
                 {
                     imageFile = "../00_Assets/Images/Img_07_TempProfile.png";
                 }
@@ -700,12 +700,12 @@ public partial class W050900Settings : UserControl
                 {
                     imageFile = "../00_Assets/Images/Img_07_TempProfile.png";
                     
-                    File.Delete(_httpSaveImage);
+                    File.Delete(_profilePicFile);
                 }
 
                 else
                 {
-                    using var stream = new FileStream(_httpSaveImage, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    using var stream = new FileStream(_profilePicFile, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     Image10.Source = new Bitmap(stream);
                     stream.Close();
                     
@@ -784,27 +784,27 @@ public partial class W050900Settings : UserControl
         switch ((sender as ListBox)?.SelectedIndex)
         {
             case 0 :
-                CF_Player();
+                ConfigureFaqPlayer();
                 FaqVideoView.OpenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor", "_Data", "Faq", "Add Broker.mp4");
                 break;
             
             case 1 :
-                CF_Player();
+                ConfigureFaqPlayer();
                 FaqVideoView.OpenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor", "_Data", "Faq", "Dashboard_Tradings.mp4");
                 break;
             
             case 2 :
-                CF_Player();
+                ConfigureFaqPlayer();
                 FaqVideoView.OpenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor", "_Data", "Faq", "Faq_1.mp4");
                 break;
             
             case 3 :
-                CF_Player();
+                ConfigureFaqPlayer();
                 FaqVideoView.OpenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor", "_Data", "Faq", "Faq_2.mp4");
                 break;
             
             case 4 :
-                CF_Player();
+                ConfigureFaqPlayer();
                 FaqVideoView.OpenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaroDor", "_Data", "Faq", "Option Pricing.mp4");
                 break;
             
@@ -852,7 +852,7 @@ public partial class W050900Settings : UserControl
         }
     }
 
-    private void CF_Player()
+    private void ConfigureFaqPlayer()
     {
         FaqVideoView.AutoPlay = true;
         FaqVideoView.ShowControls = false;
