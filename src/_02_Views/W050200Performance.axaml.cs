@@ -163,7 +163,7 @@ public partial class W050200Performance : UserControl
     {
         try
         {
-            string dbPath = System.IO.Path.Combine(
+            string jsonPath = System.IO.Path.Combine(
                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                "QuataVel",
                "Mimenex",
@@ -171,9 +171,9 @@ public partial class W050200Performance : UserControl
                "equityperformance.json");
 
             // With no file the tiles keep whatever they showed before, and nothing is logged.
-            if (!System.IO.File.Exists(dbPath)) return;
+            if (!System.IO.File.Exists(jsonPath)) return;
 
-            string json = await System.IO.File.ReadAllTextAsync(dbPath);
+            string json = await System.IO.File.ReadAllTextAsync(jsonPath);
             using var doc = JsonDocument.Parse(json);
 
             // Each key, label and display name here must stay in step with the matching entry in
@@ -400,9 +400,9 @@ public partial class W050200Performance : UserControl
         }
 
         // Seconds left to the next minute boundary, from 1 to 60; at second 0 it shows 60.
-        int secsUntilNextFive = 60 - now.Second;
+        int secsUntilNextMinute = 60 - now.Second;
 
-        Label108.Content = $"Next update in {secsUntilNextFive}s";
+        Label108.Content = $"Next update in {secsUntilNextMinute}s";
     }
 
     /// <summary>
@@ -480,7 +480,7 @@ public partial class W050200Performance : UserControl
     {
         try
         {
-            string dbPath = System.IO.Path.Combine(
+            string jsonPath = System.IO.Path.Combine(
                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                "QuataVel",
                "Mimenex",
@@ -489,9 +489,9 @@ public partial class W050200Performance : UserControl
 
             var stocks = new List<TopMover>();
 
-            if (System.IO.File.Exists(dbPath))
+            if (System.IO.File.Exists(jsonPath))
             {
-                using var doc = JsonDocument.Parse(await System.IO.File.ReadAllTextAsync(dbPath));
+                using var doc = JsonDocument.Parse(await System.IO.File.ReadAllTextAsync(jsonPath));
 
                 if (doc.RootElement.TryGetProperty(sector.Key, out var body))
                 {
