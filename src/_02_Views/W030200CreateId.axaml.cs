@@ -108,10 +108,10 @@ public partial class W030200CreateId : UserControl
 
     private void Button01_OnClick(object? sender, RoutedEventArgs e)
     {
-        _ = HandleButtonPointerPressedAsync();
+        _ = HandleButtonClickAsync();
     }
 
-    private async Task HandleButtonPointerPressedAsync()
+    private async Task HandleButtonClickAsync()
     {
         if (!await ValidateControl.Validate(TextBox01)) return;
         if (!await ValidateControl.Validate(TextBox02)) return;

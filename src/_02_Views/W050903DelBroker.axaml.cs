@@ -69,10 +69,10 @@ public partial class W050903DelBroker : Window
 
     private void Button01_OnClick(object sender, RoutedEventArgs e)
     {
-        HandleButtonPointerPressedAsync(); 
+        HandleButtonClickAsync(); 
     }
 
-    private async Task HandleButtonPointerPressedAsync()
+    private async Task HandleButtonClickAsync()
     {
         if (ComboBox01.SelectedItem == null || ComboBox01.SelectedItem.ToString() == "Select Account")
         {
