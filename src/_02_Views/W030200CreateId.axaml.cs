@@ -168,12 +168,12 @@ public partial class W030200CreateId : UserControl
                         const string insertSql =
                             "INSERT INTO LoginID (Login, Password) VALUES (@Login, @Password)";
 
-                        await using (var deleteCmd = new SqliteCommand(
+                        await using (var insertCmd = new SqliteCommand(
                                          insertSql, connection, transaction))
                         {
-                            deleteCmd.Parameters.AddWithValue("@Login", login);
-                            deleteCmd.Parameters.AddWithValue("@Password", PasswordHash.Hash(password));
-                            await deleteCmd.ExecuteNonQueryAsync();
+                            insertCmd.Parameters.AddWithValue("@Login", login);
+                            insertCmd.Parameters.AddWithValue("@Password", PasswordHash.Hash(password));
+                            await insertCmd.ExecuteNonQueryAsync();
                         }
 
                         await transaction.CommitAsync();
