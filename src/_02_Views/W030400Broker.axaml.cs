@@ -118,7 +118,7 @@ public partial class W030400Broker : UserControl
 
                     await SaveIndianMarketAsync(connection);
 
-                    ResetInputs();
+                    ShowInputsAsSet();
 
                     // Optional delay for user feedback
                     await Task.Delay(1000);
@@ -167,7 +167,7 @@ public partial class W030400Broker : UserControl
         return result;
     }
 
-    private void ResetInputs()
+    private void ShowInputsAsSet()
     {
         TextBox01.Text = "Broker is set";
 
