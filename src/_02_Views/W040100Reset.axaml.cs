@@ -48,8 +48,7 @@ public partial class W040100Reset : Window
         if (imageBytes.Length > 0)
         {
             using var ms = new System.IO.MemoryStream(imageBytes);
-            var bitmap = new Bitmap(ms);
-            Image01.Source = bitmap;
+            Image01.Source = new Bitmap(ms);
         }
 
         // Get full name
@@ -171,21 +170,21 @@ public partial class W040100Reset : Window
                 // 1. Mark all RememberLogin.Status as NA
                 {
                     var sql = "UPDATE RememberLogin SET Status = 'NA'";
-                    await using var command = new SqliteCommand(sql, connection, transaction as SqliteTransaction);
+                    await using var command = new SqliteCommand(sql, connection, transaction);
                     await command.ExecuteNonQueryAsync();
                 }
 
                 // 2. Delete old LoginID
                 {
                     var sql = "DELETE FROM LoginID";
-                    await using var command = new SqliteCommand(sql, connection, transaction as SqliteTransaction);
+                    await using var command = new SqliteCommand(sql, connection, transaction);
                     await command.ExecuteNonQueryAsync();
                 }
 
                 // 3. Insert new LoginID
                 {
                     var sql = "INSERT INTO LoginID (Login, Password) VALUES (@Login, @Password)";
-                    await using var command = new SqliteCommand(sql, connection, transaction as SqliteTransaction);
+                    await using var command = new SqliteCommand(sql, connection, transaction);
 
                     var login = TextBox02.Text;
                     var password = TextBox03.Text;
@@ -204,8 +203,7 @@ public partial class W040100Reset : Window
                 TextBox03.Text = "Password is set";
                 await Task.Delay(1000);
 
-                var w040000Login = new W040000Login();
-                w040000Login.Show();
+                new W040000Login().Show();
 
                 Close();
             } 
