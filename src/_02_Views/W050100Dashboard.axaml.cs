@@ -63,10 +63,10 @@ public partial class W050100Dashboard : UserControl
     public async Task TriggerDataLoadAsync()
     {
         // Load Current Month Calendar
-        Curr_MthData();
+        LoadCurrentMonthCalendar();
 
         // Load the Piegraph
-        Pie_Chart();
+        LoadPieChartAsync();
 
         // Update Capital, P&L, Win/loss Count
         Update_Labels();
@@ -301,9 +301,9 @@ public partial class W050100Dashboard : UserControl
         }
     }
 
-    void Curr_MthData() => LoadMonthCalendar(0, 10, 44, "Label02", 10, null, null);
+    void LoadCurrentMonthCalendar() => LoadMonthCalendar(0, 10, 44, "Label02", 10, null, null);
 
-    private async Task Pie_Chart()
+    private async Task LoadPieChartAsync()
     {
         try
         {
