@@ -258,8 +258,7 @@ public partial class W050100Dashboard : UserControl
             }
             else
             {
-                var w050101Window = new W050101AllTrades();
-                w050101Window.Show();
+                new W050101AllTrades().Show();
             }
         }
         catch (Exception ex)
@@ -269,7 +268,7 @@ public partial class W050100Dashboard : UserControl
         }
     }
 
-    private static void PopulateComboBox01(
+    private static void PopulateComboBox(
         ComboBox comboBox, string query, params string[] defaultItems)
     {
         try

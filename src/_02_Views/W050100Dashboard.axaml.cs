@@ -252,7 +252,7 @@ public partial class W050100Dashboard : UserControl
             // Populate ComboBox01 with Accounts
             try
             {
-                PopulateComboBox01(ComboBox01,"SELECT DISTINCT Name FROM AccountIND", ["Select Account", "All Accounts"]);
+                PopulateComboBox(ComboBox01,"SELECT DISTINCT Name FROM AccountIND", ["Select Account", "All Accounts"]);
             }
             catch (Exception e)
             {
