@@ -163,8 +163,7 @@ public partial class W030400Broker : UserControl
             .Replace("₹", "")
             .Replace(",", "")
             .Trim();
-        var result = decimal.TryParse(cleanText, NumberStyles.Number, CultureInfo.InvariantCulture, out var capital) ? capital : 0;
-        return result;
+        return decimal.TryParse(cleanText, NumberStyles.Number, CultureInfo.InvariantCulture, out var capital) ? capital : 0;
     }
 
     private void ShowInputsAsSet()
