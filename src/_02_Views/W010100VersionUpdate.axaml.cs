@@ -17,9 +17,9 @@ public partial class W010100VersionUpdate : Window
         App.GlobalVariables.InitializeVariables(System.Reflection.Assembly.GetExecutingAssembly());
         
         // AppVersion Display
-        Version? v = App.GlobalVariables.Version;
-        DateTime lu = App.GlobalVariables.LastUpdate;
+        Version? version = App.GlobalVariables.Version;
+        DateTime lastUpdate = App.GlobalVariables.LastUpdate;
 
-        Label02.Content = v is not null ? $"Version: {v.ToString(3)} | Updated On: {lu:dd-MMM-yy} | Release Info" : "Version: Unknown | Updated On: Unknown | Release Info";
+        Label02.Content = version is not null ? $"Version: {version.ToString(3)} | Updated On: {lastUpdate:dd-MMM-yy} | Release Info" : "Version: Unknown | Updated On: Unknown | Release Info";
     }
 }
