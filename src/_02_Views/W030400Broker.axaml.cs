@@ -83,10 +83,10 @@ public partial class W030400Broker : UserControl
 
     private void Button01_OnClick(object? sender, RoutedEventArgs e)
     {
-        _ = HandleButtonPointerPressedAsync();
+        _ = HandleButtonClickAsync();
     }
 
-    private async Task HandleButtonPointerPressedAsync()
+    private async Task HandleButtonClickAsync()
     {
         if (!await ValidateControl.Validate(TextBox01))
             return;
@@ -118,7 +118,7 @@ public partial class W030400Broker : UserControl
 
                     await SaveIndianMarketAsync(connection);
 
-                    ResetInputs();
+                    ShowInputsAsSet();
 
                     // Optional delay for user feedback
                     await Task.Delay(1000);
@@ -163,11 +163,10 @@ public partial class W030400Broker : UserControl
             .Replace("₹", "")
             .Replace(",", "")
             .Trim();
-        var result = decimal.TryParse(cleanText, NumberStyles.Number, CultureInfo.InvariantCulture, out var capital) ? capital : 0;
-        return result;
+        return decimal.TryParse(cleanText, NumberStyles.Number, CultureInfo.InvariantCulture, out var capital) ? capital : 0;
     }
 
-    private void ResetInputs()
+    private void ShowInputsAsSet()
     {
         TextBox01.Text = "Broker is set";
 
